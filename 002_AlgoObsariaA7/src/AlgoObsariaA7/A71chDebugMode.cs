@@ -1,0 +1,20 @@
+namespace AlgoObsariaA7
+{
+#pragma warning disable CS1591
+    /// <summary>
+    /// Enumerates debug modes
+    /// </summary>
+    public enum A71chDebugMode : byte
+    {
+#pragma warning restore CS1591
+
+        /// <summary>
+        /// Set Debug mode off
+        /// </summary>
+        OFF = 0x00,
+        /// <summary>
+        /// Set Debug mode on
+        /// </summary>
+        ON = 0x01,
+    };
+}
