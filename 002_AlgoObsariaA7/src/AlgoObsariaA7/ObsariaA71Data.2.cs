@@ -1,12 +1,12 @@
-using AlbeRo.Logger;
-using AlbeRo.LogHelpers;
-using AlbeRo.Viper.DriverCommon;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.LogHelpers;
+using DataIO.Viper.DriverCommon;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Contexts;
 using System.Threading;
-using AlbeRo.Viper.DriverBase.SmartCard;
+using DataIO.Viper.DriverBase.SmartCard;
 using ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
 using AlgoI2CPhy;

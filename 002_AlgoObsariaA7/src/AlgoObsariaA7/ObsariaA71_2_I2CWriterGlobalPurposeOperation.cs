@@ -4,10 +4,10 @@ namespace AlgoObsariaA7
     using System.Linq;
 
     using AlgoFoundation;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using AlgoI2CPhy;
 
-    using AlbeRo.Viper.DriverBase.Driver;
+    using DataIO.Viper.DriverBase.Driver;
 
     using Viper;
 
@@ -149,7 +149,7 @@ namespace AlgoObsariaA7
             return null;
         }
 
-        protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger(); 
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger(); 
         #endregion
     }
 
@@ -495,7 +495,7 @@ namespace AlgoObsariaA7
             return null;
         }
 
-        protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger(); 
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger(); 
 
     }
 }

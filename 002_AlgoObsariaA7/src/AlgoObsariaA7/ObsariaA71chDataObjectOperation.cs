@@ -3,8 +3,8 @@ namespace AlgoObsariaA7
     using System.Collections.Generic;
     using System.Xml.Serialization;
     using AlgoI2CPhy;
-    using AlbeRo.Viper.DriverBase.Driver;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Viper.DriverBase.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using AlgoFoundation;
     using Viper;
 

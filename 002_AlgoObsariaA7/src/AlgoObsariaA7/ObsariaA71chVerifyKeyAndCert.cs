@@ -5,7 +5,7 @@ namespace AlgoObsariaA7
     using System.Linq;
     using System.Xml.Serialization;
     using AlgoI2CPhy;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using AlgoFoundation;
     using Viper;
     
@@ -317,7 +317,7 @@ namespace AlgoObsariaA7
             }
         }
 
-        protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
     }
 
 }

@@ -1,8 +1,8 @@
 using AlgoI2CPhy;
 using System;
-using AlbeRo.Viper.DriverCommon;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverCommon;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 
 
 using AlgoFoundation;
@@ -96,12 +96,12 @@ namespace AlgoObsariaA7
             }
         }
 
-        public bool Validate(System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public bool Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
         {
             return false;
         }
 
-        public bool Test(System.Collections.ObjectModel.Collection<AlbeRo.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public bool Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
         {
             return false;
         }

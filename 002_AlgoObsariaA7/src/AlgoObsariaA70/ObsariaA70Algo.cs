@@ -6,8 +6,8 @@ using AlgoFoundation;
 using AlgoI2C;
 using AlgoI2CPhy;
 using AlgoObsariaA7;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 
 namespace AlgoObsariaA70

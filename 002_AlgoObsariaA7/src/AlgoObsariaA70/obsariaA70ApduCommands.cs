@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using AlgoI2CPhy;
 using AlgoObsariaA7;
-using AlbeRo.Logger;
+using DataIO.Logger;
 
 namespace AlgoObsariaA70
 {
@@ -25,7 +25,7 @@ namespace AlgoObsariaA70
 
         private bool _enableFillRootCaKeyBWithRandom;
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public struct ObsariaA70CommandStructure
         {

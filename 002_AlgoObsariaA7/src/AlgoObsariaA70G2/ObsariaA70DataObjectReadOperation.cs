@@ -4,8 +4,8 @@ using System;
 using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoI2CPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoObsariaA70G2
 {
@@ -145,7 +145,7 @@ namespace AlgoObsariaA70G2
 			return null;
 		}
 
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 		private bool _enabled = true;
 
 		public ObsariaA70DataObjectReadOperation(IAlgoI2CApi api, A7000Parameters parameters, ObsariaA70Data i2Ca70Data, ObsariaA70SmartCard obsariaSmartCard, ObsariaA70DataObjectOperationG2 dataObjNumber)

@@ -5,8 +5,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using ViperExceptions;
 using AlgoI2CPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 namespace AlgoObsariaA70G2
 {
 	/// <summary>
@@ -151,7 +151,7 @@ namespace AlgoObsariaA70G2
 			return null;
 		}
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private bool _enabled = true;
 
 		public ObsariaA70DataObjectVerifyOperation(IAlgoI2CApi api, A7000Parameters parameters, ObsariaA70Data i2Ca70Data, ObsariaA70SmartCard obsariaSmartCard, ObsariaA70DataObjectOperationG2 dataObjNumber)

@@ -4,8 +4,8 @@ using System;
 using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoI2CPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 namespace AlgoObsariaA70G2
 {
 	/// <summary>
@@ -128,7 +128,7 @@ namespace AlgoObsariaA70G2
 			}
 		}
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 		public ObsariaA70EnterProgModeG2(IAlgoI2CApi api, A7000Parameters parameters, ObsariaA70Data i2Ca7Data, ObsariaA70SmartCard obsariaSmartCard)
 		{

@@ -3,8 +3,8 @@ using AlgoObsariaA7;
 using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoI2CPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 namespace AlgoObsariaA70G2
 {
 	/// <summary>
@@ -132,7 +132,7 @@ namespace AlgoObsariaA70G2
 			}
 		}
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 		public ObsariaA70SwitchOperationalStateG2(IAlgoI2CApi api, A7000Parameters parameters, ObsariaA70Data i2Ca7Data, ObsariaA70SmartCard obsariaSmartCard, ObsariaA70AlgoG2.DeviceState state)
 		{
