@@ -409,15 +409,15 @@ namespace AlgoObsariaA7
         /// An unwrapped key must be 16 bytes and a wrapped key 24. Any other wrapping value passes
         /// with no length check.
         /// </summary>
-        public A71chApduErrorCode SetConfigKeyCommand(byte configKeyIndex, A71chWrappingIndicator wrappingIndicator, byte[] keyToInject, int dutId)
+        public A71chApduErrorCode SetConfigKeyCommand(byte configKeyIndex, A70WrappingIndicatorP2 wrappingIndicator, byte[] keyToInject, int dutId)
         {
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
-            if ((wrappingIndicator == A71chWrappingIndicator.UNWRAPPED) && (keyToInject.Length != 16))
+            if ((wrappingIndicator == A70WrappingIndicatorP2.UNWRAPPED) && (keyToInject.Length != 16))
             {
                 apduStatus = A71chApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString());
             }
-            else if ((wrappingIndicator == A71chWrappingIndicator.WRAPPED) && (keyToInject.Length != 24))
+            else if ((wrappingIndicator == A70WrappingIndicatorP2.WRAPPED) && (keyToInject.Length != 24))
             {
                 // On a wrapped key of the wrong length, the status stays ERROR_UNKNOWN, so callers
                 // see a failure even though nothing is sent.
@@ -841,12 +841,12 @@ namespace AlgoObsariaA7
         public A71chApduErrorCode SetPublicKeyCommand(byte publicKeyIndex, byte wrappingIndicator, byte[] keyToInject, int dutId)
         {
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
-            if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicator.UNWRAPPED)) && (keyToInject.Length != 65))
+            if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 65))
             {
                 apduStatus = A71chApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 65 bytes if the key is unwrapped!", dutId);
             }
-            else if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicator.WRAPPED)) && (keyToInject.Length != 72))
+            else if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 72))
             {
                 apduStatus = A71chApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 72 bytes if the key is wrapped!", dutId);
@@ -1139,7 +1139,7 @@ namespace AlgoObsariaA7
                     apduStatus = GetKeyPairCommand(out keyBuff, dutId, keyPairIndex);
                     if (apduStatus == A71chApduErrorCode.ERROR_OK)
                     {
-                        apduStatus = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A71chWrappingIndicator.UNWRAPPED), keyBuff, dutId);
+                        apduStatus = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED), keyBuff, dutId);
                         if (apduStatus == A71chApduErrorCode.ERROR_OK)
                         {
                             apduStatus = EraseKeyPairCommand(dutId, keyPairIndex);
@@ -1272,7 +1272,7 @@ namespace AlgoObsariaA7
                 rng.GetBytes(transportKey);
             }
 
-            apduStatus = SetConfigKeyCommand(Convert.ToByte(A71chConfigKeyIndex.CFG_KEY_IDX_MODULE_LOCK), A71chWrappingIndicator.UNWRAPPED, transportKey, dutId);
+            apduStatus = SetConfigKeyCommand(Convert.ToByte(A71chConfigKeyIndex.CFG_KEY_IDX_MODULE_LOCK), A70WrappingIndicatorP2.UNWRAPPED, transportKey, dutId);
             // Plain injection is locked and the module frozen only after the config key is
             // written, and the module lock comes last.
             apduStatus = LockPlainInjectionCommand(dutId);

@@ -360,7 +360,7 @@ namespace AlgoObsariaA7
 
         public bool IsModuleLocked(byte moduleLockState)
         {
-            if ((moduleLockState & 0x0F) == Convert.ToByte(A71chTransportLockState.MODULE_LOCKED))
+            if ((moduleLockState & 0x0F) == Convert.ToByte(A70TransportLockStateP2.MODULE_LOCKED))
             {
                 return true;
             }
@@ -407,17 +407,17 @@ namespace AlgoObsariaA7
         {
             appletInfo = new byte[Enum.GetNames(typeof(A71chAppletInfoIndex)).Length];
             appletInfo[0] = 0x00; //RFU
-            appletInfo[(int)A71chAppletInfoIndex.DEBUG_MODE_INFO] = Convert.ToByte(A71chDebugMode.OFF);
-            appletInfo[(int)A71chAppletInfoIndex.TRANSPORT_LOCK_INFO] = Convert.ToByte(A71chTransportLockState.MODULE_ALLOW_LOCK);
+            appletInfo[(int)A71chAppletInfoIndex.SELECT_RESPONSE_2] = Convert.ToByte(A71chDebugMode.OFF);
+            appletInfo[(int)A71chAppletInfoIndex.MODULE_LOCK_STATE] = Convert.ToByte(A70TransportLockStateP2.MODULE_ALLOW_LOCK);
             byte injectionStatus = Convert.ToByte((A71chInjectionLockState.INJECTION_UNLOCKED));
             byte scpStatus = Convert.ToByte(A71chScpChannelState.NOT_REQUIRED);
             // This matches the byte layout that IsScpChannelKeysSet reads: SCP state in the high
             // nibble, injection lock in the low nibble.
             scpStatus = Convert.ToByte(scpStatus << 4);
-            appletInfo[(int)A71chAppletInfoIndex.INJECTION_LOCK_SCP_CHANNEL_INFO] = Convert.ToByte(injectionStatus | scpStatus);
+            appletInfo[(int)A71chAppletInfoIndex.SCP_AND_INJECTION] = Convert.ToByte(injectionStatus | scpStatus);
             // The storage size is stored big-endian across two applet-info bytes.
-            appletInfo[(int)A71chAppletInfoIndex.GPSTORAGE_SIZE_MSB] = Convert.ToByte((Convert.ToUInt16(A71chGeneralStorage.GP_STORAGE_SIZE) & 0xFF00) >> 8);
-            appletInfo[(int)A71chAppletInfoIndex.GPSTORAGE_SIZE_LSB] = Convert.ToByte(Convert.ToUInt16(A71chGeneralStorage.GP_STORAGE_SIZE) & 0xFF);
+            appletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_1] = Convert.ToByte((Convert.ToUInt16(A71chGeneralStorage.GP_STORAGE_SIZE) & 0xFF00) >> 8);
+            appletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_2] = Convert.ToByte(Convert.ToUInt16(A71chGeneralStorage.GP_STORAGE_SIZE) & 0xFF);
         }
 
         public void InitializeCredentialInfoMap(out byte[] credentialInfoMap)

@@ -127,15 +127,15 @@ namespace AlgoObsariaA7
                         _parms.DutId);
                     if (apduErrorCode == A71chApduErrorCode.ERROR_OK)
                     {
-                        // The ROM size is built from two applet-info bytes, with TYPE_ID_2 as the
+                        // The ROM size is built from two applet-info bytes, with GP_STORAGE_SIZE_1 as the
                         // high byte. For example, 0x12 and 0x34 give 0x1234, which is 4660.
-                        ushort ProductProp_id = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.TYPE_ID_2] << 8);
-                        ulong ProductProp_varA = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.TYPE_ID_1]);
+                        ushort ProductProp_id = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_1] << 8);
+                        ulong ProductProp_varA = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_2]);
                         ProductProp_romSize = Convert.ToUInt16(ProductProp_id | ProductProp_varA);
 
-                        IsModuleLocked = obsariaA71CHHelper.IsModuleLocked(arrayGetAppletInfo[(int)A71chAppletInfoIndex.TYPE_DISABLES]);
-                        IsScpChannelKeysSet = obsariaA71CHHelper.IsScpChannelKeysSet(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GENERAL_POLICIES]);
-                        IsInjectionOfPlainCredentialLocked = obsariaA71CHHelper.IsInjectionOfPlainCredentialLocked(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GENERAL_POLICIES]);
+                        IsModuleLocked = obsariaA71CHHelper.IsModuleLocked(arrayGetAppletInfo[(int)A71chAppletInfoIndex.MODULE_LOCK_STATE]);
+                        IsScpChannelKeysSet = obsariaA71CHHelper.IsScpChannelKeysSet(arrayGetAppletInfo[(int)A71chAppletInfoIndex.SCP_AND_INJECTION]);
+                        IsInjectionOfPlainCredentialLocked = obsariaA71CHHelper.IsInjectionOfPlainCredentialLocked(arrayGetAppletInfo[(int)A71chAppletInfoIndex.SCP_AND_INJECTION]);
                         IsGpStorageRomSize = obsariaA71CHHelper.IsGpStorageRomSize(ProductProp_romSize);
 
                         // A locked module is reported on its own with ERROR_MODULE_IS_LOCKED. This

@@ -54,7 +54,7 @@ namespace AlgoObsariaA7
                 // passes where the module did not report locked.
                 byte validateAppletUnlocked = 0, configKeyIdentifier = Convert.ToByte(A71chConfigKeyIndex.CFG_KEY_IDX_MODULE_LOCK);
                 bool moduleUnlocked = false;
-                A71chWrappingIndicator wrappingIndicator = A71chWrappingIndicator.UNWRAPPED;
+                A70WrappingIndicatorP2 wrappingIndicator = A70WrappingIndicatorP2.UNWRAPPED;
                 // The first 16 bytes at the OEM public key offset of the product properties are
                 // used as the key value.
                 byte[] oemPublicKey = new byte[16], credentialInfo, appletInfo;

@@ -56,7 +56,7 @@ namespace AlgoObsariaA7
                 // prefix byte followed by the 64 coordinate bytes, 65 bytes in all.
                 byte[] publicKeyApduData = new byte[65];
                 byte[] publicKeyRead;
-                byte unwrappedIndicator = Convert.ToByte(A71chWrappingIndicator.UNWRAPPED);
+                byte unwrappedIndicator = Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED);
                 bool recoverRequired = false;
                 
                 ObsariaA71CHHelper helper = new ObsariaA71CHHelper();
@@ -74,7 +74,7 @@ namespace AlgoObsariaA7
                     
                     switch(index)
                     {
-                        case (byte)A71chPublicKeyIndex.PUBLIC_KEY_INDEX_1:
+                        case (byte)A71chPublicKeyIndex.PUBLICKEY_INDEX_0:
                     publicKeyApduData[0] = 0x04;
                     //get public key A from product properties
                     for (byte i = 0; i < 64; i++)
@@ -93,7 +93,7 @@ namespace AlgoObsariaA7
                             recoverRequired = true;
                             break;
                         
-                        case (byte)A71chPublicKeyIndex.PUBLIC_KEY_INDEX_2:
+                        case (byte)A71chPublicKeyIndex.PUBLICKEY_INDEX_1:
                             // A zero flag means no key B was supplied, so the chip generates a
                             // random key pair and only the resulting public key is read back and
                             // checked.
@@ -133,7 +133,7 @@ namespace AlgoObsariaA7
                             }
                             break;
 
-                        case (byte)A71chPublicKeyIndex.PUBLIC_KEY_INDEX_3:
+                        case (byte)A71chPublicKeyIndex.PUBLICKEY_INDEX_2:
                             // Same rule as key B: a zero flag means a random key is generated on
                             // the chip and not written here.
                             if (_i2CA71chData.ObsariaA71ChProductProperties[(UInt16)ObsariaA71ChProductPropertiesIndex.ROOT_CA_PUBLICKEY_C_REQUIRED] == 0x00)
@@ -170,7 +170,7 @@ namespace AlgoObsariaA7
                             goto ScriptResult;
                     }
                     // Supplied keys are always written unwrapped in this step.
-                    unwrappedIndicator = Convert.ToByte(A71chWrappingIndicator.UNWRAPPED);
+                    unwrappedIndicator = Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED);
 
                     // Only a verification mismatch uses up an attempt; any command error leaves at
                     // once through ScriptResult, without a retry.

@@ -161,6 +161,25 @@ namespace AlgoObsariaA7
             OperateState = 3
         }
 
+        /// <summary>
+        /// Status bytes of a successful smart-card response, SW1 0x90 and SW2 0x00.
+        /// </summary>
+        public enum ScStatus : byte
+        {
+            SwOk1 = 0x90,
+            SwOk2 = 0x00
+        }
+
+        /// <summary>
+        /// Job-process values of the A70 certificate steps: GetAndWriteCert is
+        /// SecureProgrammingVerify (2), ReadFromDevice is SecureVerifyOnly (3).
+        /// </summary>
+        public enum JobProcessingStates
+        {
+            GetAndWriteCert = JobProgVerifyProcessA70.SecureProgrammingVerify,
+            ReadFromDevice = JobProgVerifyProcessA70.SecureVerifyOnly
+        }
+
         public enum JobProgVerifyProcessA70
         {
             [Description("Skip Security Provisioning - Data object programming only")]
@@ -227,7 +246,7 @@ namespace AlgoObsariaA7
             PreRegionOperations.Add(new ObsariaA70GetParameterFromSecureAppliance(I2CApi, A7Para, ObsariaA7Data, ObsariaSmartCard));
             // Order matters: parameters from the Secure Appliance are fetched before programming
             // mode is entered.
-            PreRegionOperations.Add(new ObsariaA7EnterProgMode(I2CApi, A7Para, ObsariaA7Data, ObsariaSmartCard));
+            PreRegionOperations.Add(new ObsariaA7EnterProgMode(I2CApi, A7Para, ObsariaSmartCard));
 
             // The part below defines the memory region and its operations.
             // Since our device is bound to data objects, we flag it as such. During the PopulateData step,
