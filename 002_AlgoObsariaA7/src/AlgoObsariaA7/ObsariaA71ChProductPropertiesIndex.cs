@@ -3,14 +3,14 @@ namespace AlgoObsariaA7
     /// <summary>
     /// Offsets into the A71CH product properties ("script 9") that the Secure Appliance returns
     /// for "product-config" with flag "9", laid out as the ObsariaA71ChProductProperties struct of
-    /// ObsariaA71CHApduCommands (282 bytes). Two members are not blob offsets:
-    /// GP_OEM_PUBKEY_OFFSET is where the module-lock key is taken from (the first 16 bytes of the
-    /// OEM public key), and GP_STORAGE_LOOKUP_TABLE_OFFSET is the GP storage address of the
-    /// 32-byte lookup table, the last 32 bytes of the 4096-byte GP storage.
+    /// ObsariaA71CHApduCommands (282 bytes). GP_OEM_PUBKEY_OFFSET is where the lock step takes the
+    /// 16-byte module-lock key from: the struct's TransportKey, the device's AES transport key the
+    /// driver's FootNotes promise to provision. GP_STORAGE_LOOKUP_TABLE_OFFSET is no blob offset
+    /// but the GP storage address of the 32-byte lookup table, the last 32 bytes of the 4096-byte
+    /// GP storage.
     /// </summary>
     public enum ObsariaA71ChProductPropertiesIndex : ushort
     {
-        GP_OEM_PUBKEY_OFFSET = 0,
         ROOT_CA_PUBLICKEY_A = 64,
         ROOT_CA_PUBLICKEY_B_REQUIRED = 128,
         ROOT_CA_PUBLICKEY_B = 129,
@@ -20,6 +20,7 @@ namespace AlgoObsariaA7
         /// Lock flags of key pairs 0 to 3; INDEX_KEY_PARIS + n is the flag of key pair n.
         /// </summary>
         INDEX_KEY_PARIS = 274,
+        GP_OEM_PUBKEY_OFFSET = 258,
         LOCK_ECC_KEYPAIR_0 = 274,
         LOCK_ECC_KEYPAIR_1 = 275,
         LOCK_ECC_KEYPAIR_2 = 276,
