@@ -1,0 +1,162 @@
+// Stand-in for the Secure Appliance that keeps one product's keys: it reads them from the settings
+// file shipped beside the appliance (appliance-settings.json), so every run gives the same keys.
+using System;
+using System.IO;
+using Newtonsoft.Json;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Utilities.Encoders;
+
+namespace SecureAppliance
+{
+    /// <summary>
+    /// The product settings as written in the settings file: keys in hexadecimal, public keys as
+    /// the 64 bytes X‖Y of a P-256 point, choices as booleans. Every member must be present.
+    /// </summary>
+    [JsonObject(ItemRequired = Required.Always)]
+    internal class ProductSettings
+    {
+        /// <summary>
+        /// The OEM signing public key, X‖Y.
+        /// </summary>
+        public string OemSigningPublicKey { get; set; }
+
+        /// <summary>
+        /// The OEM's root CA public key A, X‖Y; always provided.
+        /// </summary>
+        public string RootCaPublicKeyA { get; set; }
+
+        /// <summary>
+        /// Whether root CA public key B is handed to the device; if not, the driver has the chip
+        /// make a random key for that slot.
+        /// </summary>
+        public bool RootCaPublicKeyBProvided { get; set; }
+
+        /// <summary>
+        /// The OEM's root CA public key B, X‖Y.
+        /// </summary>
+        public string RootCaPublicKeyB { get; set; }
+
+        /// <summary>
+        /// Whether root CA public key C is handed to the device.
+        /// </summary>
+        public bool RootCaPublicKeyCProvided { get; set; }
+
+        /// <summary>
+        /// The OEM's root CA public key C, X‖Y.
+        /// </summary>
+        public string RootCaPublicKeyC { get; set; }
+
+        /// <summary>
+        /// The 16-byte transport key.
+        /// </summary>
+        public string TransportKey { get; set; }
+
+        /// <summary>
+        /// Lock choices: true asks the driver to lock the object after programming.
+        /// </summary>
+        public bool LockEccKeyPair0 { get; set; }
+        public bool LockEccKeyPair1 { get; set; }
+        public bool LockEccKeyPair2 { get; set; }
+        public bool LockEccKeyPair3 { get; set; }
+        public bool LockEccPublicKey0 { get; set; }
+        public bool LockEccPublicKey1 { get; set; }
+        public bool LockEccPublicKey2 { get; set; }
+        public bool LockCertificate { get; set; }
+
+        /// <summary>
+        /// The device CA's P-256 private key (32 bytes), which signs the device certificates.
+        /// </summary>
+        public string DeviceCaPrivateKey { get; set; }
+
+        /// <summary>
+        /// The device CA's name, the issuer of the device certificates, e.g. "CN=Device CA,O=OEM".
+        /// </summary>
+        public string DeviceCaSubject { get; set; }
+
+        /// <summary>
+        /// Reads and checks a settings file; throws when a member is missing, unknown or malformed.
+        /// </summary>
+        public static ProductSettings Load(string settingsFile)
+        {
+            var options = new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error };
+            ProductSettings settings = JsonConvert.DeserializeObject<ProductSettings>(File.ReadAllText(settingsFile), options);
+            if (settings == null)
+            {
+                throw new InvalidDataException(settingsFile + ": no settings");
+            }
+
+            foreach (string key in new[] { settings.OemSigningPublicKey, settings.RootCaPublicKeyA, settings.RootCaPublicKeyB, settings.RootCaPublicKeyC })
+            {
+                if (ToPoint(Bytes(key, 64)) == null)
+                {
+                    throw new InvalidDataException(settingsFile + ": not a P-256 public key: " + key);
+                }
+            }
+
+            Bytes(settings.TransportKey, 16);
+            settings.DeviceCaKey();
+            new X509Name(settings.DeviceCaSubject);
+            return settings;
+        }
+
+        /// <summary>
+        /// The device CA's private key.
+        /// </summary>
+        public ECPrivateKeyParameters DeviceCaKey()
+        {
+            var d = new BigInteger(1, Bytes(DeviceCaPrivateKey, 32));
+            if (d.SignValue <= 0 || d.CompareTo(Domain.N) >= 0)
+            {
+                throw new InvalidDataException("DeviceCaPrivateKey is not a P-256 private key");
+            }
+
+            return new ECPrivateKeyParameters("EC", d, SecObjectIdentifiers.SecP256r1);
+        }
+
+        /// <summary>
+        /// The P-256 curve.
+        /// </summary>
+        public static readonly ECNamedDomainParameters Domain = ECNamedDomainParameters.LookupOid(SecObjectIdentifiers.SecP256r1);
+
+        /// <summary>
+        /// The P-256 point of a 64-byte X‖Y, or null when the bytes are no point of the curve.
+        /// </summary>
+        public static ECPoint ToPoint(byte[] xy)
+        {
+            if (xy == null || xy.Length != 64)
+            {
+                return null;
+            }
+
+            var encoded = new byte[65];
+            encoded[0] = 0x04;
+            Array.Copy(xy, 0, encoded, 1, 64);
+            try
+            {
+                return Domain.Curve.DecodePoint(encoded);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The bytes of a hexadecimal setting, which must be exactly length bytes long.
+        /// </summary>
+        public static byte[] Bytes(string hex, int length)
+        {
+            byte[] bytes = Hex.Decode(hex ?? string.Empty);
+            if (bytes.Length != length)
+            {
+                throw new InvalidDataException(string.Format("'{0}' is not {1} bytes of hexadecimal", hex, length));
+            }
+
+            return bytes;
+        }
+    }
+}
