@@ -8,6 +8,18 @@ namespace AlgoObsariaA7
     [Serializable]
     public class A7000Parameters : I2CParameters
     {
+        /// <summary>
+        /// Jobs of the Syrera GP freeze and symmetric key steps, compared with JobProcess.
+        /// Provisioning is the Syrera driver's provisioning job 4. ProvisioningAdministration is
+        /// the data job 0, in which the Syrera GP steps also write and which fails a step without
+        /// disabling the module.
+        /// </summary>
+        public enum OperationMode
+        {
+            ProvisioningAdministration = 0,
+            Provisioning = 4,
+        };
+
         public A7000Parameters()
         {
             // I2C parameters
