@@ -1,0 +1,14 @@
+namespace AlgoObsariaA7
+{
+#pragma warning disable CS1591
+    /// <summary>
+    /// Flag OR-ed with the slot index into P1 of the HMAC-SHA256 command of the P2 step. The chip
+    /// computes the HMAC with the symmetric secret in the slot P1 names, and the secret to check
+    /// was just written with P1 equal to the slot, so the flag adds no bit: 0x00.
+    /// </summary>
+    public enum A71chPrimarySecretFlagP2 : byte
+    {
+        SECONDARY = 0x00,
+    };
+#pragma warning restore CS1591
+}
