@@ -481,12 +481,12 @@ namespace AlgoObsariaA7
         /// Writes a configuration key: an unwrapped key must be 16 bytes and a wrapped key 24
         /// bytes; any other indicator value is sent without a length check.
         /// </summary>
-        public virtual A71chApduErrorCodeP2 SetConfigKeyCommand(A71chConfigKeyIndexP2 configKeyIndex, A71chWrappingIndicatorP2 wrappingIndicator, byte[] keyToInject, int dutId)
+        public virtual A71chApduErrorCodeP2 SetConfigKeyCommand(A71chConfigKeyIndexP2 configKeyIndex, A70WrappingIndicatorP2 wrappingIndicator, byte[] keyToInject, int dutId)
         {
             A71chApduErrorCodeP2 applicationErrorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
 
-            if (((wrappingIndicator == A71chWrappingIndicatorP2.UNWRAPPED) && (keyToInject.Length != 16)) ||
-                ((wrappingIndicator == A71chWrappingIndicatorP2.WRAPPED) && (keyToInject.Length != 24)))
+            if (((wrappingIndicator == A70WrappingIndicatorP2.UNWRAPPED) && (keyToInject.Length != 16)) ||
+                ((wrappingIndicator == A70WrappingIndicatorP2.WRAPPED) && (keyToInject.Length != 24)))
             {
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, applicationErrorCode.ToString());
@@ -857,12 +857,12 @@ namespace AlgoObsariaA7
         public virtual A71chApduErrorCodeP2 SetPublicKeyCommand(byte publicKeyIndex, byte wrappingIndicator, byte[] keyToInject, int dutId)
         {
             A71chApduErrorCodeP2 applicationErrorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
-            if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 65))
+            if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 65))
             {
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 65 bytes if the key is unwrapped!", dutId);
             }
-            else if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 72))
+            else if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 72))
             {
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 72 bytes if the key is wrapped!", dutId);
@@ -1071,7 +1071,7 @@ namespace AlgoObsariaA7
         public virtual A71chApduErrorCodeP2 EraseSymSecretCommand(int dutId, byte symmetricKeyIndex)
         {
             A71chApduErrorCodeP2 applicationErrorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
-            if (symmetricKeyIndex >= Enum.GetNames(typeof(A71chSymmetricSecretIndexP2)).Length)
+            if (symmetricKeyIndex >= Enum.GetNames(typeof(A70SymmetricSecretIndexP2)).Length)
             {
                 Logger.Error("DUT{0}: {1} - Invalid symmetric key index {2}", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, symmetricKeyIndex);
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INVALID_PARAMETER;
@@ -1378,17 +1378,17 @@ namespace AlgoObsariaA7
         public virtual A71chApduErrorCodeP2 SetSymSecretCommand(int dutId, byte[] keyToInject, byte keyIndex, byte wrappingIndicator)
         {
             A71chApduErrorCodeP2 applicationErrorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
-            if (Enum.GetNames(typeof(A71chSymmetricSecretIndexP2)).Length <= keyIndex)
+            if (Enum.GetNames(typeof(A70SymmetricSecretIndexP2)).Length <= keyIndex)
             {
                 Logger.Error("DUT{0}: SetSymSecretCommand - Invalid key index {1}", dutId, keyIndex);
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INVALID_PARAMETER;
             }
-            else if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 16))
+            else if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 16))
             {
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 16 bytes if the key is unwrapped!", dutId);
             }
-            else if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 24))
+            else if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 24))
             {
                 applicationErrorCode = A71chApduErrorCodeP2.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 24 bytes if the key is wrapped!", dutId);
@@ -1478,7 +1478,7 @@ namespace AlgoObsariaA7
                     {
                         // The public key read back must be exactly 65 bytes, or
                         // SetPublicKeyCommand rejects it.
-                        applicationErrorCode = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED), keyBuff, dutId);
+                        applicationErrorCode = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED), keyBuff, dutId);
                         if (applicationErrorCode == A71chApduErrorCodeP2.ERROR_OK)
                         {
                             applicationErrorCode = EraseKeyPairCommand(dutId, keyPairIndex);
@@ -1547,7 +1547,7 @@ namespace AlgoObsariaA7
                         // Symmetric secrets and counters are erased only when the select reply
                         // reports debug mode.
                         if (obsariaA71chHelper.IsDebugModeOn(appletAndDebugInfo[1]))
-                            for (byte i = 0; i < Enum.GetNames(typeof(A71chSymmetricSecretIndexP2)).Length; i++)
+                            for (byte i = 0; i < Enum.GetNames(typeof(A70SymmetricSecretIndexP2)).Length; i++)
                                 applicationErrorCode = EraseSymSecretCommand(dutId, i);
 
                         if (obsariaA71chHelper.IsDebugModeOn(appletAndDebugInfo[1]))
@@ -1580,7 +1580,7 @@ namespace AlgoObsariaA7
                     // code can produce the unlock code afterwards.
                     byte[] randomNumber = new byte[16];
                     provider.GetBytes(randomNumber);
-                    applicationErrorCode = SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.UNWRAPPED, randomNumber, dutId);
+                    applicationErrorCode = SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.UNWRAPPED, randomNumber, dutId);
                     // Plain injection is locked after the config key is written, which was itself
                     // sent unwrapped.
                     applicationErrorCode = LockPlainInjectionCommand(dutId);

@@ -480,7 +480,7 @@ namespace AlgoObsariaA7
         public bool IsModuleLocked(byte moduleLockState)
         {
             if ((moduleLockState & 0x0F) == 
-                Convert.ToByte(A71chTransportLockStateP2.MODULE_LOCKED))
+                Convert.ToByte(A70TransportLockStateP2.MODULE_LOCKED))
             {
                 return true;
             }
@@ -594,7 +594,7 @@ namespace AlgoObsariaA7
             appletInfo[0] = 0x00;
             appletInfo[1] = Convert.ToByte(A71chDebugModeP2.OFF);
             appletInfo[2] = 
-                Convert.ToByte(A71chTransportLockStateP2.MODULE_ALLOW_LOCK);
+                Convert.ToByte(A70TransportLockStateP2.MODULE_ALLOW_LOCK);
 
             byte injectionLockState = Convert.ToByte(A71chInjectionLockStateP2.INJECTION_UNLOCKED);
             byte scpChannelState = Convert.ToByte(A71chScpChannelStateP2.NOT_REQUIRED);

@@ -53,7 +53,7 @@ namespace AlgoObsariaA7
 
                 // Each injection runs only if every earlier one succeeded, and the first failing
                 // step leaves its error code for the final check.
-                errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PRIVATE_KEYS, A71chWrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey2, _parms.DutId);
+                errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PRIVATE_KEYS, A70WrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey2, _parms.DutId);
                 
                 if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
                 {
@@ -61,7 +61,7 @@ namespace AlgoObsariaA7
                 }
                 if (A71chApduErrorCodeP2.ERROR_OK == errorCode)
                 {
-                    errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PUBLIC_KEYS, A71chWrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey3, _parms.DutId);
+                    errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PUBLIC_KEYS, A70WrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey3, _parms.DutId);
                     if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
                     {
                             Logger.Error(" DUT{0}: Injecting AES wrapping key for public keys failed.", _parms.DutId);
@@ -75,7 +75,7 @@ namespace AlgoObsariaA7
                     {
                         //All requirements met to use secureKeyUpdateKey1 for module lock.
                         // Inject datawrapping key for module lock in secure A71CH
-                        errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey1, _parms.DutId);
+                        errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.UNWRAPPED, secureKeyUpdateKey1, _parms.DutId);
                         if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
                         {
                             Logger.Error(" DUT{0}: Injecting plain key for module lock failed.", _parms.DutId);
@@ -95,7 +95,7 @@ namespace AlgoObsariaA7
 
                         if (A71chApduErrorCodeP2.ERROR_OK == errorCode)
                         {
-                            errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.WRAPPED, wrappedTransportKeyForSecureUpdate, _parms.DutId);
+                            errorCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.WRAPPED, wrappedTransportKeyForSecureUpdate, _parms.DutId);
                             if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
                             {
                                 Logger.Error(" DUT{0}: Injecting wrapped RFC3394 key for module lock failed.", _parms.DutId);

@@ -50,7 +50,7 @@ namespace AlgoObsariaA7
                 byte[] publicKeyVerifier;
                 // Every key is written unwrapped. The value is reset on each pass, before the
                 // write and verify loop.
-                byte wrapping = Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED);
+                byte wrapping = Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED);
                 bool writeKey = false;
                 bool abortLoop = false;
 
@@ -194,7 +194,7 @@ namespace AlgoObsariaA7
                         break;
                     }
 
-                    wrapping = Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED);
+                    wrapping = Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED);
                     // A skipped slot counts as success, so an unused last slot does not leave
                     // ERROR_UNKNOWN behind and set off the failure path.
                     if (nextForLoop)

@@ -471,12 +471,12 @@ namespace AlgoObsariaA70
         // Function is used to set the key material for config keys used by A71CH to protect the configuration file content such as preset key pair index and preset counter value
         // Inputs are configKeyIndex which tells the key which is being injected, wrappingIndicator tells whether the injected key is wrapped or not 
         // and keyToInject tells the key which is being injected
-        public virtual A70ApduErrorCode SetConfigKeyCommand(A71chConfigKeyIndexP2 configKeyIndex, A71chWrappingIndicatorP2 wrappingIndicator, byte[] keyToInject, int dutId)
+        public virtual A70ApduErrorCode SetConfigKeyCommand(A71chConfigKeyIndexP2 configKeyIndex, A70WrappingIndicatorP2 wrappingIndicator, byte[] keyToInject, int dutId)
         {
             var err = A70ApduErrorCode.ERROR_UNKNOWN;
             // An unwrapped config key must be 16 bytes and a wrapped one 24 bytes. Any other
             // length is rejected before anything is sent.
-            if (((wrappingIndicator == A71chWrappingIndicatorP2.UNWRAPPED) && (keyToInject.Length != 16)) || ((wrappingIndicator == A71chWrappingIndicatorP2.WRAPPED) && (keyToInject.Length != 24)))
+            if (((wrappingIndicator == A70WrappingIndicatorP2.UNWRAPPED) && (keyToInject.Length != 16)) || ((wrappingIndicator == A70WrappingIndicatorP2.WRAPPED) && (keyToInject.Length != 24)))
             {
                 err = A70ApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;   
                 Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, MethodBase.GetCurrentMethod().Name, err.ToString());
@@ -881,12 +881,12 @@ namespace AlgoObsariaA70
         {
             var err = A70ApduErrorCode.ERROR_UNKNOWN;
             // An unwrapped public key must be 65 bytes and a wrapped one 72 bytes.
-            if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 65))
+            if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED)) && (keyToInject.Length != 65))
             {
                 err = A70ApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 65 bytes if the key is unwrapped!", dutId);
             }
-            else if ((wrappingIndicator == Convert.ToByte(A71chWrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 72))
+            else if ((wrappingIndicator == Convert.ToByte(A70WrappingIndicatorP2.WRAPPED)) && (keyToInject.Length != 72))
             {
                 err = A70ApduErrorCode.ERROR_INCORRECT_KEY_LENGTH;
                 Logger.Error(" DUT:{0} - The length of the key should be 72 bytes if the key is wrapped!", dutId);
@@ -1126,7 +1126,7 @@ namespace AlgoObsariaA70
             var err = A70ApduErrorCode.ERROR_UNKNOWN;
             
 
-            if (symmetricKeyIndex >= Enum.GetNames(typeof(A71chSymmetricSecretIndexP2)).Length)
+            if (symmetricKeyIndex >= Enum.GetNames(typeof(A70SymmetricSecretIndexP2)).Length)
             {
                 Logger.Error("DUT{0}: {1} - Invalid symmetric key index {2}", dutId, MethodBase.GetCurrentMethod().Name, symmetricKeyIndex);
                 err = A70ApduErrorCode.ERROR_INVALID_PARAMETER;
@@ -1552,7 +1552,7 @@ namespace AlgoObsariaA70
                     if (err == A70ApduErrorCode.ERROR_OK)
                     {
                         // Write public key to public key data object
-                        err = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED), keyBuff, dutId);
+                        err = SetPublicKeyCommand(publicKeyIndex, Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED), keyBuff, dutId);
 
                         if (err == A70ApduErrorCode.ERROR_OK)
                         {
@@ -1638,7 +1638,7 @@ namespace AlgoObsariaA70
                     // public keys are erased in either case.
                     if (obsariaA71chHelper.IsDebugModeOn(respData[1]))
                     {
-                        for (byte loopCount = 0; loopCount < Enum.GetNames(typeof(A71chSymmetricSecretIndexP2)).Length; loopCount++)
+                        for (byte loopCount = 0; loopCount < Enum.GetNames(typeof(A70SymmetricSecretIndexP2)).Length; loopCount++)
                         {
                             err = EraseSymSecretCommand(dutId, loopCount);
                         }
@@ -1683,7 +1683,7 @@ namespace AlgoObsariaA70
                 var buff = new byte[16];
                 rng.GetBytes(buff);
                 // Set config Key for module lock
-                err = SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.UNWRAPPED, buff, dutId);
+                err = SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.UNWRAPPED, buff, dutId);
                 // Lock plain injection
                 err = LockPlainInjectionCommand(dutId);
                 // Freeze module (don't erase module possible anymore)

@@ -246,7 +246,7 @@ namespace AlgoObsariaA71Syrera
                                         Buffer.BlockCopy(pSecUpdateKey2, 0, _i2CA71Data.ObsariaA71ChSecureKeyUpdateKey2, 0, pSecUpdateKey2.Length);
                                         // Inject PLAIN private key used for Secure Key Update
                                         sendErrCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PRIVATE_KEYS,
-                                            A71chWrappingIndicatorP2.UNWRAPPED, pSecUpdateKey2, _parms.DutId);
+                                            A70WrappingIndicatorP2.UNWRAPPED, pSecUpdateKey2, _parms.DutId);
 
                                         if (A71chApduErrorCodeP2.ERROR_OK != sendErrCode)
                                         {
@@ -263,7 +263,7 @@ namespace AlgoObsariaA71Syrera
                                             Buffer.BlockCopy(pSecUpdateKey3, 0, _i2CA71Data.ObsariaA71ChSecureKeyUpdateKey3, 0, pSecUpdateKey3.Length);
                                             // Inject PLAIN public key used for Secure Key Update
                                             sendErrCode = _obsariaA71chCommands.SetConfigKeyCommand(A71chConfigKeyIndexP2.CFG_KEY_IDX_PUBLIC_KEYS,
-                                                A71chWrappingIndicatorP2.UNWRAPPED, pSecUpdateKey3, _parms.DutId);
+                                                A70WrappingIndicatorP2.UNWRAPPED, pSecUpdateKey3, _parms.DutId);
 
                                             if (A71chApduErrorCodeP2.ERROR_OK != sendErrCode)
                                             {
@@ -280,7 +280,7 @@ namespace AlgoObsariaA71Syrera
                                                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: Cfg Key Module Lock - non IBM Watson use case !!!", _parms.DutId);
 
                                                     sendErrCode = _obsariaA71chCommands.SetConfigKeyCommand(
-                                                        A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.UNWRAPPED, pSecUpdateKey1, _parms.DutId);
+                                                        A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.UNWRAPPED, pSecUpdateKey1, _parms.DutId);
 
                                                     if (A71chApduErrorCodeP2.ERROR_OK != sendErrCode)
                                                     {
@@ -309,7 +309,7 @@ namespace AlgoObsariaA71Syrera
                                                     else
                                                     {
                                                         sendErrCode = _obsariaA71chCommands.SetConfigKeyCommand(
-                                                            A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A71chWrappingIndicatorP2.WRAPPED, pEncKeySecUpdate, _parms.DutId);
+                                                            A71chConfigKeyIndexP2.CFG_KEY_IDX_MODULE_LOCK, A70WrappingIndicatorP2.WRAPPED, pEncKeySecUpdate, _parms.DutId);
 
                                                         if (A71chApduErrorCodeP2.ERROR_OK != sendErrCode)
                                                         {
