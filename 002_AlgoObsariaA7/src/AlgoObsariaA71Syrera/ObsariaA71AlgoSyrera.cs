@@ -48,7 +48,7 @@ namespace AlgoObsariaA71Syrera
             "Transport Key needed if Job Process Selection = Read & Log Device Info",
              ConfigurationPresentation.TextBoxWithByteSpacing)]
         [DependentConfigurable("A71CH module was locked by OBSARIA factory", Condition.EqualTo, true)]
-        public byte[] TransportKey { get; set; }
+        public override byte[] TransportKey { get; set; }
 
         public override bool IsSecurityProgrammingEnabled()
         {
