@@ -74,7 +74,7 @@ namespace AlgoObsariaA7
                 throw new ViperException(ErrorCodes.ERROR_NPX_READ_DATAOBJECTS_A71CH, $" DUT{_parms.DutId}: Read GP data - Module is LOCKED! GetGpDataCommand failed with error code {retVal} for offset {startAddress} length {dataSize}");
             }
 
-            if (obsariaA71CHHelper.GetScpChannelState(appInfo[3]) == (byte)A71chScpChannelStateP2.ENABLED)
+            if (obsariaA71CHHelper.GetScpChannelState(appInfo[3]) == (byte)A71chScpChannelStateP2.MANDATORY)
             {
                 retVal = A71chApduErrorCodeP2.ERROR_SCP_IS_MANDATORY;
                 throw new ViperException(ErrorCodes.ERROR_NPX_READ_DATAOBJECTS_A71CH, $" DUT{_parms.DutId}: Read GP data - SCP is enabled! GetGpDataCommand failed with error code {retVal} for offset {startAddress} length {dataSize}");

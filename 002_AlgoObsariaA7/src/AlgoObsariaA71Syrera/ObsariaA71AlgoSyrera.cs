@@ -246,9 +246,9 @@ namespace AlgoObsariaA71Syrera
             PostRegionOperationsSet2.Add(new ObsariaA71FreezeGpData(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, CertificatesAndDataMemoryRegion, ObsariaA71chCommands));
             PostRegionOperationsSet2.Add(new ObsariaA71WriteVerifyPublicKeys(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands, ObsariaA71chHelper));
             PostRegionOperationsSet2.Add(new ObsariaA71GenKeyAndWriteCert(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands, ObsariaA71chHelper));
-            PostRegionOperationsSet2.Add(new ObsariaA71VerifyKeyAndCert(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands, ObsariaA71chHelper));
+            PostRegionOperationsSet2.Add(new ObsariaA71chVerifyKeyAndCertP2(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands, ObsariaA71chHelper));
             PostRegionOperationsSet2.Add(new ObsariaA71WriteSymmetricKey(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands, ObsariaA71chHelper));
-            PostRegionOperationsSet2.Add(new ObsariaA71ProgramLookupTable(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, CertificatesAndDataMemoryRegion, ObsariaA71chCommands));
+            PostRegionOperationsSet2.Add(new ObsariaA71chProgramLookupTableP2(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, CertificatesAndDataMemoryRegion, ObsariaA71chCommands));
             PostRegionOperationsSet2.Add(new ObsariaA71FreezeSecurityObjects(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands));
             PostRegionOperationsSet2.Add(new ObsariaA71DisableDebugMode(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2));
             PostRegionOperationsSet2.Add(new ObsariaA71SecureKeyUpdate(I2CApi, A71chPara, ObsariaA71chData, ObsariaA71chSmartCardP2, ObsariaA71chCommands));
@@ -386,10 +386,10 @@ namespace AlgoObsariaA71Syrera
                                    string.Format(" DUT{0}: Construct Queue - Error adding ObsariaA71GenKeyAndWriteCert operation.", A71chPara.DutId));
                     }
 
-                    if (PostRegionOperationsSet2.Any(x => x is ObsariaA71VerifyKeyAndCert && x.Enabled))
+                    if (PostRegionOperationsSet2.Any(x => x is ObsariaA71chVerifyKeyAndCertP2 && x.Enabled))
                     {
                         ObsariaA71HelperSyrera.WriteDebugLine("DUT {0}: Adding ObsariaA71VerifyKeyAndCert operation in Queue.", A71chPara.DutId);
-                        operationsToPerform.Enqueue(new DriverOperation(DriverOperationType.Programming, PostRegionOperationsSet2.Single(x => x is ObsariaA71VerifyKeyAndCert && x.Enabled)));
+                        operationsToPerform.Enqueue(new DriverOperation(DriverOperationType.Programming, PostRegionOperationsSet2.Single(x => x is ObsariaA71chVerifyKeyAndCertP2 && x.Enabled)));
                     }
                     else
                     {
@@ -408,10 +408,10 @@ namespace AlgoObsariaA71Syrera
                                    string.Format(" DUT{0}: Construct Queue - Error adding ObsariaA71WriteSymmetricKey operation.", A71chPara.DutId));
                     }
 
-                    if (PostRegionOperationsSet2.Any(x => x is ObsariaA71ProgramLookupTable && x.Enabled))
+                    if (PostRegionOperationsSet2.Any(x => x is ObsariaA71chProgramLookupTableP2 && x.Enabled))
                     {
                         ObsariaA71HelperSyrera.WriteDebugLine("DUT {0}: Adding ObsariaA71ProgramLookupTable operation in Queue.", A71chPara.DutId);
-                        operationsToPerform.Enqueue(new DriverOperation(DriverOperationType.Programming, PostRegionOperationsSet2.Single(x => x is ObsariaA71ProgramLookupTable && x.Enabled)));
+                        operationsToPerform.Enqueue(new DriverOperation(DriverOperationType.Programming, PostRegionOperationsSet2.Single(x => x is ObsariaA71chProgramLookupTableP2 && x.Enabled)));
                     }
                     else
                     {
@@ -666,9 +666,9 @@ namespace AlgoObsariaA71Syrera
 
             // A key pair's public key is only reported when its source is not Unused. Otherwise
             // the value is "00".
-            var eccKeypair2Region = ObsariaA71chData.Features.EccKeyPair2Source != EccKeyPairSource.Unused;
-            var eccKeypair3Region = ObsariaA71chData.Features.EccKeyPair3Source != EccKeyPairSource.Unused;
-            var eccKeypair4Region = ObsariaA71chData.Features.EccKeyPair4Source != EccKeyPairSource.Unused;
+            var eccKeypair2Region = ObsariaA71chData.Features.EccKeyPair2Source != A71chEccKeyPairSource.KEYPAIR_UNUSED;
+            var eccKeypair3Region = ObsariaA71chData.Features.EccKeyPair3Source != A71chEccKeyPairSource.KEYPAIR_UNUSED;
+            var eccKeypair4Region = ObsariaA71chData.Features.EccKeyPair4Source != A71chEccKeyPairSource.KEYPAIR_UNUSED;
 
             // Device public key A is read only when this job provisions key pair 1.
             var eccDevicePublicKeyA = provisionDevice ? ObsariaA71chData.ConvertByteToString(ObsariaA71chData.ObsariaA71ChDevicePublicKey[0]).Trim() : "00";

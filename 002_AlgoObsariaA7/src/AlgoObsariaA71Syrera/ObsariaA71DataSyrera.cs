@@ -172,7 +172,7 @@ namespace AlgoObsariaA71Syrera
       }
       ObsariaA71ChTransportKey = new byte[16];
 
-      DevCertMaxSize                        = (uint)640;
+      DevCertMaxSize                        = 640;
 
       // These are the feature defaults. Reset restores the same values, except
       // ProvisionKeypair1AndDevcert and IsModuleLockedWithTranspKey, which Reset leaves as they

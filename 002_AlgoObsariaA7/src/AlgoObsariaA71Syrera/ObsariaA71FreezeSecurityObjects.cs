@@ -71,12 +71,12 @@ namespace AlgoObsariaA71Syrera
                 if (_i2Ca71Data.Features.ProvisionKeypair1AndDevcert)
                 {
                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}:  Lock Key Pair #{1}.",
-                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_1);
-                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_1, _parms.DutId);
+                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_0);
+                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_0, _parms.DutId);
                     if (A71chApduErrorCodeP2.ERROR_OK != status)
                     {
-                        // The log numbers key pairs from zero (#0 to #3), while the debug lines
-                        // print the enum value.
+                        // The log and the debug lines both number key pairs from zero (#0 to
+                        // #3), the chip's key pair index.
                         Logger.Error(" DUT{0}: Freezing Key Pair #0 failed.", _parms.DutId);
                     }
                 }
@@ -85,8 +85,8 @@ namespace AlgoObsariaA71Syrera
                 if (A71chApduErrorCodeP2.ERROR_OK == status && _i2Ca71Data.ProvisionKeyPair2 && _i2Ca71Data.LockKeyPair2)
                 {
                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}:  Lock Key Pair #{1}.",
-                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_2);
-                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_2, _parms.DutId);
+                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_1);
+                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_1, _parms.DutId);
                     if (A71chApduErrorCodeP2.ERROR_OK != status)
                     {
                         Logger.Error(" DUT{0}: Freezing Key Pair #1 failed.", _parms.DutId);
@@ -95,8 +95,8 @@ namespace AlgoObsariaA71Syrera
                 if (A71chApduErrorCodeP2.ERROR_OK == status && _i2Ca71Data.ProvisionKeyPair3 && _i2Ca71Data.LockKeyPair3)
                 {
                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}:  Lock Key Pair #{1}.",
-                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_3);
-                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_3, _parms.DutId);
+                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_2);
+                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_2, _parms.DutId);
                     if (A71chApduErrorCodeP2.ERROR_OK != status)
                     {
                         Logger.Error(" DUT{0}: Freezing Key Pair #2 failed.", _parms.DutId);
@@ -105,8 +105,8 @@ namespace AlgoObsariaA71Syrera
                 if (A71chApduErrorCodeP2.ERROR_OK == status && _i2Ca71Data.ProvisionKeyPair4 && _i2Ca71Data.LockKeyPair4)
                 {
                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}:  Lock Key Pair #{1}.",
-                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_4);
-                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_4, _parms.DutId);
+                        _parms.DutId, (Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_3);
+                    status = _obsariaA71CHCommands.FreezeKeyPairCommand((Int32)A71chKeyPairIndexP2.KEYPAIR_INDEX_3, _parms.DutId);
                     if (A71chApduErrorCodeP2.ERROR_OK != status)
                     {
                         Logger.Error(" DUT{0}: Freezing Key Pair #3 failed.", _parms.DutId);
@@ -119,13 +119,13 @@ namespace AlgoObsariaA71Syrera
                     bool shouldLockCurrPublicKey = false;
                     switch (index)
                     {
-                        case (Int32)A71chPublicKeyIndexP2.PUBLIC_KEY_A:
+                        case (Int32)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_0:
                             shouldLockCurrPublicKey = _i2Ca71Data.PublicKeyA && _i2Ca71Data.LockPubKeyA;
                             break;
-                        case (Int32)A71chPublicKeyIndexP2.PUBLIC_KEY_B:
+                        case (Int32)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_1:
                             shouldLockCurrPublicKey = _i2Ca71Data.PublicKeyB && _i2Ca71Data.LockPubKeyB;
                             break;
-                        case (Int32)A71chPublicKeyIndexP2.PUBLIC_KEY_C:
+                        case (Int32)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_2:
                             shouldLockCurrPublicKey = _i2Ca71Data.PublicKeyC && _i2Ca71Data.LockPubKeyC;
                             break;
                     }

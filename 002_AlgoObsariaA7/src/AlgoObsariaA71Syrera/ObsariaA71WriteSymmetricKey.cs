@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Reflection;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
+using SpecialFeature = DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using AlgoI2CPhy;
 using AlgoObsariaA7;
 

@@ -176,7 +176,7 @@ namespace AlgoObsariaA71Syrera
                 switch (pubKeyIdx)
                 {
                     // Case A: Handle public key from root CA "ECC Public Key A"
-                    case (byte)A71chPublicKeyIndexP2.PUBKEY_INDEX_1:
+                    case (byte)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_0:
                         if (RootCASmallKeyOption.KEY_INJECTED == RootCaKeyA)
                         {
 
@@ -225,7 +225,7 @@ namespace AlgoObsariaA71Syrera
                         break;
 
                     // Case B: Handle public key from root CA "ECC Public Key B"
-                    case (byte)A71chPublicKeyIndexP2.PUBKEY_INDEX_2:
+                    case (byte)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_1:
                     {
                         switch (RootCaKeyB)
                         {
@@ -287,7 +287,7 @@ namespace AlgoObsariaA71Syrera
                     }
 
                     // Case C: Handle public key from root CA "ECC Public Key C"
-                    case (byte)A71chPublicKeyIndexP2.PUBKEY_INDEX_3:
+                    case (byte)A71chPublicKeyIndexP2.PUBLICKEY_INDEX_2:
                     {
                         switch (RootCaKeyC)
                         {
@@ -355,7 +355,7 @@ namespace AlgoObsariaA71Syrera
                     break;
                 }
 
-                byte pubKeyWrappingIndicator = Convert.ToByte(A71chWrappingIndicatorP2.UNWRAPPED);
+                byte pubKeyWrappingIndicator = Convert.ToByte(A70WrappingIndicatorP2.UNWRAPPED);
 
                 // skip loop if indirect access/ no public key  "0" read from system parameter file
                 if (true == skipKey)
