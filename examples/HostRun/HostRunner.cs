@@ -31,9 +31,20 @@ namespace HostRun
         }
 
         /// <summary>
-        /// Runs the job the options describe; 0 on success, 1 on a validation error or a failure.
+        /// Runs the job the options describe on the socket and appliance they name; 0 on success,
+        /// 1 on a validation error or a failure.
         /// </summary>
         public int Run(HostOptions options)
+        {
+            IAlgoI2CApi socket = options.NoChip ? (IAlgoI2CApi)new EmptySocket() : new A71chChip(options.ChipFile);
+            IProvideChipData appliance = options.ApplianceFile == null ? new Appliance() : new Appliance(options.ApplianceFile);
+            return Run(options, socket, appliance);
+        }
+
+        /// <summary>
+        /// Runs the job the options describe on the given socket and appliance.
+        /// </summary>
+        public int Run(HostOptions options, IAlgoI2CApi socket, IProvideChipData appliance)
         {
             BasicI2CAlgo driver = null;
             bool powered = false;
@@ -41,8 +52,8 @@ namespace HostRun
             {
                 driver = CreateDriver(options.DriverClass);
                 ApplySettings(driver, options.Settings);
-                driver.I2CApi = options.NoChip ? (IAlgoI2CApi)new EmptySocket() : new A71chChip(options.ChipFile);
-                driver.ChipDataProvider = options.ApplianceFile == null ? new Appliance() : new Appliance(options.ApplianceFile);
+                driver.I2CApi = socket;
+                driver.ChipDataProvider = appliance;
 
                 driver.Init();
 
@@ -64,6 +75,7 @@ namespace HostRun
                 {
                     return 1;
                 }
+                _out.WriteLine("Validate: no errors");
 
                 if (options.EmptySocketTest)
                 {

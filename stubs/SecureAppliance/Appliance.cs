@@ -60,7 +60,7 @@ namespace SecureAppliance
         /// </summary>
         public static string DefaultSettingsFile
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(Appliance).Assembly.Location), "appliance-settings.json"); }
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Appliance).Assembly.CodeBase).LocalPath), "appliance-settings.json"); }
         }
 
         /// <summary>
