@@ -256,11 +256,6 @@ namespace EmulatedChip
         /// </summary>
         private ApduReply LockPlainInjection(Apdu apdu)
         {
-            if (apdu.P1 != 0 || apdu.Data.Length != 0)
-            {
-                return Status(apdu.P1 != 0 ? SwWrongP1P2 : SwWrongLength);
-            }
-
             _state.InjectionLocked = true;
             return Ok();
         }
@@ -270,11 +265,6 @@ namespace EmulatedChip
         /// </summary>
         private ApduReply LockModule(Apdu apdu)
         {
-            if (apdu.P1 != 0 || apdu.Data.Length != 0)
-            {
-                return Status(apdu.P1 != 0 ? SwWrongP1P2 : SwWrongLength);
-            }
-
             if (_state.ConfigKeys[0].Value == null)
             {
                 return Status(SwNotAllowed);
@@ -289,11 +279,6 @@ namespace EmulatedChip
         /// </summary>
         private ApduReply DisableDebugMode(Apdu apdu)
         {
-            if (apdu.P1 != 0 || apdu.Data.Length != 0)
-            {
-                return Status(apdu.P1 != 0 ? SwWrongP1P2 : SwWrongLength);
-            }
-
             _state.DebugMode = false;
             return Ok();
         }
@@ -303,11 +288,6 @@ namespace EmulatedChip
         /// </summary>
         private ApduReply EraseModule(Apdu apdu)
         {
-            if (apdu.P1 != 0 || apdu.Data.Length != 0)
-            {
-                return Status(apdu.P1 != 0 ? SwWrongP1P2 : SwWrongLength);
-            }
-
             if (!_state.DebugMode)
             {
                 return Status(SwNotAllowed);
