@@ -23,6 +23,11 @@ namespace HostRun
     /// </summary>
     public class HostRunner
     {
+        /// <summary>
+        /// I2C address of the A70; the other drivers' part is the A71CH (0x92).
+        /// </summary>
+        private const byte A70ChipId = 0x90;
+
         private readonly TextWriter _out;
 
         public HostRunner(TextWriter output)
@@ -36,13 +41,14 @@ namespace HostRun
         /// </summary>
         public int Run(HostOptions options)
         {
-            IAlgoI2CApi socket = options.NoChip ? (IAlgoI2CApi)new EmptySocket() : new A71chChip(options.ChipFile);
             IProvideChipData appliance = options.ApplianceFile == null ? new Appliance() : new Appliance(options.ApplianceFile);
-            return Run(options, socket, appliance);
+            return Run(options, options.NoChip ? new EmptySocket() : null, appliance);
         }
 
         /// <summary>
-        /// Runs the job the options describe on the given socket and appliance.
+        /// Runs the job the options describe on the given socket, or with null on the emulated
+        /// chip of the driver's part (by its ChipId) in the options' chip file, and the given
+        /// appliance.
         /// </summary>
         public int Run(HostOptions options, IAlgoI2CApi socket, IProvideChipData appliance)
         {
@@ -52,7 +58,7 @@ namespace HostRun
             {
                 driver = CreateDriver(options.DriverClass);
                 ApplySettings(driver, options.Settings);
-                driver.I2CApi = socket;
+                driver.I2CApi = socket ?? (driver.ChipId[0] == A70ChipId ? (IAlgoI2CApi)new A70Chip(options.ChipFile) : new A71chChip(options.ChipFile));
                 driver.ChipDataProvider = appliance;
 
                 driver.Init();
@@ -137,7 +143,7 @@ namespace HostRun
 
         /// <summary>
         /// Sets the job settings: JobProcessEnum (a member name of the driver's job enum) and the
-        /// properties the driver marks configurable.
+        /// properties the driver marks configurable or offers in its job process selection.
         /// </summary>
         private static void ApplySettings(BasicI2CAlgo driver, IEnumerable<KeyValuePair<string, string>> settings)
         {
@@ -145,7 +151,8 @@ namespace HostRun
             {
                 PropertyInfo property = driver.GetType().GetProperty(setting.Key);
                 bool offered = property != null && property.CanWrite &&
-                    (property.Name == "JobProcessEnum" || property.GetCustomAttributes(typeof(ConfigurableAttribute), true).Any());
+                    (property.Name == "JobProcessEnum" || property.GetCustomAttributes(typeof(ConfigurableAttribute), true).Any() ||
+                    property.GetCustomAttributes(typeof(ProcessAttributesAttribute), true).Any());
                 if (!offered)
                 {
                     throw new ArgumentException(string.Format("the driver offers no job setting '{0}'", setting.Key));

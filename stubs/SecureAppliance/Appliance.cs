@@ -20,15 +20,17 @@ using Org.BouncyCastle.X509.Extension;
 namespace SecureAppliance
 {
     /// <summary>
-    /// Answers the appliance requests of the A71CH driver for one product, whose keys come from a
+    /// Answers the appliance requests of the drivers for one product, whose keys come from a
     /// settings file:
     /// <list type="bullet">
-    /// <item>"product-config", flags "9": the 282-byte A71CH product properties.</item>
+    /// <item>"product-config", flags "9": the 282-byte A71CH product properties; flags "tbd": the
+    /// 257-byte A70 product configuration.</item>
     /// <item>"certificate-create", data = device public key X‖Y (64 bytes): a DER X.509 v3
     /// certificate for that key, signed by the device CA, with a fresh serial number; null when
     /// the data is no P-256 public key.</item>
-    /// <item>"certificate-verify", data = public key X‖Y (64 bytes) ‖ certificate DER: { 1 } when
-    /// the device CA signed the certificate and its key is that public key, else { 0 }.</item>
+    /// <item>"certificate-verify", data = public key X‖Y (64 bytes) ‖ certificate DER, or the
+    /// certificate DER alone: { 1 } when the device CA signed the certificate and its key is a
+    /// P-256 key (that public key, when given), else { 0 }.</item>
     /// <item>"ecdsa-verify-hash", data = LE16 hash length ‖ LE16 signature length (64) ‖ 4 bytes
     /// ‖ hash ‖ r‖s ‖ certificate DER: { 1 } when r‖s is a signature of the hash by the
     /// certificate's key, else { 0 }.</item>
@@ -90,6 +92,11 @@ namespace SecureAppliance
             switch (command)
             {
                 case "product-config":
+                    if (flags == "tbd")
+                    {
+                        return A70ProductConfiguration();
+                    }
+
                     if (flags != "9")
                     {
                         throw new NotSupportedException(string.Format("Dut {0}: the Secure Appliance has no product-config '{1}'", dutId, flags));
@@ -145,6 +152,25 @@ namespace SecureAppliance
         }
 
         /// <summary>
+        /// The A70 product configuration: OEM signing key at 0, root CA key A at 64, B's flag at
+        /// 128 (1 = provided) and B at 129 (zeros when not provided), admin key at 193.
+        /// </summary>
+        private byte[] A70ProductConfiguration()
+        {
+            var blob = new byte[257];
+            Put(blob, 0, ProductSettings.Bytes(settings.OemSigningPublicKey, 64));
+            Put(blob, 64, ProductSettings.Bytes(settings.RootCaPublicKeyA, 64));
+            blob[128] = Flag(settings.RootCaPublicKeyBProvided);
+            if (settings.RootCaPublicKeyBProvided)
+            {
+                Put(blob, 129, ProductSettings.Bytes(settings.RootCaPublicKeyB, 64));
+            }
+
+            Put(blob, 193, ProductSettings.Bytes(settings.AdminPublicKey, 64));
+            return blob;
+        }
+
+        /// <summary>
         /// Issues a device certificate for a 64-byte public key X‖Y: a random positive 16-byte
         /// serial number (also the subject's CN), valid from now without end, not a CA, for
         /// signing and key agreement. Null when the key is no P-256 point.
@@ -185,8 +211,9 @@ namespace SecureAppliance
         }
 
         /// <summary>
-        /// Checks public key X‖Y ‖ certificate: the certificate is ECDSA-SHA256, issued and signed
-        /// by the device CA, valid now, and its subject key is that P-256 public key.
+        /// Checks public key X‖Y ‖ certificate, or the certificate alone: the certificate is
+        /// ECDSA-SHA256, issued and signed by the device CA, valid now, and its subject key is a
+        /// P-256 key, the public key given when there is one.
         /// </summary>
         private bool VerifyCertificate(byte[] data)
         {
@@ -195,15 +222,26 @@ namespace SecureAppliance
                 return false;
             }
 
-            X509Certificate certificate = ReadCertificate(data, 64);
-            byte[] expectedKey = new byte[] { 0x04 }.Concat(data.Take(64)).ToArray();
+            X509Certificate certificate;
+            try
+            {
+                certificate = ReadCertificate(data, 0);
+            }
+            catch (Exception)
+            {
+                // Not a certificate from the first byte on: the public key comes first.
+                certificate = null;
+            }
+
+            byte[] expectedKey = certificate == null ? new byte[] { 0x04 }.Concat(data.Take(64)).ToArray() : null;
+            certificate = certificate ?? ReadCertificate(data, 64);
             return certificate != null
                 && certificate.SigAlgOid == EcdsaWithSha256
                 && certificate.IssuerDN.Equivalent(caName, true)
                 && certificate.IsSignatureValid(caPublicKey)
                 && certificate.IsValidNow
                 && IsP256Key(certificate.SubjectPublicKeyInfo)
-                && certificate.SubjectPublicKeyInfo.PublicKey.GetBytes().SequenceEqual(expectedKey);
+                && (expectedKey == null || certificate.SubjectPublicKeyInfo.PublicKey.GetBytes().SequenceEqual(expectedKey));
         }
 
         /// <summary>

@@ -51,6 +51,11 @@ namespace SecureAppliance
         public string RootCaPublicKeyC { get; set; }
 
         /// <summary>
+        /// The admin public key written to A70 parts, X‖Y.
+        /// </summary>
+        public string AdminPublicKey { get; set; }
+
+        /// <summary>
         /// The 16-byte transport key.
         /// </summary>
         public string TransportKey { get; set; }
@@ -89,7 +94,7 @@ namespace SecureAppliance
                 throw new InvalidDataException(settingsFile + ": no settings");
             }
 
-            foreach (string key in new[] { settings.OemSigningPublicKey, settings.RootCaPublicKeyA, settings.RootCaPublicKeyB, settings.RootCaPublicKeyC })
+            foreach (string key in new[] { settings.OemSigningPublicKey, settings.RootCaPublicKeyA, settings.RootCaPublicKeyB, settings.RootCaPublicKeyC, settings.AdminPublicKey })
             {
                 if (ToPoint(Bytes(key, 64)) == null)
                 {

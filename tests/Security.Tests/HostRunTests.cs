@@ -166,9 +166,10 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A socket that flips the last data byte of every GP write on its way to the chip.
+        /// A socket that flips the last data byte of every GP write (A71CH 80 72, first block of an
+        /// A70 80 07) on its way to the chip.
         /// </summary>
-        private class GpWriteCorrupter : IAlgoI2CApi
+        internal class GpWriteCorrupter : IAlgoI2CApi
         {
             private readonly IAlgoI2CApi _chip;
 
@@ -196,8 +197,8 @@ namespace Security.Tests
 
             public I2CApiResponseFifo WriteFifoData(uint address, byte[] data, uint length = 0, uint delay = 0, uint timeout = 0)
             {
-                // [LEN][80 72 offH offL Lc data...]
-                if (length > 6 && data[1] == 0x80 && data[2] == 0x72)
+                // [LEN][80 72 offH offL Lc data...] or [LEN][80 07 01 00 00 LH LL 1C 02 offH offL 11 82 NH NL data...]
+                if (length > 16 && data[1] == 0x80 && (data[2] == 0x72 || data[2] == 0x07))
                 {
                     data = (byte[])data.Clone();
                     data[length - 1] ^= 0x01;
@@ -209,7 +210,7 @@ namespace Security.Tests
         /// <summary>
         /// An appliance whose device certificates come back with a flipped signature byte.
         /// </summary>
-        private class CertificateCorrupter : IProvideChipData
+        internal class CertificateCorrupter : IProvideChipData
         {
             private readonly IProvideChipData _appliance;
 
