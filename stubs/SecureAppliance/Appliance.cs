@@ -38,7 +38,7 @@ namespace SecureAppliance
     /// A certificate may be followed by zero bytes (a driver's fixed-size buffer). Any other
     /// request, and product-config with other flags, throws <see cref="NotSupportedException"/>.
     /// </summary>
-    public class Appliance : IProvideChipData
+    public partial class Appliance : IProvideChipData
     {
         /// <summary>
         /// The length of the A71CH product properties.
@@ -109,6 +109,10 @@ namespace SecureAppliance
                     return Answer(() => VerifyCertificate(data));
                 case "ecdsa-verify-hash":
                     return Answer(() => VerifyHash(data));
+                case "get-certificate-serial-number":
+                    return NewSerialNumber();
+                case "guardian-script-call":
+                    return ScriptCall(dutId, flags, data);
                 default:
                     throw new NotSupportedException(string.Format("Dut {0}: unknown Secure Appliance request '{1}'", dutId, command));
             }
@@ -171,11 +175,20 @@ namespace SecureAppliance
         }
 
         /// <summary>
-        /// Issues a device certificate for a 64-byte public key X‖Y: a random positive 16-byte
-        /// serial number (also the subject's CN), valid from now without end, not a CA, for
-        /// signing and key agreement. Null when the key is no P-256 point.
+        /// Issues a device certificate for a 64-byte public key X‖Y with a random positive 16-byte
+        /// serial number; null when the key is no P-256 point.
         /// </summary>
         private byte[] CreateCertificate(byte[] publicKey)
+        {
+            return CreateCertificate(publicKey, RandomSerial(16));
+        }
+
+        /// <summary>
+        /// Issues a device certificate for a 64-byte public key X‖Y: the given serial number (also
+        /// the subject's CN), valid from now without end, not a CA, for signing and key agreement.
+        /// Null when the key is no P-256 point.
+        /// </summary>
+        private byte[] CreateCertificate(byte[] publicKey, byte[] serial)
         {
             var point = ProductSettings.ToPoint(publicKey);
             if (point == null)
@@ -184,9 +197,6 @@ namespace SecureAppliance
             }
 
             var random = new SecureRandom();
-            var serial = new byte[16];
-            random.NextBytes(serial);
-            serial[0] = (byte)((serial[0] & 0x7F) | 0x40);
             var deviceKey = new ECPublicKeyParameters("EC", point, SecObjectIdentifiers.SecP256r1);
             DateTime now = DateTime.UtcNow;
 

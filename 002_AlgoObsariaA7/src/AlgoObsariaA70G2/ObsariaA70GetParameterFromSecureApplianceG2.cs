@@ -57,9 +57,10 @@ namespace AlgoObsariaA70G2
 			// values do not carry over even when the fetch is skipped.
 			this._i2CA7Data.Reset();
 			Console.WriteLine("Scripting DUT:{0}, JobProcess:{1}", this._parms.DutId, this._parms.JobProcess);
-			// The fetch only runs in job process 2, and only while Script9Initialized is false;
-			// every other case just keeps the values left by the reset.
-			if (this._parms.JobProcess == 2 && !this._i2CA7Data.Script9Initialized)
+			// The fetch runs in job processes 2 and 3 (whose verify steps compare the keys), and
+			// only while Script9Initialized is false; every other case just keeps the values left
+			// by the reset.
+			if ((this._parms.JobProcess == 2 || this._parms.JobProcess == 3) && !this._i2CA7Data.Script9Initialized)
 			{
 				SentriXScriptRpcFormatter sentriXScriptRpcFormatter = new SentriXScriptRpcFormatter();
 				byte[] array = sentriXScriptRpcFormatter.FormatScriptCallArgs("get_properties", null);

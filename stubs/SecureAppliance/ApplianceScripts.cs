@@ -1,0 +1,122 @@
+// Stand-in for the Secure Appliance's product scripts, which the host runs on a driver's behalf
+// ("guardian-script-call"), and for its certificate serial numbers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.Encoders;
+
+namespace SecureAppliance
+{
+    /// <summary>
+    /// The script calls. Flags = {"context": n, "flags": [alloc, free, production]}, data =
+    /// ASCII {"script": name, "args": [...]}; the answer is the call's context as 4 bytes
+    /// little-endian, then ASCII {"kwargs": {...}}. A context is allocated when alloc is set and
+    /// dropped when free is set; an unknown context is taken as it is. The scripts:
+    /// <list type="bullet">
+    /// <item>get_properties: Signing, RootCAKeyA, RootCAKeyB (when the product hands it out) and
+    /// AdminKey, hexadecimal X‖Y.</item>
+    /// <item>program, args [serial hex, device public key X‖Y hex]: Cert, a device certificate for
+    /// that key with that serial number, in hexadecimal.</item>
+    /// <item>verify, args [certificate hex]: Verified, true when the device CA issued it.</item>
+    /// </list>
+    /// </summary>
+    public partial class Appliance
+    {
+        /// <summary>The context of a call that has none.</summary>
+        private const uint NoContext = 0xFFFF;
+
+        /// <summary>Length of the serial numbers the appliance hands out.</summary>
+        private const int SerialNumberLength = 20;
+
+        private readonly HashSet<uint> contexts = new HashSet<uint>();
+        private uint lastContext;
+
+        /// <summary>
+        /// A fresh positive serial number of SerialNumberLength bytes.
+        /// </summary>
+        private static byte[] NewSerialNumber()
+        {
+            return RandomSerial(SerialNumberLength);
+        }
+
+        /// <summary>
+        /// A random positive serial number of exactly length bytes.
+        /// </summary>
+        private static byte[] RandomSerial(int length)
+        {
+            var serial = new byte[length];
+            new SecureRandom().NextBytes(serial);
+            serial[0] = (byte)((serial[0] & 0x7F) | 0x40);
+            return serial;
+        }
+
+        /// <summary>
+        /// Runs one script call; see the class summary.
+        /// </summary>
+        private byte[] ScriptCall(int dutId, string flags, byte[] data)
+        {
+            JObject call = JObject.Parse(flags);
+            JObject script = JObject.Parse(Encoding.ASCII.GetString(data));
+            uint context = (uint)call["context"];
+            bool[] callFlags = call["flags"].ToObject<bool[]>();
+            if (callFlags[0])
+            {
+                do
+                {
+                    lastContext++;
+                }
+                while (lastContext == NoContext || contexts.Contains(lastContext));
+
+                context = lastContext;
+                contexts.Add(context);
+            }
+
+            string[] args = script["args"] == null ? new string[0] : script["args"].ToObject<string[]>();
+            JObject kwargs;
+            switch ((string)script["script"])
+            {
+                case "get_properties":
+                    kwargs = ScriptProperties();
+                    break;
+                case "program":
+                    kwargs = new JObject { ["Cert"] = Hex.ToHexString(CreateCertificate(Hex.Decode(args[1]), Hex.Decode(args[0]))).ToUpperInvariant() };
+                    break;
+                case "verify":
+                    kwargs = new JObject { ["Verified"] = Answer(() => VerifyCertificate(Hex.Decode(args[0])))[0] != 0 };
+                    break;
+                default:
+                    throw new NotSupportedException(string.Format("Dut {0}: the Secure Appliance has no script '{1}'", dutId, script["script"]));
+            }
+
+            if (callFlags[1])
+            {
+                contexts.Remove(context);
+            }
+
+            byte[] answer = Encoding.ASCII.GetBytes(new JObject { ["kwargs"] = kwargs }.ToString(Newtonsoft.Json.Formatting.None));
+            return BitConverter.GetBytes(context).Concat(answer).ToArray();
+        }
+
+        /// <summary>
+        /// The product's keys as the get_properties script gives them.
+        /// </summary>
+        private JObject ScriptProperties()
+        {
+            var kwargs = new JObject
+            {
+                ["Signing"] = settings.OemSigningPublicKey,
+                ["RootCAKeyA"] = settings.RootCaPublicKeyA,
+                ["AdminKey"] = settings.AdminPublicKey,
+            };
+            if (settings.RootCaPublicKeyBProvided)
+            {
+                kwargs["RootCAKeyB"] = settings.RootCaPublicKeyB;
+            }
+
+            return kwargs;
+        }
+    }
+}
