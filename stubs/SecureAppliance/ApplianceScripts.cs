@@ -17,9 +17,11 @@ namespace SecureAppliance
     /// dropped when free is set; an unknown context is taken as it is. The scripts:
     /// <list type="bullet">
     /// <item>get_properties: Signing, RootCAKeyA, RootCAKeyB (when the product hands it out) and
-    /// AdminKey, hexadecimal X‖Y.</item>
-    /// <item>program, args [serial hex, device public key X‖Y hex]: Cert, a device certificate for
-    /// that key with that serial number, in hexadecimal.</item>
+    /// AdminKey, hexadecimal X‖Y; for A70 parts UseFactoryTls0, TlsPub0/TlsPriv0, TlsPub1/TlsPriv1,
+    /// UseFactoryWrapKey, Wrapping and AesKey0-9 as the product has them.</item>
+    /// <item>program, args [serial hex, device public key X‖Y hex]: Cert (and Certificate0), a
+    /// device certificate for that key with that serial number, in hexadecimal, and Certificate1
+    /// for a product with TLS key pair 1.</item>
     /// <item>verify, args [certificate hex]: Verified, true when the device CA issued it.</item>
     /// </list>
     /// </summary>
@@ -82,7 +84,7 @@ namespace SecureAppliance
                     kwargs = ScriptProperties();
                     break;
                 case "program":
-                    kwargs = new JObject { ["Cert"] = Hex.ToHexString(CreateCertificate(Hex.Decode(args[1]), Hex.Decode(args[0]))).ToUpperInvariant() };
+                    kwargs = ScriptProgram(Hex.Decode(args[0]), Hex.Decode(args[1]));
                     break;
                 case "verify":
                     kwargs = new JObject { ["Verified"] = Answer(() => VerifyCertificate(Hex.Decode(args[0])))[0] != 0 };
@@ -101,7 +103,25 @@ namespace SecureAppliance
         }
 
         /// <summary>
-        /// The product's keys as the get_properties script gives them.
+        /// The certificates of the program script for a device public key X‖Y: Cert and
+        /// Certificate0 with the given serial number, and Certificate1, with a serial number of its
+        /// own, when the product has TLS key pair 1.
+        /// </summary>
+        private JObject ScriptProgram(byte[] serial, byte[] publicKey)
+        {
+            string certificate = Hex.ToHexString(CreateCertificate(publicKey, serial)).ToUpperInvariant();
+            var kwargs = new JObject { ["Cert"] = certificate, ["Certificate0"] = certificate };
+            if (settings.TlsPrivateKey1 != null)
+            {
+                kwargs["Certificate1"] = Hex.ToHexString(CreateCertificate(publicKey, NewSerialNumber())).ToUpperInvariant();
+            }
+
+            return kwargs;
+        }
+
+        /// <summary>
+        /// The product's keys as the get_properties script gives them; the A70 choices only as far
+        /// as the product makes them.
         /// </summary>
         private JObject ScriptProperties()
         {
@@ -114,6 +134,36 @@ namespace SecureAppliance
             if (settings.RootCaPublicKeyBProvided)
             {
                 kwargs["RootCAKeyB"] = settings.RootCaPublicKeyB;
+            }
+
+            if (settings.UseFactoryTls0)
+            {
+                kwargs["UseFactoryTls0"] = true;
+            }
+
+            string[] tlsKeys = { settings.TlsPrivateKey0, settings.TlsPrivateKey1 };
+            for (int i = 0; i < tlsKeys.Length; i++)
+            {
+                if (tlsKeys[i] != null)
+                {
+                    kwargs["TlsPub" + i] = ProductSettings.PublicKey(tlsKeys[i]);
+                    kwargs["TlsPriv" + i] = tlsKeys[i];
+                }
+            }
+
+            if (settings.UseFactoryWrapKey)
+            {
+                kwargs["UseFactoryWrapKey"] = true;
+            }
+
+            if (settings.WrappingKey != null)
+            {
+                kwargs["Wrapping"] = settings.WrappingKey;
+            }
+
+            for (int i = 0; i < settings.AesKeys.Length; i++)
+            {
+                kwargs["AesKey" + i] = settings.AesKeys[i];
             }
 
             return kwargs;

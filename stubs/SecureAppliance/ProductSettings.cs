@@ -2,6 +2,7 @@
 // file shipped beside the appliance (appliance-settings.json), so every run gives the same keys.
 using System;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
@@ -14,7 +15,8 @@ namespace SecureAppliance
 {
     /// <summary>
     /// The product settings as written in the settings file: keys in hexadecimal, public keys as
-    /// the 64 bytes X‖Y of a P-256 point, choices as booleans. Every member must be present.
+    /// the 64 bytes X‖Y of a P-256 point, choices as booleans. Every member must be present but the
+    /// A70 key choices, which a product may leave out.
     /// </summary>
     [JsonObject(ItemRequired = Required.Always)]
     internal class ProductSettings
@@ -73,6 +75,40 @@ namespace SecureAppliance
         public bool LockCertificate { get; set; }
 
         /// <summary>
+        /// A70: the part keeps its factory TLS key pair 0.
+        /// </summary>
+        [JsonProperty(Required = Required.Default)]
+        public bool UseFactoryTls0 { get; set; }
+
+        /// <summary>
+        /// A70: the P-256 private keys of TLS key pairs 0 and 1 (32 bytes), or null; the public
+        /// keys handed out with them are derived from them.
+        /// </summary>
+        [JsonProperty(Required = Required.Default)]
+        public string TlsPrivateKey0 { get; set; }
+
+        [JsonProperty(Required = Required.Default)]
+        public string TlsPrivateKey1 { get; set; }
+
+        /// <summary>
+        /// A70: the part keeps its factory wrapping key.
+        /// </summary>
+        [JsonProperty(Required = Required.Default)]
+        public bool UseFactoryWrapKey { get; set; }
+
+        /// <summary>
+        /// A70: the wrapping key (16 or 32 bytes), or null.
+        /// </summary>
+        [JsonProperty(Required = Required.Default)]
+        public string WrappingKey { get; set; }
+
+        /// <summary>
+        /// A70: AES keys 0 to at most 9 (1 to 32 bytes each).
+        /// </summary>
+        [JsonProperty(Required = Required.Default)]
+        public string[] AesKeys { get; set; } = new string[0];
+
+        /// <summary>
         /// The device CA's P-256 private key (32 bytes), which signs the device certificates.
         /// </summary>
         public string DeviceCaPrivateKey { get; set; }
@@ -103,6 +139,21 @@ namespace SecureAppliance
             }
 
             Bytes(settings.TransportKey, 16);
+            foreach (string key in new[] { settings.TlsPrivateKey0, settings.TlsPrivateKey1 }.Where(k => k != null))
+            {
+                PrivateKey(key);
+            }
+
+            if (settings.WrappingKey != null && Hex.Decode(settings.WrappingKey).Length != 16)
+            {
+                Bytes(settings.WrappingKey, 32);
+            }
+
+            if (settings.AesKeys.Length > 10 || settings.AesKeys.Any(k => Hex.Decode(k).Length == 0 || Hex.Decode(k).Length > 32))
+            {
+                throw new InvalidDataException(settingsFile + ": at most 10 AES keys of 1 to 32 bytes");
+            }
+
             settings.DeviceCaKey();
             new X509Name(settings.DeviceCaSubject);
             return settings;
@@ -113,13 +164,30 @@ namespace SecureAppliance
         /// </summary>
         public ECPrivateKeyParameters DeviceCaKey()
         {
-            var d = new BigInteger(1, Bytes(DeviceCaPrivateKey, 32));
+            return PrivateKey(DeviceCaPrivateKey);
+        }
+
+        /// <summary>
+        /// The P-256 private key of a 32-byte hexadecimal setting.
+        /// </summary>
+        public static ECPrivateKeyParameters PrivateKey(string hex)
+        {
+            var d = new BigInteger(1, Bytes(hex, 32));
             if (d.SignValue <= 0 || d.CompareTo(Domain.N) >= 0)
             {
-                throw new InvalidDataException("DeviceCaPrivateKey is not a P-256 private key");
+                throw new InvalidDataException("not a P-256 private key: " + hex);
             }
 
             return new ECPrivateKeyParameters("EC", d, SecObjectIdentifiers.SecP256r1);
+        }
+
+        /// <summary>
+        /// The public key X‖Y (64 bytes, hexadecimal) of a 32-byte hexadecimal private key.
+        /// </summary>
+        public static string PublicKey(string privateKeyHex)
+        {
+            byte[] point = Domain.G.Multiply(PrivateKey(privateKeyHex).D).Normalize().GetEncoded(false);
+            return Hex.ToHexString(point, 1, 64).ToUpperInvariant();
         }
 
         /// <summary>

@@ -167,15 +167,18 @@ namespace Security.Tests
 
         /// <summary>
         /// A socket that flips the last data byte of every GP write (A71CH 80 72, first block of an
-        /// A70 80 07) on its way to the chip.
+        /// A70 80 07), or of every command block that starts with the given APDU header, on its way
+        /// to the chip.
         /// </summary>
         internal class GpWriteCorrupter : IAlgoI2CApi
         {
             private readonly IAlgoI2CApi _chip;
+            private readonly byte[] _header;
 
-            public GpWriteCorrupter(IAlgoI2CApi chip)
+            public GpWriteCorrupter(IAlgoI2CApi chip, params byte[] header)
             {
                 _chip = chip;
+                _header = header;
             }
 
             public I2CClock ClockSpeed { get => _chip.ClockSpeed; set => _chip.ClockSpeed = value; }
@@ -198,7 +201,8 @@ namespace Security.Tests
             public I2CApiResponseFifo WriteFifoData(uint address, byte[] data, uint length = 0, uint delay = 0, uint timeout = 0)
             {
                 // [LEN][80 72 offH offL Lc data...] or [LEN][80 07 01 00 00 LH LL 1C 02 offH offL 11 82 NH NL data...]
-                if (length > 16 && data[1] == 0x80 && (data[2] == 0x72 || data[2] == 0x07))
+                bool gpWrite = length > 6 && _header.Length == 0 && data[1] == 0x80 && (data[2] == 0x72 || data[2] == 0x07);
+                if (gpWrite || (length > _header.Length && _header.Length > 0 && data.Skip(1).Take(_header.Length).SequenceEqual(_header)))
                 {
                     data = (byte[])data.Clone();
                     data[length - 1] ^= 0x01;
