@@ -14,28 +14,11 @@ namespace Security.Tests
     /// The jobs of ObsariaA70AlgoG2 (A70, appliance calls through product scripts) as the example
     /// host runs them, on the emulated A70 and the appliance stand-in.
     /// </summary>
-    public class ObsariaA70AlgoG2Tests : IDisposable
+    public class ObsariaA70AlgoG2Tests : A70DriverTests
     {
-        private const string G2 = "AlgoObsariaA70G2.ObsariaA70AlgoG2";
-        private const string Operate = "DeviceStateSelection=OperateState";
-
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "g2-" + Guid.NewGuid().ToString("N"));
-        private readonly string _chip;
-        private readonly string _gp;
-
         public ObsariaA70AlgoG2Tests()
+            : base("AlgoObsariaA70G2.ObsariaA70AlgoG2", 700)
         {
-            Directory.CreateDirectory(_dir);
-            _chip = Path.Combine(_dir, "chip.json");
-            _gp = Path.Combine(_dir, "gp.bin");
-            var data = new byte[700];
-            new Random(2).NextBytes(data);
-            File.WriteAllBytes(_gp, data);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
         }
 
         [Fact]
@@ -43,10 +26,10 @@ namespace Security.Tests
         {
             var serials = new Recorder(new Appliance(), "get-certificate-serial-number");
             string output;
-            Assert.Equal(0, Run(out output, serials, "--chip", _chip, Operate, "--data", "General Purpose=" + _gp));
+            Assert.Equal(0, Run(out output, serials, null, "--chip", Chip, Operate, "--data", "General Purpose=" + Gp));
 
             Assert.Contains("Run: OBSARIA A70 - Challenge Chip", output);
-            Assert.Contains("\"Lifecycle\": \"Operate\"", File.ReadAllText(_chip));
+            Assert.Contains("\"Lifecycle\": \"Operate\"", File.ReadAllText(Chip));
             string certificate = output.Substring(output.IndexOf("\"Certificate\":\" 30 82"));
             // The certificate carries the appliance's serial number (DER INTEGER of 20 bytes).
             Assert.Contains(" 02 14" + string.Concat(serials.Answer.Select(b => " " + b.ToString("X2"))), certificate);
@@ -56,36 +39,36 @@ namespace Security.Tests
         public void VerificationOnlyPassesOnAProvisionedChipAndFailsOnABlankOne()
         {
             string output;
-            Assert.Equal(0, Run(out output, null, "--chip", _chip, Operate));
-            Assert.Equal(0, Run(out output, null, "--chip", _chip, Operate, "JobProcessEnum=SecureVerifyOnly"));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "JobProcessEnum=SecureVerifyOnly"));
             Assert.Contains("\"Certificate\":\" 30 82", output);
 
-            Assert.Equal(1, Run(out output, null, "--chip", Path.Combine(_dir, "blank.json"), Operate, "JobProcessEnum=SecureVerifyOnly"));
+            Assert.Equal(1, Run(out output, "--chip", Path.Combine(Dir, "blank.json"), Operate, "JobProcessEnum=SecureVerifyOnly"));
             Assert.Contains("FAILED: PlatformValidationFailed: Unexpected Format of Public Key", output);
         }
 
         [Fact]
         public void DataProgrammedIsReadBackByAReadJob()
         {
-            string read = Path.Combine(_dir, "gp.read");
+            string read = Path.Combine(Dir, "gp.read");
             string output;
 
-            Assert.Equal(0, Run(out output, null, "--chip", _chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + _gp));
-            Assert.Equal(0, Run(out output, null, "--chip", _chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + Gp));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
 
-            Assert.Equal(File.ReadAllBytes(_gp), File.ReadAllBytes(read).Take(700));
+            Assert.Equal(File.ReadAllBytes(Gp), File.ReadAllBytes(read).Take(700));
         }
 
         [Fact]
         public void ValidateAsksForTheDeviceStateAndTheEmptySocketTestTellsAnA70FromNoChip()
         {
             string output;
-            Assert.Equal(1, Run(out output, null, "--chip", _chip));
+            Assert.Equal(1, Run(out output, "--chip", Chip));
             Assert.Contains("Please define the 'Device State'.", output);
 
-            Assert.Equal(0, Run(out output, null, "--chip", _chip, Operate, "--empty-socket"));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "--empty-socket"));
             Assert.Contains("Empty socket: False", output);
-            Assert.Equal(0, Run(out output, null, "--no-chip", Operate, "--empty-socket"));
+            Assert.Equal(0, Run(out output, "--no-chip", Operate, "--empty-socket"));
             Assert.Contains("Empty socket: True", output);
         }
 
@@ -96,7 +79,7 @@ namespace Security.Tests
                 BitConverter.GetBytes(1u).Concat(Encoding.ASCII.GetBytes("{\"kwargs\":{\"Verified\":false}}")).ToArray());
             string output;
 
-            Assert.Equal(1, Run(out output, refusing, "--chip", _chip, Operate));
+            Assert.Equal(1, Run(out output, refusing, null, "--chip", Chip, Operate));
             Assert.Contains("FAILED: UploadFailure: Certificate from device was failed by the Secure Appliance.", output);
         }
 
@@ -106,17 +89,8 @@ namespace Security.Tests
             var refusing = new Recorder(new Appliance(), "ecdsa-verify-hash", "", new byte[] { 0 });
             string output;
 
-            Assert.Equal(1, Run(out output, refusing, "--chip", _chip, Operate));
+            Assert.Equal(1, Run(out output, refusing, null, "--chip", Chip, Operate));
             Assert.Contains("FAILED: FinalSecurityVerificationFailed: Device Challenge Failed", output);
-        }
-
-        private static int Run(out string output, IProvideChipData appliance, params string[] args)
-        {
-            var writer = new StringWriter();
-            HostOptions options = HostOptions.Parse(new[] { G2 }.Concat(args).ToArray());
-            int result = appliance == null ? new HostRunner(writer).Run(options) : new HostRunner(writer).Run(options, options.NoChip ? new EmptySocket() : null, appliance);
-            output = writer.ToString();
-            return result;
         }
 
         /// <summary>

@@ -12,48 +12,31 @@ namespace Security.Tests
     /// The jobs of ObsariaA7Algo (A70) as the example host runs them, on the emulated A70 and the
     /// appliance stand-in.
     /// </summary>
-    public class ObsariaA7AlgoTests : IDisposable
+    public class ObsariaA7AlgoTests : A70DriverTests
     {
-        private const string A7 = "AlgoObsariaA7.ObsariaA7Algo";
-        private const string Operate = "DeviceStateSelection=OperateState";
-
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "a7-" + Guid.NewGuid().ToString("N"));
-        private readonly string _chip;
-        private readonly string _gp;
-
         public ObsariaA7AlgoTests()
+            : base("AlgoObsariaA7.ObsariaA7Algo", 1000)
         {
-            Directory.CreateDirectory(_dir);
-            _chip = Path.Combine(_dir, "chip.json");
-            _gp = Path.Combine(_dir, "gp.bin");
-            var data = new byte[1000];
-            new Random(7).NextBytes(data);
-            File.WriteAllBytes(_gp, data);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
         }
 
         [Fact]
         public void ProvisioningABlankChipWritesDataCertificateAndKeysAndSwitchesToOperate()
         {
             string output;
-            Assert.Equal(0, Run(out output, "--chip", _chip, Operate, "--data", "General Purpose=" + _gp));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "--data", "General Purpose=" + Gp));
 
             Assert.Contains("Run: OBSARIA A70 - Challenge Chip", output);
             string info = output.Substring(output.IndexOf("Device info:"));
             Assert.Contains("\"Certificate\":\" 30 82", info);
             Assert.Contains("\"AdminKey\":\" 68 BE 04 05", info);
-            Assert.Contains("\"Lifecycle\": \"Operate\"", File.ReadAllText(_chip));
+            Assert.Contains("\"Lifecycle\": \"Operate\"", File.ReadAllText(Chip));
         }
 
         [Fact]
         public void WithoutRootCaKeyBTheChipsRandomKeyFillsIt()
         {
             string output;
-            Assert.Equal(0, Run(out output, "--chip", _chip, Operate, "EnableFillRootCaKeyWithRandom=true",
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "EnableFillRootCaKeyWithRandom=true",
                 "--appliance", ExampleData("appliance-no-key-b.json")));
 
             string info = output.Substring(output.IndexOf("Device info:"));
@@ -65,11 +48,11 @@ namespace Security.Tests
         public void VerificationOnlyPassesOnAProvisionedChipAndFailsOnABlankOne()
         {
             string output;
-            Assert.Equal(0, Run(out output, "--chip", _chip, Operate));
-            Assert.Equal(0, Run(out output, "--chip", _chip, Operate, "JobProcessEnum=SecureVerifyOnly"));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "JobProcessEnum=SecureVerifyOnly"));
             Assert.Contains("\"Certificate\":\" 30 82", output);
 
-            Assert.Equal(1, Run(out output, "--chip", Path.Combine(_dir, "blank.json"), Operate, "JobProcessEnum=SecureVerifyOnly"));
+            Assert.Equal(1, Run(out output, "--chip", Path.Combine(Dir, "blank.json"), Operate, "JobProcessEnum=SecureVerifyOnly"));
             Assert.Contains("FAILED: WriteFail: Unexpected Format of Public Key", output);
         }
 
@@ -78,12 +61,12 @@ namespace Security.Tests
         {
             var data = new byte[6211];
             new Random(6211).NextBytes(data);
-            File.WriteAllBytes(_gp, data);
-            string read = Path.Combine(_dir, "gp.read");
+            File.WriteAllBytes(Gp, data);
+            string read = Path.Combine(Dir, "gp.read");
             string output;
 
-            Assert.Equal(0, Run(out output, "--chip", _chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + _gp));
-            Assert.Equal(0, Run(out output, "--chip", _chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + Gp));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
 
             Assert.Equal(data, File.ReadAllBytes(read));
         }
@@ -92,18 +75,18 @@ namespace Security.Tests
         public void ValidateAsksForTheDeviceStateAndConfigureStateLeavesTheChipInConfigure()
         {
             string output;
-            Assert.Equal(1, Run(out output, "--chip", _chip));
+            Assert.Equal(1, Run(out output, "--chip", Chip));
             Assert.Contains("Validation error: 36: Please define the 'Device State'.", output);
 
-            Assert.Equal(0, Run(out output, "--chip", _chip, "DeviceStateSelection=ConfigureState"));
-            Assert.Contains("\"Lifecycle\": \"Configure\"", File.ReadAllText(_chip));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "DeviceStateSelection=ConfigureState"));
+            Assert.Contains("\"Lifecycle\": \"Configure\"", File.ReadAllText(Chip));
         }
 
         [Fact]
         public void EmptySocketTestTellsAnA70FromNoChip()
         {
             string output;
-            Assert.Equal(0, Run(out output, "--chip", _chip, Operate, "--empty-socket"));
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "--empty-socket"));
             Assert.Contains("Empty socket: False", output);
 
             Assert.Equal(0, Run(out output, "--no-chip", Operate, "--empty-socket"));
@@ -113,43 +96,20 @@ namespace Security.Tests
         [Fact]
         public void ACertificateTheApplianceRefusesStopsProvisioning()
         {
-            var options = HostOptions.Parse(new[] { A7, "--chip", _chip, Operate });
-            var output = new StringWriter();
+            string output;
+            Assert.Equal(1, Run(out output, new HostRunTests.CertificateCorrupter(new Appliance()), null, "--chip", Chip, Operate));
 
-            int result = new HostRunner(output).Run(options, new A70Chip(_chip), new HostRunTests.CertificateCorrupter(new Appliance()));
-
-            Assert.Equal(1, result);
-            Assert.Contains("FAILED: OutOfRange: Certificate from device was failed by the Secure Appliance.", output.ToString());
-            Assert.DoesNotContain("Run: OBSARIA A70 -  Switch Operational State", output.ToString());
+            Assert.Contains("FAILED: OutOfRange: Certificate from device was failed by the Secure Appliance.", output);
+            Assert.DoesNotContain("Run: OBSARIA A70 -  Switch Operational State", output);
         }
 
         [Fact]
         public void AMemoryByteThatDiffersOnVerifyIsReported()
         {
-            var options = HostOptions.Parse(new[] { A7, "--chip", _chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + _gp });
-            var output = new StringWriter();
+            string output;
+            Assert.Equal(1, Run(out output, null, new HostRunTests.GpWriteCorrupter(new A70Chip(Chip)), "--chip", Chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + Gp));
 
-            int result = new HostRunner(output).Run(options, new HostRunTests.GpWriteCorrupter(new A70Chip(_chip)), new Appliance());
-
-            Assert.Equal(1, result);
-            Assert.Contains("FAILED: VerifyFail: Data in EEPROM does not match the expected value.", output.ToString());
-        }
-
-        /// <summary>
-        /// A file of examples/HostRun/data, from the test assembly in tests/Security.Tests/bin/CONFIG/TFM.
-        /// </summary>
-        internal static string ExampleData(string name)
-        {
-            string bin = Path.GetDirectoryName(new Uri(typeof(ObsariaA7AlgoTests).Assembly.CodeBase).LocalPath);
-            return Path.Combine(bin, "..", "..", "..", "..", "..", "examples", "HostRun", "data", name);
-        }
-
-        private static int Run(out string output, params string[] args)
-        {
-            var writer = new StringWriter();
-            int result = new HostRunner(writer).Run(HostOptions.Parse(new[] { A7 }.Concat(args).ToArray()));
-            output = writer.ToString();
-            return result;
+            Assert.Contains("FAILED: VerifyFail: Data in EEPROM does not match the expected value.", output);
         }
     }
 }
