@@ -21,7 +21,7 @@ namespace HostRun
     /// host's order. Each run prints the operations it runs; a failure ends it with exit code 1
     /// and the driver's own message.
     /// </summary>
-    public class HostRunner
+    public partial class HostRunner
     {
         private readonly TextWriter _out;
 
@@ -51,11 +51,12 @@ namespace HostRun
             try
             {
                 driver = CreateDriver(options.DriverClass);
-                ApplySettings(driver, options.Settings);
+                ApplySettings(driver, options.Settings.Where(s => driver.GetType().GetProperty(s.Key) != null));
                 driver.I2CApi = socket;
                 driver.ChipDataProvider = appliance;
 
                 driver.Init();
+                SetSecurityData(driver, options, options.Settings.Where(s => driver.GetType().GetProperty(s.Key) == null));
 
                 bool readJob = false;
                 if (options.PutCommand != null)
@@ -81,6 +82,11 @@ namespace HostRun
                 {
                     _out.WriteLine("Empty socket: {0}", driver.DoEmptySocketTest());
                     return 0;
+                }
+
+                if (driver is IDriverOperationQueue)
+                {
+                    return RunQueue(driver, options, readJob, ref powered);
                 }
 
                 RunOperation(driver.PowerUp);

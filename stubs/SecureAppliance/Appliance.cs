@@ -36,7 +36,7 @@ namespace SecureAppliance
     /// A certificate may be followed by zero bytes (a driver's fixed-size buffer). Any other
     /// request, and product-config with other flags, throws <see cref="NotSupportedException"/>.
     /// </summary>
-    public class Appliance : IProvideChipData
+    public partial class Appliance : IProvideChipData
     {
         /// <summary>
         /// The length of the A71CH product properties.
@@ -103,7 +103,7 @@ namespace SecureAppliance
                 case "ecdsa-verify-hash":
                     return Answer(() => VerifyHash(data));
                 default:
-                    throw new NotSupportedException(string.Format("Dut {0}: unknown Secure Appliance request '{1}'", dutId, command));
+                    return ProvideHostService(dutId, command, flags, data);
             }
         }
 

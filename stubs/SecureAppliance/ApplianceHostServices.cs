@@ -1,0 +1,154 @@
+// Stand-in for the Secure Appliance's and the host's services that the A71CH Syrera driver calls:
+// key decoding, serial-number records, AES, CMAC and HMAC, and the appliance's "verify" script.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Web.Script.Serialization;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Macs;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Utilities.Encoders;
+
+namespace SecureAppliance
+{
+    /// <summary>
+    /// The requests besides the A71CH product ones:
+    /// <list type="bullet">
+    /// <item>"decode-asymmetric-key", flags "ec-public": the 65-byte point 04‖X‖Y of a DER
+    /// SubjectPublicKeyInfo; flags "ec-private": the 32-byte scalar of a DER PKCS#8 PrivateKeyInfo
+    /// or SEC1 ECPrivateKey.</item>
+    /// <item>"CryptokiCall", flags "GetNextSerialRecord": the next serial-number record, 18 fresh
+    /// random bytes.</item>
+    /// <item>"hmac-sha256-message-authentication", data = key (16) ‖ message: HMAC-SHA256.</item>
+    /// <item>"aes128-data-encryption", data = mode (0 ECB, 1 CBC) ‖ padding (1 none) ‖ key (16) ‖
+    /// IV (16) ‖ data: the AES-128 ciphertext.</item>
+    /// <item>"cmac-aes128-message-authentication", data = 01 ‖ 01 ‖ key (16) ‖ 16 zero bytes ‖
+    /// message: the 16-byte AES-CMAC.</item>
+    /// <item>"guardian-script-call", data = JSON {"script": "verify", "args": [certificate hex,
+    /// public key X‖Y hex, signing-key name]}: 4-byte context ‖ JSON {"kwargs": {"Verified": b}}, b
+    /// true when the certificate passes the checks of "certificate-verify" and the name is the
+    /// product's signing key ("Signing", the device CA).</item>
+    /// </list>
+    /// </summary>
+    public partial class Appliance
+    {
+        /// <summary>
+        /// The name under which the product's device-CA key signs device certificates.
+        /// </summary>
+        public const string SigningKeyName = "Signing";
+
+        private const int SerialRecordLength = 18;
+        private const int AesKeyLength = 16;
+
+        private byte[] ProvideHostService(int dutId, string command, string flags, byte[] data)
+        {
+            switch (command)
+            {
+                case "decode-asymmetric-key":
+                    return DecodeKey(dutId, flags, data);
+                case "CryptokiCall":
+                    if (flags != "GetNextSerialRecord")
+                    {
+                        throw new NotSupportedException(string.Format("Dut {0}: unknown CryptokiCall '{1}'", dutId, flags));
+                    }
+
+                    var serial = new byte[SerialRecordLength];
+                    new SecureRandom().NextBytes(serial);
+                    return serial;
+                case "hmac-sha256-message-authentication":
+                    var hmac = new HMac(new Sha256Digest());
+                    hmac.Init(new KeyParameter(data, 0, AesKeyLength));
+                    hmac.BlockUpdate(data, AesKeyLength, data.Length - AesKeyLength);
+                    return Finish(hmac);
+                case "aes128-data-encryption":
+                    return Encrypt(data);
+                case "cmac-aes128-message-authentication":
+                    var cmac = new CMac(new AesEngine());
+                    cmac.Init(new KeyParameter(data, 2, AesKeyLength));
+                    int message = 2 + 2 * AesKeyLength;
+                    cmac.BlockUpdate(data, message, data.Length - message);
+                    return Finish(cmac);
+                case "guardian-script-call":
+                    return VerifyScript(dutId, data);
+                default:
+                    throw new NotSupportedException(string.Format("Dut {0}: unknown Secure Appliance request '{1}'", dutId, command));
+            }
+        }
+
+        private static byte[] DecodeKey(int dutId, string flags, byte[] der)
+        {
+            if (flags == "ec-public")
+            {
+                return SubjectPublicKeyInfo.GetInstance(der).PublicKey.GetBytes();
+            }
+
+            if (flags == "ec-private")
+            {
+                Asn1Sequence sequence = Asn1Sequence.GetInstance(der);
+                ECPrivateKeyStructure key = sequence.Count >= 3 && sequence[2] is Asn1OctetString
+                    ? ECPrivateKeyStructure.GetInstance(PrivateKeyInfo.GetInstance(sequence).ParsePrivateKey())
+                    : ECPrivateKeyStructure.GetInstance(sequence);
+                return BigIntegers.AsUnsignedByteArray(32, key.GetKey());
+            }
+
+            throw new NotSupportedException(string.Format("Dut {0}: cannot decode a key as '{1}'", dutId, flags));
+        }
+
+        /// <summary>
+        /// AES-128 of whole blocks without padding, in ECB or CBC mode.
+        /// </summary>
+        private static byte[] Encrypt(byte[] data)
+        {
+            if (data[1] != 1)
+            {
+                throw new NotSupportedException("aes128-data-encryption: only padding 1 (none) is served");
+            }
+
+            var key = new KeyParameter(data, 2, AesKeyLength);
+            int start = 2 + 2 * AesKeyLength;
+            var cipher = data[0] == 0
+                ? new Org.BouncyCastle.Crypto.BufferedBlockCipher(new EcbBlockCipher(new AesEngine()))
+                : new Org.BouncyCastle.Crypto.BufferedBlockCipher(new CbcBlockCipher(new AesEngine()));
+            cipher.Init(true, data[0] == 0 ? (Org.BouncyCastle.Crypto.ICipherParameters)key : new ParametersWithIV(key, data, 2 + AesKeyLength, AesKeyLength));
+            return cipher.DoFinal(data, start, data.Length - start);
+        }
+
+        /// <summary>
+        /// The "verify" script: checks the certificate against the public key and the named
+        /// signing key, and answers with the request's context and the result.
+        /// </summary>
+        private byte[] VerifyScript(int dutId, byte[] data)
+        {
+            var call = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Encoding.ASCII.GetString(data));
+            object[] args = ((IEnumerable)call["args"]).Cast<object>().ToArray();
+            if ((string)call["script"] != "verify" || args.Length != 3)
+            {
+                throw new NotSupportedException(string.Format("Dut {0}: the appliance runs no script '{1}' with {2} arguments", dutId, call["script"], args.Length));
+            }
+
+            byte[] publicKey = Hex.Decode((string)args[1]);
+            byte[] certificate = Hex.Decode((string)args[0]);
+            bool verified = (string)args[2] == SigningKeyName && publicKey.Length == 64 &&
+                Answer(() => VerifyCertificate(publicKey.Concat(certificate).ToArray()))[0] == 1;
+            string answer = new JavaScriptSerializer().Serialize(new { kwargs = new { Verified = verified } });
+            return BitConverter.GetBytes(0u).Concat(Encoding.ASCII.GetBytes(answer)).ToArray();
+        }
+
+        private static byte[] Finish(Org.BouncyCastle.Crypto.IMac mac)
+        {
+            var result = new byte[mac.GetMacSize()];
+            mac.DoFinal(result, 0);
+            return result;
+        }
+    }
+}
