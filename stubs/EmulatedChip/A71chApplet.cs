@@ -36,10 +36,11 @@ namespace EmulatedChip
     /// whether it changes the persistent state, which decides both whether a transport-locked chip
     /// refuses it and whether the state file is written after it.
     /// </summary>
-    internal sealed class A71chApplet
+    internal sealed partial class A71chApplet
     {
         private const ushort SwOk = 0x9000;
         private const ushort SwWrongLength = 0x6700;
+        private const ushort SwSecurityStatus = 0x6982;
         private const ushort SwNotAllowed = 0x6985;
         private const ushort SwWrongData = 0x6A80;
         private const ushort SwWrongP1P2 = 0x6A86;
@@ -73,6 +74,9 @@ namespace EmulatedChip
 
             /// <summary>Changes the persistent state; refused while transport-locked, saved after success.</summary>
             Write,
+
+            /// <summary>Changes the persistent state; served in every state, saved after success.</summary>
+            Unlock,
         }
 
         private sealed class Command
@@ -101,8 +105,10 @@ namespace EmulatedChip
             Register(0x80, 0x91, 0x01, Access.Read, a => Info(a, _state.UniqueId));
             Register(0x80, 0x91, 0x03, Access.Read, a => Info(a, AppletInfo()));
             Register(0x80, 0x91, 0x04, Access.Read, a => Info(a, CredentialMap()));
+            Register(0x80, 0x91, 0x05, Access.Read, GetChallenge);
             Register(0x80, 0x92, 0x01, Access.Write, LockPlainInjection);
             Register(0x80, 0x92, 0x02, Access.Write, LockModule);
+            Register(0x80, 0x92, 0x03, Access.Unlock, UnlockModule);
             Register(0x80, 0x93, 0xDD, Access.Write, DisableDebugMode);
             Register(0x80, 0x94, 0xEA, Access.Write, EraseModule);
             Register(0x80, 0x95, AnyP2, Access.Read, GetRandom);
@@ -116,11 +122,17 @@ namespace EmulatedChip
             Register(0x80, 0x23, AnyP2, Access.Write, a => Freeze(a, _state.PublicKeys));
             Register(0x80, 0x24, AnyP2, Access.Write, a => Erase(a, _state.PublicKeys));
             Register(0x80, 0x32, 0x01, Access.Write, SetConfigKey);
+            Register(0x80, 0x32, 0x02, Access.Write, SetWrappedConfigKey);
+            Register(0x80, 0x42, AnyP2, Access.Write, SetSymmetricSecret);
             Register(0x80, 0x44, AnyP2, Access.Write, a => Erase(a, _state.SymmetricSecrets));
+            Register(0x80, 0x47, AnyP2, Access.Read, Hmac);
             Register(0x80, 0x64, AnyP2, Access.Write, EraseCounter);
             Register(0x80, 0x71, AnyP2, Access.Read, GpRead);
             Register(0x80, 0x72, AnyP2, Access.Write, GpWrite);
             Register(0x80, 0x73, AnyP2, Access.Write, GpFreeze);
+            Register(0x80, 0xD8, 0x81, Access.Write, PutKey);
+            Register(0x80, 0x50, 0x01, Access.Read, InitializeUpdate);
+            Register(0x84, 0x82, 0x00, Access.Write, ExternalAuthenticate);
         }
 
         /// <summary>
@@ -147,7 +159,7 @@ namespace EmulatedChip
             }
 
             ApduReply reply = command.Run(apdu);
-            if (command.Access == Access.Write && reply.Sw == SwOk)
+            if (command.Access != Access.Read && reply.Sw == SwOk)
             {
                 _state.Save(_stateFile);
             }
@@ -320,7 +332,7 @@ namespace EmulatedChip
         #region Credential commands
 
         /// <summary>
-        /// 80 12 kp 00: generates a P-256 key pair in key pair kp.
+        /// 80 12 kp 00: generates a P-256 key pair in key pair kp; with data, injects the one given.
         /// </summary>
         private ApduReply GenerateKeyPair(Apdu apdu)
         {
@@ -332,7 +344,7 @@ namespace EmulatedChip
 
             if (apdu.Data.Length != 0)
             {
-                return Status(SwWrongLength);
+                return InjectKeyPair(apdu, slot);
             }
 
             if (slot.Locked)

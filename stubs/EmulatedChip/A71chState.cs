@@ -53,8 +53,14 @@ namespace EmulatedChip
         /// <summary>Transport lock: never locked, locking allowed.</summary>
         public const byte TransportAllowLock = 3;
 
-        /// <summary>Secure channel not required (the only state the present commands leave).</summary>
+        /// <summary>Secure channel mandatory (after an SCP03 handshake).</summary>
+        public const byte ScpMandatory = 1;
+
+        /// <summary>Secure channel not required.</summary>
         public const byte ScpNotRequired = 2;
+
+        /// <summary>Secure channel keys set, channel not required.</summary>
+        public const byte ScpKeysSet = 3;
 
         /// <summary>Applet version, major part (first byte of the select answer).</summary>
         public byte VersionMajor { get; set; }
@@ -88,6 +94,9 @@ namespace EmulatedChip
 
         /// <summary>Eight 16-byte symmetric secrets.</summary>
         public CredentialSlot[] SymmetricSecrets { get; set; }
+
+        /// <summary>The SCP03 keys ENC, MAC and DEK (16 bytes each); null until set.</summary>
+        public byte[][] ScpKeys { get; set; }
 
         /// <summary>The general-purpose storage, GpSize bytes.</summary>
         public byte[] Gp { get; set; }
@@ -139,6 +148,7 @@ namespace EmulatedChip
             TransportLock = TransportAllowLock;
             ScpState = ScpNotRequired;
             InjectionLocked = false;
+            ScpKeys = null;
             KeyPairs = NewSlots(4);
             PublicKeys = NewSlots(3);
             ConfigKeys = NewSlots(3);

@@ -14,6 +14,7 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
@@ -71,8 +72,8 @@ namespace SoftHsm
 
         /// <summary>
         /// Puts a key of the job into the token under the driver's template of that name and gives
-        /// its handle: an EC private key from a PEM file (the template's key type is EC), or the
-        /// raw value of a secret key.
+        /// its handle: an EC private or public key from a PEM file (the template's key type is EC),
+        /// or the raw value of a secret key.
         /// </summary>
         public string ImportKey(string templateKey, byte[] keyFile)
         {
@@ -81,8 +82,16 @@ namespace SoftHsm
             byte[] value = keyFile;
             if (ec)
             {
-                value = BigIntegers.AsUnsignedByteArray(32, ReadEcPrivateKey(keyFile).D);
                 attributes.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, P256Parameters));
+                AsymmetricKeyParameter key = ReadEcKey(keyFile);
+                var publicKey = key as ECPublicKeyParameters;
+                if (publicKey != null)
+                {
+                    attributes.Add(Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_POINT, new DerOctetString(publicKey.Q.GetEncoded(false)).GetDerEncoded()));
+                    return Handle(_session.CreateObject(attributes));
+                }
+
+                value = BigIntegers.AsUnsignedByteArray(32, ((ECPrivateKeyParameters)key).D);
             }
 
             if (!ec && !attributes.Any(a => a.Type == (ulong)CKA.CKA_SENSITIVE))
@@ -310,18 +319,19 @@ namespace SoftHsm
         }
 
         /// <summary>
-        /// The EC private key of a PEM file ("EC PRIVATE KEY" or PKCS#8 "PRIVATE KEY").
+        /// The EC key of a PEM file: a private key ("EC PRIVATE KEY" or PKCS#8 "PRIVATE KEY") or a
+        /// public key ("PUBLIC KEY").
         /// </summary>
-        private static ECPrivateKeyParameters ReadEcPrivateKey(byte[] pem)
+        private static AsymmetricKeyParameter ReadEcKey(byte[] pem)
         {
             using (var reader = new StreamReader(new MemoryStream(pem)))
             {
                 object item = new PemReader(reader).ReadObject();
-                var pair = item as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
-                var key = (pair != null ? pair.Private : item) as ECPrivateKeyParameters;
-                if (key == null)
+                var pair = item as AsymmetricCipherKeyPair;
+                var key = (pair != null ? pair.Private : item) as AsymmetricKeyParameter;
+                if (!(key is ECPrivateKeyParameters) && !(key is ECPublicKeyParameters))
                 {
-                    throw new ArgumentException("the key file holds no EC private key in PEM");
+                    throw new ArgumentException("the key file holds no EC key in PEM");
                 }
 
                 return key;
