@@ -9,6 +9,7 @@ using AlgoI2C;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
+using SecureAppliance;
 using SoftHsm;
 
 namespace HostRun
@@ -35,6 +36,12 @@ namespace HostRun
             if (hsm != null)
             {
                 driver.HsmCall = hsm;
+                var appliance = driver.ChipDataProvider as Appliance;
+                if (appliance != null)
+                {
+                    // The appliance checks device certificates against the signing keys the HSM holds.
+                    appliance.HostSigningKeys = hsm.EcPublicKeys;
+                }
             }
 
             foreach (MemoryRegionV3 region in driver.MemoryRegions.OfType<MemoryRegionV3>())

@@ -18,6 +18,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.X509;
 
 namespace SecureAppliance
 {
@@ -36,16 +37,24 @@ namespace SecureAppliance
     /// message: the 16-byte AES-CMAC.</item>
     /// <item>"guardian-script-call", data = JSON {"script": "verify", "args": [certificate hex,
     /// public key X‖Y hex, signing-key name]}: 4-byte context ‖ JSON {"kwargs": {"Verified": b}}, b
-    /// true when the certificate passes the checks of "certificate-verify" and the name is the
-    /// product's signing key ("Signing", the device CA).</item>
+    /// true when the name is one of the product's signing keys ("Signing", "SigningK2Cert1", …) and
+    /// the certificate is an ECDSA-SHA256 certificate issued by the device CA, valid now, for that
+    /// P-256 public key, and signed by the device-CA key or by a signing key the host's HSM holds
+    /// for the job (<see cref="HostSigningKeys"/>).</item>
     /// </list>
     /// </summary>
     public partial class Appliance
     {
         /// <summary>
-        /// The name under which the product's device-CA key signs device certificates.
+        /// The names of the product's signing keys start with this.
         /// </summary>
         public const string SigningKeyName = "Signing";
+
+        /// <summary>
+        /// The public keys (04‖X‖Y) of the signing keys the host's HSM holds for the job, which
+        /// may sign device certificates besides the device-CA key; none when not set.
+        /// </summary>
+        public Func<IEnumerable<byte[]>> HostSigningKeys { get; set; }
 
         private const int SerialRecordLength = 18;
         private const int AesKeyLength = 16;
@@ -138,10 +147,40 @@ namespace SecureAppliance
 
             byte[] publicKey = Hex.Decode((string)args[1]);
             byte[] certificate = Hex.Decode((string)args[0]);
-            bool verified = (string)args[2] == SigningKeyName && publicKey.Length == 64 &&
-                Answer(() => VerifyCertificate(publicKey.Concat(certificate).ToArray()))[0] == 1;
+            bool verified = ((string)args[2]).StartsWith(SigningKeyName, StringComparison.Ordinal) &&
+                Answer(() => VerifyIssued(new byte[] { 0x04 }.Concat(publicKey).ToArray(), certificate))[0] == 1;
             string answer = new JavaScriptSerializer().Serialize(new { kwargs = new { Verified = verified } });
             return BitConverter.GetBytes(0u).Concat(Encoding.ASCII.GetBytes(answer)).ToArray();
+        }
+
+        /// <summary>
+        /// Checks a device certificate for the public key 04‖X‖Y, issued by the device CA and
+        /// signed by the device-CA key or a host signing key.
+        /// </summary>
+        private bool VerifyIssued(byte[] publicKey, byte[] data)
+        {
+            X509Certificate certificate = ReadCertificate(data, 0);
+            var signers = new[] { caPublicKey }.Concat((HostSigningKeys == null ? new byte[0][] : HostSigningKeys())
+                .Select(k => new ECPublicKeyParameters("EC", ProductSettings.Domain.Curve.DecodePoint(k), SecObjectIdentifiers.SecP256r1)));
+            return certificate != null
+                && certificate.SigAlgOid == EcdsaWithSha256
+                && certificate.IssuerDN.Equivalent(caName, true)
+                && certificate.IsValidNow
+                && IsP256Key(certificate.SubjectPublicKeyInfo)
+                && certificate.SubjectPublicKeyInfo.PublicKey.GetBytes().SequenceEqual(publicKey)
+                && signers.Any(key => IsSignedBy(certificate, key));
+        }
+
+        private static bool IsSignedBy(X509Certificate certificate, ECPublicKeyParameters key)
+        {
+            try
+            {
+                return certificate.IsSignatureValid(key);
+            }
+            catch (InvalidKeyException)
+            {
+                return false;
+            }
         }
 
         private static byte[] Finish(Org.BouncyCastle.Crypto.IMac mac)

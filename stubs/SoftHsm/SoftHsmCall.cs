@@ -105,6 +105,19 @@ namespace SoftHsm
             return Handle(_session.CreateObject(attributes));
         }
 
+        /// <summary>
+        /// The EC public keys (04‖X‖Y) the session holds: those put in and those generated.
+        /// </summary>
+        public IEnumerable<byte[]> EcPublicKeys()
+        {
+            var search = new List<IObjectAttribute>
+            {
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
+                Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC),
+            };
+            return _session.FindAllObjects(search).Select(key => Asn1OctetString.GetInstance(Attribute(key, CKA.CKA_EC_POINT)).GetOctets()).ToList();
+        }
+
         /// <inheritdoc/>
         public byte[] GetRandom(int length)
         {
