@@ -9,7 +9,9 @@ namespace AlgoObsariaA7
     /// (ObsariaA71chWriteVerifyPublicKeysP2), with the B and C option bytes in front of them as in
     /// the V1 blob; IsKeypairConfigurationValid reads the key pair sources at 272 to 274 and their
     /// certificate flags at 275 to 283; ObsariaA71chGenKeyAndWriteCertP2 reads the module lock and
-    /// SCP setting at 266 and the unique-id flags of the first certificates at 306, 309 and 312.
+    /// SCP setting at 266, the lookup-table length options of the key pair certificates at 286 to
+    /// 294 and the unique-id flags of the first certificates at 306, 309 and 312;
+    /// ObsariaA71chVerifyKeyAndCertP2 reads their lock flags at 296 to 304.
     /// Runs that the code steps through must stay consecutive: LOCK_ECC_KEYPAIR_1 + j (4 key
     /// pairs), LOCK_ECC_PUB_KEY_1 + j (3 public keys) and GEN_KEYPAIR2_CERT_2 to
     /// GEN_KEYPAIR4_CERT_3. Four names share an offset with the entry they are read as:
@@ -63,27 +65,27 @@ namespace AlgoObsariaA7
         GEN_LOOKUP_TABLE = 284,
         LOOKUP_TABLE_LENGTH = GEN_LOOKUP_TABLE,
         LOCK_LOOKUP_TABLE = 285,
-        LKP_TBL_LEN_DEV_CERT = 286,
+        LKP_TBL_LEN_K2_C1 = 286,
+        LKP_TBL_LEN_K2_C2 = 287,
+        LKP_TBL_LEN_K2_C3 = 288,
+        LKP_TBL_LEN_K3_C1 = 289,
+        LKP_TBL_LEN_K3_C2 = 290,
+        LKP_TBL_LEN_K3_C3 = 291,
+        LKP_TBL_LEN_K4_C1 = 292,
+        LKP_TBL_LEN_K4_C2 = 293,
+        LKP_TBL_LEN_K4_C3 = 294,
+        LKP_TBL_LEN_DEV_CERT = 295,
         RESERVED_DEV_CERT_MEM_LENGTH = LKP_TBL_LEN_DEV_CERT,
-        LKP_TBL_LEN_K2_C1 = 287,
-        LKP_TBL_LEN_K2_C2 = 288,
-        LKP_TBL_LEN_K2_C3 = 289,
-        LKP_TBL_LEN_K3_C1 = 290,
-        LKP_TBL_LEN_K3_C2 = 291,
-        LKP_TBL_LEN_K3_C3 = 292,
-        LKP_TBL_LEN_K4_C1 = 293,
-        LKP_TBL_LEN_K4_C2 = 294,
-        LKP_TBL_LEN_K4_C3 = 295,
-        LOCK_CERTIFICATE = 296,
-        LOCK_K2_C1 = 297,
-        LOCK_K2_C2 = 298,
-        LOCK_K2_C3 = 299,
-        LOCK_K3_C1 = 300,
-        LOCK_K3_C2 = 301,
-        LOCK_K3_C3 = 302,
-        LOCK_K4_C1 = 303,
-        LOCK_K4_C2 = 304,
-        LOCK_K4_C3 = 305,
+        LOCK_K2_C1 = 296,
+        LOCK_K2_C2 = 297,
+        LOCK_K2_C3 = 298,
+        LOCK_K3_C1 = 299,
+        LOCK_K3_C2 = 300,
+        LOCK_K3_C3 = 301,
+        LOCK_K4_C1 = 302,
+        LOCK_K4_C2 = 303,
+        LOCK_K4_C3 = 304,
+        LOCK_CERTIFICATE = 305,
         DEV_ID_KEY_K2_C1 = 306,
         DEV_ID_KEY_K2_C2 = 307,
         DEV_ID_KEY_K2_C3 = 308,

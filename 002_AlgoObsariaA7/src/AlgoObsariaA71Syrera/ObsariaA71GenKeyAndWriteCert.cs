@@ -810,6 +810,16 @@ namespace AlgoObsariaA71Syrera
                 _i2CA71Data.LockKeyPair3 = LockK3;
                 _i2CA71Data.LockKeyPair4 = LockK4;
 
+                // The verify step reads which certificates are made and locked from the product properties.
+                byte[] certChoices = _i2CA71Data.ObsariaA71ChProductProperties;
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.LOCK_CERTIFICATE] = Convert.ToByte(LockDevIdentCert);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1] = Convert.ToByte(KeyPair2 && _i2CA71Data.KeyPair2Cert1Status);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1] = Convert.ToByte(KeyPair3 && _i2CA71Data.KeyPair3Cert1Status);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1] = Convert.ToByte(KeyPair4 && _i2CA71Data.KeyPair4Cert1Status);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.LOCK_K2_C1] = Convert.ToByte(LockK2C1);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.LOCK_K3_C1] = Convert.ToByte(LockK3C1);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.LOCK_K4_C1] = Convert.ToByte(LockK4C1);
+
                 // A key pair that is not enabled is recorded with source 0, which is neither enum
                 // value, so its source is ignored downstream. The cast relies on both enums
                 // sharing numeric values 1 and 2.
