@@ -13,7 +13,7 @@ namespace Security.Tests
     /// on the emulated chip, the appliance stand-in and the HSM stand-in, with the job settings of
     /// examples/HostRun/data/syrera.settings.
     /// </summary>
-    public class SyreraHostRunTests : IDisposable
+    public partial class SyreraHostRunTests : IDisposable
     {
         private const string Syrera = "AlgoObsariaA71Syrera.ObsariaA71AlgoSyrera";
 
@@ -139,21 +139,33 @@ namespace Security.Tests
 
         /// <summary>
         /// Runs the Syrera driver on the test's chip (or the arguments' socket) with the settings of
-        /// syrera.settings, whose file names are made absolute, followed by the arguments; without
-        /// a --data argument the test's data goes at offset 640.
+        /// syrera.settings followed by the arguments, where NAME.settings stands for the settings of
+        /// that file of examples/HostRun/data (file names in them made absolute); without a --data
+        /// argument the test's data goes at offset 640.
         /// </summary>
         private int Run(out string output, params string[] args)
         {
-            var settings = File.ReadAllLines(Path.Combine(Root, "examples", "HostRun", "data", "syrera.settings"))
-                .Where(l => l.Trim().Length > 0 && !l.StartsWith("#"))
-                .Select(l => l.Replace("=examples/", "=" + Root + "/examples/"));
+            var writer = new StringWriter();
+            int result = new HostRunner(writer).Run(HostOptions.Parse(Args(args)));
+            output = writer.ToString();
+            return result;
+        }
+
+        private string[] Args(params string[] args)
+        {
+            var settings = Settings("syrera.settings");
+            args = args.SelectMany(a => a.EndsWith(".settings") ? Settings(a) : new[] { a }).ToArray();
             var socket = args.Contains("--no-chip") ? new string[0] : new[] { "--chip", _chip };
             args = args.Contains("--data") ? args : args.Concat(Data(640)).ToArray();
             File.WriteAllBytes(Path.Combine(_dir, "empty"), new byte[0]);
-            var writer = new StringWriter();
-            int result = new HostRunner(writer).Run(HostOptions.Parse(new[] { Syrera }.Concat(socket).Concat(settings).Concat(args).ToArray()));
-            output = writer.ToString();
-            return result;
+            return new[] { Syrera }.Concat(socket).Concat(settings).Concat(args).ToArray();
+        }
+
+        private static string[] Settings(string name)
+        {
+            return File.ReadAllLines(Path.Combine(Root, "examples", "HostRun", "data", name))
+                .Where(l => l.Trim().Length > 0 && !l.StartsWith("#"))
+                .Select(l => l.Replace("=examples/", "=" + Root + "/examples/")).ToArray();
         }
 
         private static string FindRoot()
