@@ -4,14 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.Utilities;
 
 namespace EmulatedChip
 {
@@ -36,10 +31,11 @@ namespace EmulatedChip
     /// whether it changes the persistent state, which decides both whether a transport-locked chip
     /// refuses it and whether the state file is written after it.
     /// </summary>
-    internal sealed class A71chApplet
+    internal sealed partial class A71chApplet
     {
         private const ushort SwOk = 0x9000;
         private const ushort SwWrongLength = 0x6700;
+        private const ushort SwSecurityStatus = 0x6982;
         private const ushort SwNotAllowed = 0x6985;
         private const ushort SwWrongData = 0x6A80;
         private const ushort SwWrongP1P2 = 0x6A86;
@@ -58,9 +54,6 @@ namespace EmulatedChip
         private const int SymmetricKeySize = 16;
         private const int DigestSize = 32;
 
-        /// <summary>Shortest DER signature the host accepts (r and s of 32 bytes each).</summary>
-        private const int MinSignatureSize = 70;
-
         /// <summary>No key-pair restriction: the high nibble of applet-info byte 2.</summary>
         private const byte NoRestriction = 0x0F;
 
@@ -73,6 +66,9 @@ namespace EmulatedChip
 
             /// <summary>Changes the persistent state; refused while transport-locked, saved after success.</summary>
             Write,
+
+            /// <summary>Changes the persistent state; served in every state, saved after success.</summary>
+            Unlock,
         }
 
         private sealed class Command
@@ -101,8 +97,10 @@ namespace EmulatedChip
             Register(0x80, 0x91, 0x01, Access.Read, a => Info(a, _state.UniqueId));
             Register(0x80, 0x91, 0x03, Access.Read, a => Info(a, AppletInfo()));
             Register(0x80, 0x91, 0x04, Access.Read, a => Info(a, CredentialMap()));
+            Register(0x80, 0x91, 0x05, Access.Read, GetChallenge);
             Register(0x80, 0x92, 0x01, Access.Write, LockPlainInjection);
             Register(0x80, 0x92, 0x02, Access.Write, LockModule);
+            Register(0x80, 0x92, 0x03, Access.Unlock, UnlockModule);
             Register(0x80, 0x93, 0xDD, Access.Write, DisableDebugMode);
             Register(0x80, 0x94, 0xEA, Access.Write, EraseModule);
             Register(0x80, 0x95, AnyP2, Access.Read, GetRandom);
@@ -115,12 +113,18 @@ namespace EmulatedChip
             Register(0x80, 0x22, AnyP2, Access.Write, SetPublicKey);
             Register(0x80, 0x23, AnyP2, Access.Write, a => Freeze(a, _state.PublicKeys));
             Register(0x80, 0x24, AnyP2, Access.Write, a => Erase(a, _state.PublicKeys));
-            Register(0x80, 0x32, 0x01, Access.Write, SetConfigKey);
+            Register(0x80, 0x32, 0x01, Access.Write, a => SetSecret(a, _state.ConfigKeys));
+            Register(0x80, 0x32, 0x02, Access.Write, SetWrappedConfigKey);
+            Register(0x80, 0x42, AnyP2, Access.Write, a => SetSecret(a, _state.SymmetricSecrets));
             Register(0x80, 0x44, AnyP2, Access.Write, a => Erase(a, _state.SymmetricSecrets));
+            Register(0x80, 0x47, AnyP2, Access.Read, Hmac);
             Register(0x80, 0x64, AnyP2, Access.Write, EraseCounter);
             Register(0x80, 0x71, AnyP2, Access.Read, GpRead);
             Register(0x80, 0x72, AnyP2, Access.Write, GpWrite);
             Register(0x80, 0x73, AnyP2, Access.Write, GpFreeze);
+            Register(0x80, 0xD8, 0x81, Access.Write, PutKey);
+            Register(0x80, 0x50, 0x01, Access.Read, InitializeUpdate);
+            Register(0x84, 0x82, 0x00, Access.Write, ExternalAuthenticate);
         }
 
         /// <summary>
@@ -147,7 +151,7 @@ namespace EmulatedChip
             }
 
             ApduReply reply = command.Run(apdu);
-            if (command.Access == Access.Write && reply.Sw == SwOk)
+            if (command.Access != Access.Read && reply.Sw == SwOk)
             {
                 _state.Save(_stateFile);
             }
@@ -320,7 +324,7 @@ namespace EmulatedChip
         #region Credential commands
 
         /// <summary>
-        /// 80 12 kp 00: generates a P-256 key pair in key pair kp.
+        /// 80 12 kp 00: generates a P-256 key pair in key pair kp; with data, injects the one given.
         /// </summary>
         private ApduReply GenerateKeyPair(Apdu apdu)
         {
@@ -332,7 +336,7 @@ namespace EmulatedChip
 
             if (apdu.Data.Length != 0)
             {
-                return Status(SwWrongLength);
+                return InjectKeyPair(apdu, slot);
             }
 
             if (slot.Locked)
@@ -340,12 +344,7 @@ namespace EmulatedChip
                 return Status(SwNotAllowed);
             }
 
-            var generator = new ECKeyPairGenerator();
-            generator.Init(new ECKeyGenerationParameters(_curve, _random));
-            var pair = generator.GenerateKeyPair();
-            byte[] privateKey = BigIntegers.AsUnsignedByteArray(PrivateKeySize, ((ECPrivateKeyParameters)pair.Private).D);
-            byte[] publicKey = ((ECPublicKeyParameters)pair.Public).Q.GetEncoded(false);
-            slot.Value = privateKey.Concat(publicKey).ToArray();
+            slot.Value = P256.GenerateKeyPair(_random);
             return Ok();
         }
 
@@ -396,19 +395,7 @@ namespace EmulatedChip
                 return Status(SwNotFound);
             }
 
-            var key = new ECPrivateKeyParameters(new BigInteger(1, slot.Value, 0, PrivateKeySize), _curve);
-            var signer = new ECDsaSigner();
-            signer.Init(true, new ParametersWithRandom(key, _random));
-            byte[] der;
-            do
-            {
-                // A short r or s gives a shorter encoding, which the host refuses; draw a new k.
-                BigInteger[] rs = signer.GenerateSignature(apdu.Data);
-                der = new DerSequence(new DerInteger(rs[0]), new DerInteger(rs[1])).GetEncoded();
-            }
-            while (der.Length < MinSignatureSize);
-
-            return Ok(der);
+            return Ok(P256.Sign(slot.Value.Take(PrivateKeySize).ToArray(), apdu.Data, _random));
         }
 
         /// <summary>
@@ -442,11 +429,12 @@ namespace EmulatedChip
         }
 
         /// <summary>
-        /// 80 32 ck 01 10 &lt;key&gt;: stores config key ck given in plain.
+        /// 80 32 ck 01 10 &lt;key&gt; or 80 42 ss P2 10 &lt;key&gt;: stores config key ck or
+        /// symmetric secret ss given in plain.
         /// </summary>
-        private ApduReply SetConfigKey(Apdu apdu)
+        private ApduReply SetSecret(Apdu apdu, CredentialSlot[] slots)
         {
-            CredentialSlot slot = apdu.P1 < _state.ConfigKeys.Length ? _state.ConfigKeys[apdu.P1] : null;
+            CredentialSlot slot = apdu.P1 < slots.Length ? slots[apdu.P1] : null;
             if (slot == null)
             {
                 return Status(SwWrongP1P2);

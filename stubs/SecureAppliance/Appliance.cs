@@ -114,7 +114,7 @@ namespace SecureAppliance
                 case "guardian-script-call":
                     return ScriptCall(dutId, flags, data);
                 default:
-                    throw new NotSupportedException(string.Format("Dut {0}: unknown Secure Appliance request '{1}'", dutId, command));
+                    return ProvideHostService(dutId, command, flags, data);
             }
         }
 

@@ -22,7 +22,8 @@ namespace SecureAppliance
     /// <item>program, args [serial hex, device public key X‖Y hex]: Cert (and Certificate0), a
     /// device certificate for that key with that serial number, in hexadecimal, and Certificate1
     /// for a product with TLS key pair 1.</item>
-    /// <item>verify, args [certificate hex]: Verified, true when the device CA issued it.</item>
+    /// <item>verify, args [certificate hex]: Verified, true when the device CA issued it; with three
+    /// arguments see ApplianceHostServices.</item>
     /// </list>
     /// </summary>
     public partial class Appliance
@@ -87,7 +88,8 @@ namespace SecureAppliance
                     kwargs = ScriptProgram(Hex.Decode(args[0]), Hex.Decode(args[1]));
                     break;
                 case "verify":
-                    kwargs = new JObject { ["Verified"] = Answer(() => VerifyCertificate(Hex.Decode(args[0])))[0] != 0 };
+                    bool verified = args.Length == 3 ? VerifyScript(args) : Answer(() => VerifyCertificate(Hex.Decode(args[0])))[0] != 0;
+                    kwargs = new JObject { ["Verified"] = verified };
                     break;
                 default:
                     throw new NotSupportedException(string.Format("Dut {0}: the Secure Appliance has no script '{1}'", dutId, script["script"]));

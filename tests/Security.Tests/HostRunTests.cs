@@ -106,7 +106,7 @@ namespace Security.Tests
         public void ValidationErrorsStopTheJobBeforeThePowerUp()
         {
             string output;
-            Assert.Equal(1, Run(out output, "AlgoObsariaA7.ObsariaA7Algo", "--chip", _chip));
+            Assert.Equal(1, Run(out output, "AlgoObsariaA7.ObsariaA7Algo", "--chip", Path.Combine(_dir, "a70.json")));
             Assert.Contains("Validation error: 36: Please define the 'Device State'.", output);
             Assert.DoesNotContain("Run: Power Up", output);
 
@@ -166,19 +166,15 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A socket that flips the last data byte of every GP write (A71CH 80 72, first block of an
-        /// A70 80 07), or of every command block that starts with the given APDU header, on its way
-        /// to the chip.
+        /// A socket that hands every call on to the chip; a test's socket changes what it needs.
         /// </summary>
-        internal class GpWriteCorrupter : IAlgoI2CApi
+        internal class SocketBetween : IAlgoI2CApi
         {
             private readonly IAlgoI2CApi _chip;
-            private readonly byte[] _header;
 
-            public GpWriteCorrupter(IAlgoI2CApi chip, params byte[] header)
+            public SocketBetween(IAlgoI2CApi chip)
             {
                 _chip = chip;
-                _header = header;
             }
 
             public I2CClock ClockSpeed { get => _chip.ClockSpeed; set => _chip.ClockSpeed = value; }
@@ -193,12 +189,33 @@ namespace Security.Tests
             public void VioPowerDown() => _chip.VioPowerDown();
             public void ResetCommandInterface() => _chip.ResetCommandInterface();
 
-            public I2CApiResponseFifo ReadFifoData(uint address, uint length, uint delay = 0, uint timeout = 0)
+            public virtual I2CApiResponseFifo ReadFifoData(uint address, uint length, uint delay = 0, uint timeout = 0)
             {
                 return _chip.ReadFifoData(address, length, delay, timeout);
             }
 
-            public I2CApiResponseFifo WriteFifoData(uint address, byte[] data, uint length = 0, uint delay = 0, uint timeout = 0)
+            public virtual I2CApiResponseFifo WriteFifoData(uint address, byte[] data, uint length = 0, uint delay = 0, uint timeout = 0)
+            {
+                return _chip.WriteFifoData(address, data, length, delay, timeout);
+            }
+        }
+
+        /// <summary>
+        /// A socket that flips the last data byte of every GP write (A71CH 80 72, first block of an
+        /// A70 80 07), or of every command block that starts with the given APDU header, on its way
+        /// to the chip.
+        /// </summary>
+        internal class GpWriteCorrupter : SocketBetween
+        {
+            private readonly byte[] _header;
+
+            public GpWriteCorrupter(IAlgoI2CApi chip, params byte[] header)
+                : base(chip)
+            {
+                _header = header;
+            }
+
+            public override I2CApiResponseFifo WriteFifoData(uint address, byte[] data, uint length = 0, uint delay = 0, uint timeout = 0)
             {
                 // [LEN][80 72 offH offL Lc data...] or [LEN][80 07 01 00 00 LH LL 1C 02 offH offL 11 82 NH NL data...]
                 bool gpWrite = length > 6 && _header.Length == 0 && data[1] == 0x80 && (data[2] == 0x72 || data[2] == 0x07);
@@ -207,7 +224,7 @@ namespace Security.Tests
                     data = (byte[])data.Clone();
                     data[length - 1] ^= 0x01;
                 }
-                return _chip.WriteFifoData(address, data, length, delay, timeout);
+                return base.WriteFifoData(address, data, length, delay, timeout);
             }
         }
 
