@@ -5,6 +5,7 @@ using AlgoI2C;
 using AlgoI2CPhy;
 using EmulatedChip;
 using HostRun;
+using Xunit;
 
 namespace Security.Tests
 {
@@ -39,6 +40,37 @@ namespace Security.Tests
         public void Dispose()
         {
             Directory.Delete(Dir, true);
+        }
+
+        /// <summary>
+        /// Data programming of the data file, then a read job that gives the same bytes back.
+        /// </summary>
+        protected void AssertAReadJobGivesTheDataBack()
+        {
+            string read = Path.Combine(Dir, "gp.read");
+            string output;
+
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + Gp));
+            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
+
+            byte[] data = File.ReadAllBytes(Gp);
+            Assert.Equal(data, File.ReadAllBytes(read).Take(data.Length));
+        }
+
+        /// <summary>
+        /// Validate with the default settings asks for the device state; the empty-socket test is
+        /// False with an A70 and True without a chip.
+        /// </summary>
+        protected void AssertValidateAsksForTheDeviceStateAndTheEmptySocketTestWorks()
+        {
+            string output;
+            Assert.Equal(1, Run(out output, "--chip", Chip));
+            Assert.Contains("Please define the 'Device State'.", output);
+
+            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "--empty-socket"));
+            Assert.Contains("Empty socket: False", output);
+            Assert.Equal(0, Run(out output, "--no-chip", Operate, "--empty-socket"));
+            Assert.Contains("Empty socket: True", output);
         }
 
         /// <summary>

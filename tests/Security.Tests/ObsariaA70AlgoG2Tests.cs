@@ -50,26 +50,13 @@ namespace Security.Tests
         [Fact]
         public void DataProgrammedIsReadBackByAReadJob()
         {
-            string read = Path.Combine(Dir, "gp.read");
-            string output;
-
-            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--data", "General Purpose=" + Gp));
-            Assert.Equal(0, Run(out output, "--chip", Chip, "JobProcessEnum=DataProgramming", "--put", "algo_read", "--data", "General Purpose=" + read));
-
-            Assert.Equal(File.ReadAllBytes(Gp), File.ReadAllBytes(read).Take(700));
+            AssertAReadJobGivesTheDataBack();
         }
 
         [Fact]
         public void ValidateAsksForTheDeviceStateAndTheEmptySocketTestTellsAnA70FromNoChip()
         {
-            string output;
-            Assert.Equal(1, Run(out output, "--chip", Chip));
-            Assert.Contains("Please define the 'Device State'.", output);
-
-            Assert.Equal(0, Run(out output, "--chip", Chip, Operate, "--empty-socket"));
-            Assert.Contains("Empty socket: False", output);
-            Assert.Equal(0, Run(out output, "--no-chip", Operate, "--empty-socket"));
-            Assert.Contains("Empty socket: True", output);
+            AssertValidateAsksForTheDeviceStateAndTheEmptySocketTestWorks();
         }
 
         [Fact]
