@@ -27,7 +27,7 @@ namespace HostRun
         /// not offer on the operations and memory regions that offer them as (security) settings. A certificate template
         /// or certificate setting names a file whose bytes become its value; a key setting names a
         /// PEM file (EC key) or a raw key file, which is put into the HSM, and the feature gets the
-        /// key's handle and the file's bytes.
+        /// key's handle and the file's bytes; the appliance gets an HSM user's certificate.
         /// </summary>
         private static void SetSecurityData(BasicI2CAlgo driver, HostOptions options, IEnumerable<KeyValuePair<string, string>> settings)
         {
@@ -71,12 +71,12 @@ namespace HostRun
 
                 foreach (var target in offering)
                 {
-                    SetSecurityValue(target.property, target.operation, setting.Value, hsm);
+                    SetSecurityValue(target.property, target.operation, setting.Value, hsm, driver.ChipDataProvider as Appliance);
                 }
             }
         }
 
-        private static void SetSecurityValue(PropertyInfo property, object operation, string value, SoftHsmCall hsm)
+        private static void SetSecurityValue(PropertyInfo property, object operation, string value, SoftHsmCall hsm, Appliance appliance)
         {
             object feature = property.GetValue(operation);
             var template = feature as CertificateTemplateSpecialFeature;
@@ -89,6 +89,11 @@ namespace HostRun
             else if (certificate != null)
             {
                 certificate.Value = File.ReadAllBytes(value);
+                if (appliance != null && certificate.User == SecurityDataUser.HsmUser)
+                {
+                    // The HSM user's certificate, the intermediate CA, goes on to the appliance.
+                    appliance.IntermediateCaCertificate = (byte[])certificate.Value;
+                }
             }
             else if (key != null)
             {

@@ -37,7 +37,9 @@ namespace SecureAppliance
     /// hex, signing-key name]: Verified true when the name is one of the product's signing keys
     /// ("Signing", "SigningK2Cert1", …) and the certificate is an ECDSA-SHA256 certificate issued by
     /// the device CA, valid now, for that P-256 public key, and signed by the device-CA key or by a
-    /// signing key the host's HSM holds for the job (<see cref="HostSigningKeys"/>).</item>
+    /// signing key the host's HSM holds for the job (<see cref="HostSigningKeys"/>); under the name
+    /// "IntermediateCaCertificate", issued and signed by the job's intermediate CA
+    /// (<see cref="IntermediateCaCertificate"/>) instead.</item>
     /// </list>
     /// </summary>
     public partial class Appliance
@@ -52,6 +54,18 @@ namespace SecureAppliance
         /// may sign device certificates besides the device-CA key; none when not set.
         /// </summary>
         public Func<IEnumerable<byte[]>> HostSigningKeys { get; set; }
+
+        /// <summary>
+        /// The signing-entry name under which "verify" checks a certificate against the job's
+        /// intermediate CA.
+        /// </summary>
+        public const string IntermediateCaName = "IntermediateCaCertificate";
+
+        /// <summary>
+        /// The job's intermediate CA certificate (DER), handed on by the host from the job's
+        /// security data; null when the job has none.
+        /// </summary>
+        public byte[] IntermediateCaCertificate { get; set; }
 
         private const int SerialRecordLength = 18;
         private const int AesKeyLength = 16;
@@ -130,28 +144,37 @@ namespace SecureAppliance
         /// <summary>
         /// The "verify" script with three arguments [certificate hex, public key X‖Y hex,
         /// signing-key name]: checks the certificate against the public key and the named signing
-        /// key.
+        /// key, or the intermediate CA.
         /// </summary>
         private bool VerifyScript(string[] args)
         {
-            byte[] publicKey = Hex.Decode(args[1]);
+            byte[] publicKey = new byte[] { 0x04 }.Concat(Hex.Decode(args[1])).ToArray();
             byte[] certificate = Hex.Decode(args[0]);
+            if (args[2] == IntermediateCaName)
+            {
+                return IntermediateCaCertificate != null && Answer(() =>
+                {
+                    X509Certificate ca = ReadCertificate(IntermediateCaCertificate, 0);
+                    return VerifyIssued(publicKey, certificate, ca.SubjectDN, new[] { (ECPublicKeyParameters)ca.GetPublicKey() });
+                })[0] == 1;
+            }
+
+            var signers = new[] { caPublicKey }.Concat((HostSigningKeys == null ? new byte[0][] : HostSigningKeys())
+                .Select(k => new ECPublicKeyParameters("EC", ProductSettings.Domain.Curve.DecodePoint(k), SecObjectIdentifiers.SecP256r1)));
             return args[2].StartsWith(SigningKeyName, StringComparison.Ordinal) &&
-                Answer(() => VerifyIssued(new byte[] { 0x04 }.Concat(publicKey).ToArray(), certificate))[0] == 1;
+                Answer(() => VerifyIssued(publicKey, certificate, caName, signers))[0] == 1;
         }
 
         /// <summary>
-        /// Checks a device certificate for the public key 04‖X‖Y, issued by the device CA and
-        /// signed by the device-CA key or a host signing key.
+        /// Checks a certificate for the public key 04‖X‖Y, issued by the CA named and signed by one
+        /// of the signers.
         /// </summary>
-        private bool VerifyIssued(byte[] publicKey, byte[] data)
+        private static bool VerifyIssued(byte[] publicKey, byte[] data, X509Name issuer, IEnumerable<ECPublicKeyParameters> signers)
         {
             X509Certificate certificate = ReadCertificate(data, 0);
-            var signers = new[] { caPublicKey }.Concat((HostSigningKeys == null ? new byte[0][] : HostSigningKeys())
-                .Select(k => new ECPublicKeyParameters("EC", ProductSettings.Domain.Curve.DecodePoint(k), SecObjectIdentifiers.SecP256r1)));
             return certificate != null
                 && certificate.SigAlgOid == EcdsaWithSha256
-                && certificate.IssuerDN.Equivalent(caName, true)
+                && certificate.IssuerDN.Equivalent(issuer, true)
                 && certificate.IsValidNow
                 && IsP256Key(certificate.SubjectPublicKeyInfo)
                 && certificate.SubjectPublicKeyInfo.PublicKey.GetBytes().SequenceEqual(publicKey)

@@ -130,7 +130,10 @@ namespace AlgoObsariaA7
                     int reservedAreaLength = 0;
                     // The reserved certificate length only matters when the device certificate is
                     // provisioned in job mode. Otherwise it stays 0 when the table is built.
-                    if (_parms.JobProcess == (int)A7000ProvisioningModeP2.E_PROVISIONING_MODE_JOB && _i2CA71chData.Features.ProvisionKeypair1AndDevcert == true)
+                    // The table lists the certificates in the job that writes them, which the
+                    // helper knows as job mode: the Program job of the driver.
+                    int certificateJob = _parms.JobProcess == ProductionJob.Program ? (int)A7000ProvisioningModeP2.E_PROVISIONING_MODE_JOB : _parms.JobProcess;
+                    if (certificateJob == (int)A7000ProvisioningModeP2.E_PROVISIONING_MODE_JOB && _i2CA71chData.Features.ProvisionKeypair1AndDevcert == true)
                     {
                         Byte deviceCertReservedAreaLengthProperty = _i2CA71chData.ObsariaA71ChProductProperties[(int)ObsariaA71ChProductPropertiesIndexP2.RESERVED_DEV_CERT_MEM_LENGTH];
 
@@ -161,7 +164,7 @@ namespace AlgoObsariaA7
                         // Contents receives the serialized table. Its length then fixes where the
                         // table starts, so the overlap check and the write must both use the same
                         // Contents.
-                        helper.SetGpStorageLookupTable(out Contents, _i2CA71chData.MemoryRangeEntries, objectTypeArray, reservedAreaLength, _i2CA71chData.CertificatesEntries, _parms.JobProcess, _i2CA71chData.Features.ProvisionKeypair1AndDevcert, _i2CA71chData.initialLookupTableNumEntries, (byte)_i2CA71chData.initialCertNumEntries, (byte)_i2CA71chData.initialDataNumEntries, _i2CA71chData.InitialLookupTable);
+                        helper.SetGpStorageLookupTable(out Contents, _i2CA71chData.MemoryRangeEntries, objectTypeArray, reservedAreaLength, _i2CA71chData.CertificatesEntries, certificateJob, _i2CA71chData.Features.ProvisionKeypair1AndDevcert, _i2CA71chData.initialLookupTableNumEntries, (byte)_i2CA71chData.initialCertNumEntries, (byte)_i2CA71chData.initialDataNumEntries, _i2CA71chData.InitialLookupTable);
 
                         // The first free byte below the table is passed in. Memory ranges or
                         // certificates reaching past it would be overwritten by the table or would

@@ -810,9 +810,11 @@ namespace AlgoObsariaA71Syrera
                 _i2CA71Data.LockKeyPair3 = LockK3;
                 _i2CA71Data.LockKeyPair4 = LockK4;
 
-                // The verify step reads which certificates are made and locked from the product properties.
+                // The verify and lookup-table steps read which certificates are made and locked, and the
+                // device certificate's lookup-table length, from the product properties.
                 byte[] certChoices = _i2CA71Data.ObsariaA71ChProductProperties;
                 certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.LOCK_CERTIFICATE] = Convert.ToByte(LockDevIdentCert);
+                certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.RESERVED_DEV_CERT_MEM_LENGTH] = (byte)LkpTblLenK1C1;
                 certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1] = Convert.ToByte(KeyPair2 && _i2CA71Data.KeyPair2Cert1Status);
                 certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1] = Convert.ToByte(KeyPair3 && _i2CA71Data.KeyPair3Cert1Status);
                 certChoices[(int)ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1] = Convert.ToByte(KeyPair4 && _i2CA71Data.KeyPair4Cert1Status);
