@@ -291,8 +291,8 @@ namespace AlgoObsariaA7
         }
 
         /// <summary>
-        /// Here the chunk count is ceil(length/32) with no alignment, so an unaligned offset can
-        /// leave out the last chunk touched. Example: offset 16, length 32 checks only chunk 0.
+        /// Here the chunk count includes the part of the first chunk before the offset, so every
+        /// chunk touched is checked. Example: offset 16, length 32 checks chunks 0 and 1.
         /// There is no bounds check, so an index out of range throws.
         /// </summary>
         public Boolean IsGpDataInitializedAndUnlocked(ushort offset, ushort length, byte[] credentialMap)
@@ -301,7 +301,7 @@ namespace AlgoObsariaA7
             byte offsetInMultipleOf32 = 0;
             int statusCodesInfoSize = Enum.GetNames(typeof(A71chCredentialStatusMap)).Length - (Convert.ToUInt16(A71chGeneralStorage.GP_STORAGE_SIZE) / Convert.ToUInt16(A71chGeneralStorage.GP_CHUNK_SIZE));
 
-            lengthInMultipleOf32 = Convert.ToByte(Math.Ceiling(length / 32.0));
+            lengthInMultipleOf32 = Convert.ToByte(Math.Ceiling((length + (offset % 32)) / 32.0));
             offsetInMultipleOf32 = Convert.ToByte(offset / Convert.ToUInt16(A71chGeneralStorage.GP_CHUNK_SIZE));
 
             for (int i = statusCodesInfoSize + offsetInMultipleOf32; i < (statusCodesInfoSize + offsetInMultipleOf32 + lengthInMultipleOf32); i++)
