@@ -260,9 +260,10 @@ namespace AlgoObsariaA7
             }
             else if (errorDetected != A71chApduErrorCodeP2.ERROR_OK)
             {
-                // For other jobs an error only throws when JobProcess is 0 or 255. Every other job
-                // value returns normally and leaves the error unreported to the caller.
-                if (_parms.JobProcess == 0 || _parms.JobProcess == 255)
+                // For other jobs an error throws when JobProcess is 0 or 255, or for a full unlock
+                // job. Every other job value returns normally and leaves the error unreported to
+                // the caller.
+                if (_parms.JobProcess == 0 || _parms.JobProcess == 255 || _parms.JobProcess == (int)eProcess.eFulllModuleUnlock)
                 {
                     throw new ViperException(ErrorCodes.RootCheckFail, "DUT:" + _parms.DutId + " " + System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name + " failed with error code " + errorDetected + " ");
                 }
