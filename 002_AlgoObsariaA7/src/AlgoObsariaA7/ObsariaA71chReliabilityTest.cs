@@ -193,8 +193,8 @@ namespace AlgoObsariaA7
                 }
                 else
                 {
-                    // Any other state value is skipped, and ret stays unknown, so INIT or RESTORE
-                    // then throws.
+                    // Any other state value is skipped, and ret stays unknown, so INIT, RESTORE
+                    // or TEST then throws.
                     goto L_EndA71ChReliabilityTest;
                 }
 
@@ -218,7 +218,8 @@ namespace AlgoObsariaA7
                             ret));
                 }
 
-                if ((ret != A71chApduErrorCode.ERROR_OK) && (_parms.JobProcess == (int)JobProcessType.RESTORE_DEVICE))
+                if ((ret != A71chApduErrorCode.ERROR_OK) &&
+                    ((_parms.JobProcess == (int)JobProcessType.RESTORE_DEVICE) || (_parms.JobProcess == (int)JobProcessType.TEST_DEVICE)))
                 {
                     throw new ViperException(ErrorCodes.DeviceThrewError, string.Format("Dut {0}: {1} failed with error code {2} ", _parms.DutId, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, ret));
                 }
