@@ -134,6 +134,7 @@ namespace Security.Tests
         [InlineData(33, 32, 71)]
         [InlineData(33, 33, 72)]
         [InlineData(31, 33, 70)]
+        [InlineData(31, 32, 69)]
         public void A70ExtractSignatureTurnsDerIntoRAndS(int rLength, int sLength, int derLength)
         {
             byte[] r = Integer(rLength, 0x21);

@@ -179,7 +179,7 @@ namespace AlgoObsariaA7
         #region A70ExtractSignature
 
         /// <summary>
-        /// Turns a DER ECDSA signature 30 L 02 Lr r 02 Ls s (70 to 72 bytes) into r||s, 32 bytes
+        /// Turns a DER ECDSA signature 30 L 02 Lr r 02 Ls s (up to 72 bytes) into r||s, 32 bytes
         /// each, with the A71CH decoder (ExtractSignature): a 33-byte integer loses its leading
         /// zero, a shorter one is left-padded with zeros.
         /// </summary>

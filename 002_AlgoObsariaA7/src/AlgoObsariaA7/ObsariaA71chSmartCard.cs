@@ -96,11 +96,12 @@ namespace AlgoObsariaA7
             // left-padded with zeros when shorter.
             byte shift = 0;
             UInt32 i;
-            // Input of 0x46 to 0x48 bytes is accepted, one extra byte for each value carrying a
-            // leading zero.
-            if ((dataBuf.Length < 0x46) || (dataBuf.Length > 0x48))
+            // Input of up to 0x48 bytes is accepted, one extra byte for each value carrying a
+            // leading zero and one byte less for each byte a short value lacks; the shortest
+            // encoding holds two one-byte values (0x08 bytes).
+            if ((dataBuf.Length < 0x08) || (dataBuf.Length > 0x48))
             {
-                throw new ViperException(ErrorCodes.InvalidResult, string.Format(" ExtractSignature Error, unexpected length ( 0x46 < x < 0x48 ) length = 0x{0:X2} ", dataBuf.Length));
+                throw new ViperException(ErrorCodes.InvalidResult, string.Format(" ExtractSignature Error, unexpected length ( 0x08 < x < 0x48 ) length = 0x{0:X2} ", dataBuf.Length));
             }
             Byte[] signature = new byte[64];
 
