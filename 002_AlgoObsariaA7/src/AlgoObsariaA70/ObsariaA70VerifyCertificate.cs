@@ -189,6 +189,13 @@ namespace AlgoObsariaA70
                     _i2CA7Data.ScriptDeviceContext = (UInt32)scriptContext;                     
                 }
 
+                // When certificate 1 is absent the certificate 0 call was the last call, so the
+                // context is reset here and the next device opens a new context.
+                if (!cert1Provisioned)
+                {
+                    _i2CA7Data.ScriptDeviceContext = 0xFFFF;
+                }
+
                 // A missing kwargs entry is reported as GuardianFail, whereas the same case for
                 // certificate 1 uses CertificateInvalid.
                 if (!result.TryGetValue("kwargs", out kw))
@@ -295,8 +302,8 @@ namespace AlgoObsariaA70
                     result = guardianRpcFormatter.FormatScriptResponse(scriptResponse);
 
                     // The context is reset to 0xFFFF straight after the last call, so that the
-                    // next device opens a new context. If certificate 1 is absent this line is
-                    // never reached, and the stored context is not reset.
+                    // next device opens a new context. If certificate 1 is absent the reset
+                    // happens after the certificate 0 call instead.
                     _i2CA7Data.ScriptDeviceContext = 0xFFFF;
 
                     // If this call fails, the context has already been reset.
