@@ -130,7 +130,7 @@ namespace AlgoObsariaA70
                         // bytes (65 − 1).
                         Array.Copy(sc1.RetData, 1, _i2CA7Data.DevicePublicKey, 0, sc1.RetData.Length - 1);
                         Array.Copy(_i2CA7Data.DevicePublicKey, _i2CA7Data.TlsPublicKey0,
-                            _i2CA7Data.DevicePublicKey.Length - 1);
+                            sc1.RetData.Length - 1);
                         if (_parms.IsDebug)
                             _obsariaSmartCard.WriteBufferToLogFile(
                                 string.Format(" **** Dut {0}: Read TLS Public Key 0 - Data: ", _parms.DutId),
