@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Security.Cryptography;
 using AlgoFoundation;
 using AlgoI2CPhy;
 using AlgoObsariaA7;
@@ -10,7 +11,7 @@ using ViperExceptions;
 namespace AlgoObsariaA70G2
 {
     /// <summary>
-    /// Final security step: it has the chip sign a random value that the chip itself produced, and
+    /// Final security step: it has the chip sign a random value that this side produced, and
     /// asks the appliance to check the signature against the certificate.
     /// </summary>
     public class ObsariaA70ChallengeChipG2 : IRun
@@ -66,8 +67,8 @@ namespace AlgoObsariaA70G2
             {
                 Logger.Info(" ********************************* Challenge The Chip ****************");
                 Logger.Info(" ------------------------------- Get a RND ---------------------------");
-                // The chip's own random output is used as the challenge. The data below reads 32
-                // bytes of it.
+                // The chip's own random output is read here; the challenge is produced locally.
+                // The data below reads 32 bytes of it.
                 var apdus = new byte[] { 0x80, 0x1A, 0x01, 0x00, 04, 0x1D, 02, 00, 32 };
                 _obsariaSmartCard.BlockWrite(apdus, 200);
                 var retValue = _obsariaSmartCard.A70BlockRead(200, false);
@@ -77,8 +78,10 @@ namespace AlgoObsariaA70G2
                 
                 Logger.Info(" --------------------------- Challenge The Chip ----------------------");
                 var apduChallenge = new byte[] { 0x80, 0x18, 0x01, 0x00, 37, 0x02,0x01, 00, 0x17, 32 };
-                // The random data from the first response is sent back to be signed.
-                _obsariaSmartCard.BlockWrite(apduChallenge, retValue.RetData, 200);
+                var challenge = new byte[32];
+                RandomNumberGenerator.Create().GetBytes(challenge);
+                // Locally generated random data is sent to be signed.
+                _obsariaSmartCard.BlockWrite(apduChallenge, challenge, 200);
                 var retValue2 = _obsariaSmartCard.A70BlockRead(200, false);
                 Logger.Info(
                     " **** Dut {0}: Get Signature to 32 Byte Challenge - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}",
@@ -99,11 +102,11 @@ namespace AlgoObsariaA70G2
                 // challenge bytes and 64 signature bytes, otherwise Array.Copy throws.
                 var dataToSend = new Byte[104 + _i2CA7Data.TempCertData.Length];
                 // Challenge Data Size Tag 0081 0200 
-                Array.Copy(BitConverter.GetBytes(retValue.RetData.Length), 0, dataToSend, 0, 2);
+                Array.Copy(BitConverter.GetBytes(challenge.Length), 0, dataToSend, 0, 2);
                 // Challenge Signature Size Tag 0082 0200
                 Array.Copy(BitConverter.GetBytes(sign.Length), 0, dataToSend, 2, 2);
                 // Challenge 32 Byte Data
-                Array.Copy(retValue.RetData, 0, dataToSend, 8, 32);
+                Array.Copy(challenge, 0, dataToSend, 8, 32);
                 // Challenge 64 Byte Signature
                 Array.Copy(sign, 0, dataToSend, 40, 64);
                 // Now append the certificate to the end
