@@ -3,6 +3,7 @@ using AlgoObsariaA7;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using ViperExceptions;
 using AlgoI2CPhy;
 using DataIO.Logger;
@@ -75,9 +76,9 @@ namespace AlgoObsariaA70G2
 				// FinalCertData is only set at the very end.
 				this._i2CA7Data.TempCertData = new byte[scReturn.RetData.Length];
 				Array.Copy(scReturn.RetData, 0, this._i2CA7Data.TempCertData, 0, scReturn.RetData.Length);
-				// object.Equals on two arrays compares references, not contents, so this is true
-				// only when both fields point to the same array instance.
-				if (this._parms.JobProcess == 2 && object.Equals(this._i2CA7Data.CertData, this._i2CA7Data.TempCertData))
+				// The arrays are compared by content, so this is true when the device certificate
+				// differs from the expected one.
+				if (this._parms.JobProcess == 2 && !this._i2CA7Data.CertData.SequenceEqual(this._i2CA7Data.TempCertData))
 				{
 					this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Get Ecc Public Key - Data: ", this._parms.DutId), this._i2CA7Data.TempCertData);
 					throw new ViperException(ErrorCodes.DataVerifyFailed, " Certificate from device is not a match ");
