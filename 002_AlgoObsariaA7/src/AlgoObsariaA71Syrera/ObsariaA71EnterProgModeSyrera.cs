@@ -417,6 +417,7 @@ namespace AlgoObsariaA71Syrera
             else if (obsariaRet != A71chApduErrorCodeP2.ERROR_OK)
             {
                 if (_parms.JobProcess == Defines.FTPM_JOB_PROCESS_FT_READ ||
+                    _parms.JobProcess == Defines.FTPM_JOB_PROCESS_MODULE_UNLOCK ||
                     _parms.JobProcess == Defines.FTPM_JOB_PROCESS_DECRYPT )
                 {
                     throw new ViperException(ErrorCodes.DeviceFailure,
