@@ -586,9 +586,18 @@ namespace AlgoObsariaA71Syrera
             /**************************************************
             *  Update certificate for signing purpose
             **************************************************/
-            byte[] updatedCert =
-                _i2CA71Data.PtrSyrera.HsmCall.UpdateCertificate((byte[])certTemplate.Value, null, null,
-                                                                  expandedPubKey, "", serialNo, "", "", "", "SHA256ECDSA");
+            byte[] updatedCert = null;
+            try
+            {
+                updatedCert =
+                    _i2CA71Data.PtrSyrera.HsmCall.UpdateCertificate((byte[])certTemplate.Value, null, null,
+                                                                      expandedPubKey, "", serialNo, "", "", "", "SHA256ECDSA");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"DUT{_parms.DutId}: Updating certificate in HSM failed with exception message {ex}.");
+                return A71ApduErrorCodeSyrera.ERROR_CERT_UPDATE_NULL;
+            }
             if ((null == updatedCert) || (0 == updatedCert.Length))
             {
                 Logger.Error($"DUT{_parms.DutId}: Updated certificat is NULL.");
@@ -625,7 +634,15 @@ namespace AlgoObsariaA71Syrera
             byte[] sign = null;
             // The TBS certificate bytes are signed with ECDSA over SHA-256. The algorithm given to
             // UpdateCertificate must agree with this, or the certificate will not verify.
-            sign = _i2CA71Data.PtrSyrera.HsmCall.Sign("CKM_ECDSA_SHA256", signKeyHandle, updatedCert);
+            try
+            {
+                sign = _i2CA71Data.PtrSyrera.HsmCall.Sign("CKM_ECDSA_SHA256", signKeyHandle, updatedCert);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"DUT{_parms.DutId}: Signing certificate in HSM failed with exception message {ex}.");
+                return A71ApduErrorCodeSyrera.ERROR_SIGN_SIGNATURE_NULL;
+            }
 
             if ((null == sign) || (0 == sign.Length))
             {
@@ -636,7 +653,16 @@ namespace AlgoObsariaA71Syrera
             /**************************************************
             *  Merge Certificate Signature
             **************************************************/
-            byte[] mergedCert = _i2CA71Data.PtrSyrera.HsmCall.MergeCertificateSignature(updatedCert, sign, "1.2.840.10045.4.3.2");
+            byte[] mergedCert = null;
+            try
+            {
+                mergedCert = _i2CA71Data.PtrSyrera.HsmCall.MergeCertificateSignature(updatedCert, sign, "1.2.840.10045.4.3.2");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"DUT{_parms.DutId}: Merging certificate signature in HSM failed with exception message {ex}.");
+                return A71ApduErrorCodeSyrera.ERROR_SIGN_MERGESIGN_NULL;
+            }
 
             if ((null == mergedCert) || (0 == mergedCert.Length))
             {
