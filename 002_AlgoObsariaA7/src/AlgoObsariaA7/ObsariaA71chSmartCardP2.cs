@@ -106,12 +106,13 @@ namespace AlgoObsariaA7
 
             //r, s where r and s are 32 bytes so total length should be 70 or 71
 
-            if (dataBuf.Length < 70 || dataBuf.Length > 72)
+            if (dataBuf.Length < 8 || dataBuf.Length > 72)
             {
-                // Lengths 70 to 72 are accepted; on failure the returned array is still 64 bytes
-                // of zeros, so callers must check the return value.
+                // Lengths up to 72 are accepted, shorter ones for an r or s of fewer than 32
+                // bytes (two one-byte values give 8); on failure the returned array is still 64
+                // bytes of zeros, so callers must check the return value.
                 Logger.Error(
-                    " DUT{0}:  ExtractSignature Error, unexpected length ( 0x46 < x < 0x48 ) length = 0x{1:X2} ",
+                    " DUT{0}:  ExtractSignature Error, unexpected length ( 0x08 < x < 0x48 ) length = 0x{1:X2} ",
                     dutId, dataBuf.Length);
                 success = false;
             }
