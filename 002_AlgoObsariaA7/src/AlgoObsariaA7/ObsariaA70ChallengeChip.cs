@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
@@ -8,8 +9,8 @@ using AlgoI2CPhy;
 namespace AlgoObsariaA7
 {
     /// <summary>
-    /// Asks the chip to sign a random challenge of its own, then has the host verify that signature
-    /// before the chip is accepted.
+    /// Asks the chip to sign a random challenge, its own random bytes mixed with the host's, then
+    /// has the host verify that signature before the chip is accepted.
     /// </summary>
     public class ObsariaA70ChallengeChip : IRun
     {
@@ -57,8 +58,8 @@ namespace AlgoObsariaA7
                 Logger.Info(" ********************************* Challenge The Chip ****************");
 
                 Logger.Info(" ------------------------------- Get a RND ---------------------------");
-                // This requests 32 random bytes from the chip, and these bytes become the
-                // challenge signed in the next step.
+                // This requests 32 random bytes from the chip, and these bytes, mixed with the
+                // host's, become the challenge signed in the next step.
                 byte[] RndBytes = new byte[9] {0x80, // Global instruction CLA
                                                0x1A, // Get a RND
                                                0x01, // Response: Smart Card - 0x01, I2C - 0x04, does not work with 0x02
@@ -72,6 +73,14 @@ namespace AlgoObsariaA7
                 ScReturn sw = _obsariaSmartCard.A70BlockRead( 200, false );
                 Logger.Info(" **** Dut {0}: Get Random Data - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", _parms.DutId,
                                                                                                               sw.Tag, sw.Length, sw.Sw1, sw.Sw2);
+                // Host-side random bytes are mixed in, so the challenge does not depend only on
+                // the chip's own generator.
+                byte[] local = new byte[sw.RetData.Length];
+                RandomNumberGenerator.Create().GetBytes(local);
+                for (int n = 0; n < local.Length; n++)
+                {
+                    sw.RetData[n] ^= local[n];
+                }
 
                 Logger.Info(" --------------------------- Challenge The Chip ----------------------");
                 byte[] ChallengeBytes = new byte[10] {0x80, // Global instruction CLA - I2C
@@ -85,8 +94,8 @@ namespace AlgoObsariaA7
                                                       0x17, // Tag: Get Host Crypto Context Data Object
                                                       0x20 }; // Context
 
-                // The random bytes from the chip are appended after the challenge header, so the
-                // chip signs data it generated itself.
+                // The mixed random bytes are appended after the challenge header, so the chip
+                // signs data it did not choose alone.
                 _obsariaSmartCard.BlockWrite(ChallengeBytes, sw.RetData, 200);
                 ScReturn sigSw = _obsariaSmartCard.A70BlockRead( 200, false );
                 Logger.Info(" **** Dut {0}: Get Signature to 32 Byte Challenge - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", _parms.DutId,
