@@ -373,5 +373,5 @@ namespace AlgoObsariaA7
             }
             return hexString.ToString();
         }
-    }                                   // end - public class ObsariaA71Data
+    }                                   // end - public class ObsariaA71DataP2
 }                                       // end - namespace AlgoObsariaA7
