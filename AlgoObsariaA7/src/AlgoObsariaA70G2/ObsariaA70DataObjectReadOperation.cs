@@ -38,7 +38,7 @@ namespace AlgoObsariaA70G2
 			// Same command layout as the verify step, but the length bytes come from
 			// NumberOfSlices rather than slice.Length; with SliceSize 1 the count of slices is the
 			// byte count.
-			byte[] array = new byte[]
+			byte[] readCommand = new byte[]
 			{
 				128,
 				12,
@@ -56,12 +56,12 @@ namespace AlgoObsariaA70G2
 				0,
 				0
 			};
-			array[9] = this._obsariaSmartCard.SecondByte(dataSlice.SliceOffset);
-			array[10] = this._obsariaSmartCard.LowByte(dataSlice.SliceOffset);
-			array[13] = this._obsariaSmartCard.SecondByte(dataSlice.NumberOfSlices);
-			array[14] = this._obsariaSmartCard.LowByte(dataSlice.NumberOfSlices);
-			this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Read GP CMD: ", this._parms.DutId), array);
-			this._obsariaSmartCard.BlockWrite(array, 200u);
+			readCommand[9] = this._obsariaSmartCard.SecondByte(dataSlice.SliceOffset);
+			readCommand[10] = this._obsariaSmartCard.LowByte(dataSlice.SliceOffset);
+			readCommand[13] = this._obsariaSmartCard.SecondByte(dataSlice.NumberOfSlices);
+			readCommand[14] = this._obsariaSmartCard.LowByte(dataSlice.NumberOfSlices);
+			this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Read GP CMD: ", this._parms.DutId), readCommand);
+			this._obsariaSmartCard.BlockWrite(readCommand, 200u);
 			ScReturn scReturn = this._obsariaSmartCard.A70BlockReadMoreData(200u);
 			ObsariaA70DataObjectReadOperation.Logger.Info(" **** Dut {0}: Read EEPROM Data - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", new object[]
 			{

@@ -35,7 +35,7 @@ namespace AlgoObsariaA70G2
                 , this._parms.DutId, slice.NumberOfSlices, slice.SliceOffset, slice.Data.Length, this._dataObjNumber.DataObjNumber);
 			// Read command template; bytes 9-10 take the big-endian offset and 13-14 the length,
 			// so offsets and lengths above 0xFFFF cannot be expressed here.
-			byte[] array = new byte[]
+			byte[] readCommand = new byte[]
 			{
 				128,
 				12,
@@ -53,11 +53,11 @@ namespace AlgoObsariaA70G2
 				0,
 				0
 			};
-			array[9] = this._obsariaSmartCard.SecondByte(slice.SliceOffset);
-			array[10] = this._obsariaSmartCard.LowByte(slice.SliceOffset);
-			array[13] = this._obsariaSmartCard.SecondByte(slice.Length);
-			array[14] = this._obsariaSmartCard.LowByte(slice.Length);
-			this._obsariaSmartCard.BlockWrite(array, 200u);
+			readCommand[9] = this._obsariaSmartCard.SecondByte(slice.SliceOffset);
+			readCommand[10] = this._obsariaSmartCard.LowByte(slice.SliceOffset);
+			readCommand[13] = this._obsariaSmartCard.SecondByte(slice.Length);
+			readCommand[14] = this._obsariaSmartCard.LowByte(slice.Length);
+			this._obsariaSmartCard.BlockWrite(readCommand, 200u);
 			ScReturn scReturn = this._obsariaSmartCard.A70BlockReadMoreData(200u);
 			// Only status 0x90 0x00 counts as success; any other status word aborts the verify
 			// before the data is compared.
@@ -71,14 +71,14 @@ namespace AlgoObsariaA70G2
 			}
 			// Copies just slice.Length bytes, so a Data buffer larger than the slice does not
 			// cause a false mismatch.
-			byte[] array2 = new byte[slice.Length];
-			Array.Copy(slice.Data, 0L, array2, 0L, slice.Length);
+			byte[] expectedData = new byte[slice.Length];
+			Array.Copy(slice.Data, 0L, expectedData, 0L, slice.Length);
 			// SequenceEqual also compares lengths, so a reply that is shorter or longer than the
 			// slice fails the check even when the shared prefix matches.
-			if (!array2.SequenceEqual(scReturn.RetData))
+			if (!expectedData.SequenceEqual(scReturn.RetData))
 			{
 				this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Device Data: ", this._parms.DutId), scReturn.RetData);
-				this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Exp.   Data: ", this._parms.DutId), array2);
+				this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Exp.   Data: ", this._parms.DutId), expectedData);
 				throw new ViperException(ErrorCodes.DataVerifyFailed, " Data in EEPROM does not match the expected value. ");
 			}
 			// The format string uses {0} twice and never {2}, so the offset appears in both places

@@ -71,9 +71,9 @@ namespace AlgoObsariaA70G2
 			// the reply has more than four bytes, and only in debug mode.
 			if (this._parms.IsDebug && i2CApiResponse.ResponseData.Length > 4)
 			{
-				byte[] array = new byte[i2CApiResponse.ResponseData.Length - 2];
-				Array.Copy(i2CApiResponse.ResponseData, 2, array, 0, i2CApiResponse.ResponseData.Length - 2);
-				this._obsariaSmartCard.ExtractDeviceInfoToLogFile(array);
+				byte[] deviceInfo = new byte[i2CApiResponse.ResponseData.Length - 2];
+				Array.Copy(i2CApiResponse.ResponseData, 2, deviceInfo, 0, i2CApiResponse.ResponseData.Length - 2);
+				this._obsariaSmartCard.ExtractDeviceInfoToLogFile(deviceInfo);
 			}
 			if (i2CApiResponse.Fail)
 			{

@@ -63,20 +63,20 @@ namespace AlgoObsariaA70G2
 			if ((this._parms.JobProcess == 2 || this._parms.JobProcess == 3) && !this._i2CA7Data.Script9Initialized)
 			{
 				SentriXScriptRpcFormatter sentriXScriptRpcFormatter = new SentriXScriptRpcFormatter();
-				byte[] array = sentriXScriptRpcFormatter.FormatScriptCallArgs("get_properties", null);
-				Console.WriteLine("jsonByteArray: {0}", BitConverter.ToString(array));
-				string text = sentriXScriptRpcFormatter.FormatScriptCallFlags(false, false, false, 65535u);
-				Console.WriteLine("scriptFlags: {0}", text);
-				this._i2CA7Data.ScriptProductProperties = this._i2CA7Data.Ref.InvokeProvideChipData(this._parms.DutId, "guardian-script-call", text, array);
+				byte[] scriptArgsBytes = sentriXScriptRpcFormatter.FormatScriptCallArgs("get_properties", null);
+				Console.WriteLine("jsonByteArray: {0}", BitConverter.ToString(scriptArgsBytes));
+				string scriptFlags = sentriXScriptRpcFormatter.FormatScriptCallFlags(false, false, false, 65535u);
+				Console.WriteLine("scriptFlags: {0}", scriptFlags);
+				this._i2CA7Data.ScriptProductProperties = this._i2CA7Data.Ref.InvokeProvideChipData(this._parms.DutId, "guardian-script-call", scriptFlags, scriptArgsBytes);
 				if (this._i2CA7Data.ScriptProductProperties == null)
 				{
 					// A null reply from the appliance stops the job here, before any parsing.
 					throw new ViperException(ErrorCodes.DataWriteFailed, string.Format("Dut {0}: Failed reading Product Properties ", this._parms.DutId));
 				}
-				object obj;
-				// A missing kwargs entry is only logged; obj then stays null, and the cast and
+				object kwargs;
+				// A missing kwargs entry is only logged; kwargs then stays null, and the cast and
 				// enumeration below throw a NullReferenceException.
-				if (!sentriXScriptRpcFormatter.FormatScriptResponse(this._i2CA7Data.ScriptProductProperties).TryGetValue("kwargs", out obj))
+				if (!sentriXScriptRpcFormatter.FormatScriptResponse(this._i2CA7Data.ScriptProductProperties).TryGetValue("kwargs", out kwargs))
 				{
 					Console.WriteLine(" kwargs does not exist. Error! ");
 				}
@@ -84,23 +84,23 @@ namespace AlgoObsariaA70G2
 				{
 					Console.WriteLine(" kwargs exist. ");
 				}
-				Dictionary<string, object> dictionary = (Dictionary<string, object>)obj;
-				foreach (string text2 in dictionary.Keys)
+				Dictionary<string, object> properties = (Dictionary<string, object>)kwargs;
+				foreach (string key in properties.Keys)
 				{
-					Console.WriteLine(" Key = {0} ", text2);
-					object obj2;
-					switch (text2)
+					Console.WriteLine(" Key = {0} ", key);
+					object propertyValue;
+					switch (key)
 					{
 					case "Signing":
-						if (dictionary.TryGetValue(text2, out obj2))
+						if (properties.TryGetValue(key, out propertyValue))
 						{
-							if ((string)obj2 != null)
+							if ((string)propertyValue != null)
 							{
-								byte[] array5 = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)obj2, false);
-								this._obsariaSmartCard.WriteBufferToLogFile("Signing: ", array5);
+								byte[] signingKey = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)propertyValue, false);
+								this._obsariaSmartCard.WriteBufferToLogFile("Signing: ", signingKey);
 								// Exactly 64 bytes are copied, so a decoded key shorter than 64
 								// bytes throws, and any bytes past 64 are ignored.
-								Array.Copy(array5, 0, this._i2CA7Data.OemSigKey, 0, 64);
+								Array.Copy(signingKey, 0, this._i2CA7Data.OemSigKey, 0, 64);
 							}
 							else
 							{
@@ -116,13 +116,13 @@ namespace AlgoObsariaA70G2
 						}
 						break;
 					case "RootCAKeyA":
-						if (dictionary.TryGetValue(text2, out obj2))
+						if (properties.TryGetValue(key, out propertyValue))
 						{
-							if ((string)obj2 != null)
+							if ((string)propertyValue != null)
 							{
-								byte[] array4 = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)obj2, false);
-								this._obsariaSmartCard.WriteBufferToLogFile("RootCAKeyA: ", array4);
-								Array.Copy(array4, 0, this._i2CA7Data.RootCaKeyA, 0, 64);
+								byte[] rootCaKeyA = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)propertyValue, false);
+								this._obsariaSmartCard.WriteBufferToLogFile("RootCAKeyA: ", rootCaKeyA);
+								Array.Copy(rootCaKeyA, 0, this._i2CA7Data.RootCaKeyA, 0, 64);
 							}
 							else
 							{
@@ -136,13 +136,13 @@ namespace AlgoObsariaA70G2
 						}
 						break;
 					case "RootCAKeyB":
-						if (dictionary.TryGetValue(text2, out obj2))
+						if (properties.TryGetValue(key, out propertyValue))
 						{
-							if ((string)obj2 != null)
+							if ((string)propertyValue != null)
 							{
-								byte[] array3 = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)obj2, false);
-								this._obsariaSmartCard.WriteBufferToLogFile("RootCAKeyB: ", array3);
-								Array.Copy(array3, 0, this._i2CA7Data.RootCaKeyB, 0, 64);
+								byte[] rootCaKeyB = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)propertyValue, false);
+								this._obsariaSmartCard.WriteBufferToLogFile("RootCAKeyB: ", rootCaKeyB);
+								Array.Copy(rootCaKeyB, 0, this._i2CA7Data.RootCaKeyB, 0, 64);
 								// Only a non-null RootCAKeyB sets the initialized flag; in every
 								// other case the key buffer is cleared just below.
 								this._i2CA7Data.RootCaKeyBInitialized = true;
@@ -163,13 +163,13 @@ namespace AlgoObsariaA70G2
 						}
 						break;
 					case "AdminKey":
-						if (dictionary.TryGetValue(text2, out obj2))
+						if (properties.TryGetValue(key, out propertyValue))
 						{
-							if ((string)obj2 != null)
+							if ((string)propertyValue != null)
 							{
-								byte[] array2 = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)obj2, false);
-								this._obsariaSmartCard.WriteBufferToLogFile("AdminKey: ", array2);
-								Array.Copy(array2, 0, this._i2CA7Data.AdminKey, 0, 64);
+								byte[] adminKey = sentriXScriptRpcFormatter.ConvertHexStringToByteArray((string)propertyValue, false);
+								this._obsariaSmartCard.WriteBufferToLogFile("AdminKey: ", adminKey);
+								Array.Copy(adminKey, 0, this._i2CA7Data.AdminKey, 0, 64);
 							}
 							else
 							{

@@ -63,7 +63,7 @@ namespace AlgoObsariaA70G2
 				{
 					ObsariaA70SwitchOperationalStateG2.Logger.Info(" -------- Change state to 'Operational' ------------------------------", new object[0]);
 					// State-change command with no data field; it is sent only on this branch.
-					byte[] array = new byte[]
+					byte[] operateStateCommand = new byte[]
 					{
 						128,
 						2,
@@ -71,7 +71,7 @@ namespace AlgoObsariaA70G2
 						0,
 						0
 					};
-					this._obsariaSmartCard.BlockWrite(array, 200u);
+					this._obsariaSmartCard.BlockWrite(operateStateCommand, 200u);
 					ScReturn scReturn = this._obsariaSmartCard.A70BlockRead(200u, false);
 					ObsariaA70SwitchOperationalStateG2.Logger.Info(" **** Dut {0}: Change device state - SW1:0x{1:X2} - SW2:0x{2:X2}", new object[]
 					{

@@ -56,7 +56,7 @@ namespace AlgoObsariaA70G2
 			if (this._parms.JobProcess == 2 || this._parms.JobProcess == 3)
 			{
 				ObsariaA70VerifyCertificateG2.Logger.Info(" -------- Verify X.509 Certificate  ----------------------------------", new object[0]);
-				byte[] array = new byte[]
+				byte[] certReadRequest = new byte[]
 				{
 					128,
 					10,
@@ -70,7 +70,7 @@ namespace AlgoObsariaA70G2
 					0
 				};
 				// Unlike the other commands, this one is written with a zero timeout argument.
-				this._obsariaSmartCard.BlockWrite(array, 0u);
+				this._obsariaSmartCard.BlockWrite(certReadRequest, 0u);
 				ScReturn scReturn = this._obsariaSmartCard.A70BlockReadMoreData(200u);
 				// The certificate is kept in TempCertData until the appliance accepts it;
 				// FinalCertData is only set at the very end.
@@ -83,19 +83,19 @@ namespace AlgoObsariaA70G2
 					this._obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Get Ecc Public Key - Data: ", this._parms.DutId), this._i2CA7Data.TempCertData);
 					throw new ViperException(ErrorCodes.DataVerifyFailed, " Certificate from device is not a match ");
 				}
-				object[] array2 = new object[1];
+				object[] scriptArgs = new object[1];
 				SentriXScriptRpcFormatter sentriXScriptRpcFormatter = new SentriXScriptRpcFormatter();
 				Console.WriteLine(" Adding Serial Number from file ");
-				array2[0] = sentriXScriptRpcFormatter.ConvertByteArrayToHexString(this._i2CA7Data.TempCertData);
-				Console.WriteLine("TempCertData: {0}", array2[0]);
-				byte[] array3 = sentriXScriptRpcFormatter.FormatScriptCallArgs("verify", array2);
-				string text = sentriXScriptRpcFormatter.FormatScriptCallFlags(false, true, false, this._i2CA7Data.ScriptDeviceContext);
-				Console.WriteLine("scriptFlags: {0}", text);
-				byte[] array4 = this._i2CA7Data.Ref.InvokeProvideChipData(this._parms.DutId, "guardian-script-call", text, array3);
-				object obj;
+				scriptArgs[0] = sentriXScriptRpcFormatter.ConvertByteArrayToHexString(this._i2CA7Data.TempCertData);
+				Console.WriteLine("TempCertData: {0}", scriptArgs[0]);
+				byte[] scriptArgsBytes = sentriXScriptRpcFormatter.FormatScriptCallArgs("verify", scriptArgs);
+				string scriptFlags = sentriXScriptRpcFormatter.FormatScriptCallFlags(false, true, false, this._i2CA7Data.ScriptDeviceContext);
+				Console.WriteLine("scriptFlags: {0}", scriptFlags);
+				byte[] scriptResponse = this._i2CA7Data.Ref.InvokeProvideChipData(this._parms.DutId, "guardian-script-call", scriptFlags, scriptArgsBytes);
+				object kwargs;
 				// A missing kwargs entry is only logged; the cast that follows then throws a
 				// NullReferenceException.
-				if (!sentriXScriptRpcFormatter.FormatScriptResponse(array4).TryGetValue("kwargs", out obj))
+				if (!sentriXScriptRpcFormatter.FormatScriptResponse(scriptResponse).TryGetValue("kwargs", out kwargs))
 				{
 					Console.WriteLine(" kwargs does not exist. Error! ");
 				}
@@ -105,20 +105,20 @@ namespace AlgoObsariaA70G2
 				}
 				// Starts at zero, so a reply without a Verified key is treated as a failed
 				// verification.
-				byte[] array5 = new byte[1];
-				Dictionary<string, object> dictionary = (Dictionary<string, object>)obj;
-				foreach (string text2 in dictionary.Keys)
+				byte[] scriptVerify = new byte[1];
+				Dictionary<string, object> scriptOutputs = (Dictionary<string, object>)kwargs;
+				foreach (string key in scriptOutputs.Keys)
 				{
-					Console.WriteLine("Script 1 Key = {0} ", text2);
-					if (text2 == "Verified")
+					Console.WriteLine("Script 1 Key = {0} ", key);
+					if (key == "Verified")
 					{
-						object obj2;
-						if (dictionary.TryGetValue(text2, out obj2))
+						object verified;
+						if (scriptOutputs.TryGetValue(key, out verified))
 						{
 							// This cast throws if Verified is not a boolean.
-							bool flag = (bool)obj2;
-							Console.WriteLine(" Verified:{0} ", flag);
-							array5[0] = Convert.ToByte(flag);
+							bool verifiedStatus = (bool)verified;
+							Console.WriteLine(" Verified:{0} ", verifiedStatus);
+							scriptVerify[0] = Convert.ToByte(verifiedStatus);
 						}
 						else
 						{
@@ -126,7 +126,7 @@ namespace AlgoObsariaA70G2
 						}
 					}
 				}
-				if (array5[0] == 0)
+				if (scriptVerify[0] == 0)
 				{
 					throw new ViperException(ErrorCodes.DataVerifyFailed, " Certificate from device was failed by the Secure Appliance.");
 				}

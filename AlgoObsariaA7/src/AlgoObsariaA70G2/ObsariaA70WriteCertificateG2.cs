@@ -151,16 +151,16 @@ namespace AlgoObsariaA70G2
                     certificate = null;
 
                 Dictionary<string, object>
-                    dictionary = (Dictionary<string, object>)all_outputs;
+                    scriptOutputs = (Dictionary<string, object>)all_outputs;
 
                 //Get device cert 
-                foreach (string key in dictionary.Keys)
+                foreach (string key in scriptOutputs.Keys)
                 {
                     Console.WriteLine("Script 1 Key = {0} ", key);
 
                     if (key == "Cert")
                     {
-                        if (dictionary.TryGetValue(key, out object certificateValue))
+                        if (scriptOutputs.TryGetValue(key, out object certificateValue))
                         {
                             certificate =
                                 sentriXScriptRpcFormatter.ConvertHexStringToByteArray(
@@ -477,16 +477,16 @@ namespace AlgoObsariaA70G2
                 // Process the script return
                 byte[] scriptVerify = new byte[1];
                 Dictionary<string, object>
-                    dictionary = (Dictionary<string, object>)all_outputs;
+                    scriptOutputs = (Dictionary<string, object>)all_outputs;
 
                 //Process the verify 
-                foreach (string key in dictionary.Keys)
+                foreach (string key in scriptOutputs.Keys)
                 {
                     Console.WriteLine("Script 1 Key = {0} ", key);
 
                     if (key == "Verified")
                     {
-                        if (dictionary.TryGetValue(key, out object verified))
+                        if (scriptOutputs.TryGetValue(key, out object verified))
                         {
                             // This cast assumes the script returns a real boolean; any other type
                             // throws InvalidCastException.
