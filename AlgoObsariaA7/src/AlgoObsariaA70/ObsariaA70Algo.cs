@@ -284,7 +284,7 @@ namespace AlgoObsariaA70
             // DeviceState 0 is UndefinedState; it is only an error when a secure job
             // (program-and-verify or verify-only) is chosen, since data-only jobs never change
             // state.
-            if (Convert.ToInt32(DeviceStateSelection) == 0)
+            if (Convert.ToInt32(DeviceStateSelection) == Convert.ToInt32(DeviceState.UndefinedState))
             {
                 if (Convert.ToInt32(JobProcessEnum) == Convert.ToInt32(JobProgVerifyProcessA70.SecureProgramAndVerify) ||
                     Convert.ToInt32(JobProcessEnum) == Convert.ToInt32(JobProgVerifyProcessA70.SecureVerifyOnly))
@@ -325,9 +325,9 @@ namespace AlgoObsariaA70
         public override string CollectDeviceInfo()
         {
             // The certificate bytes fall back to a one-byte array so the JSON always has a value;
-            // the tlsCert fields carry these certificate bytes despite the local names.
-            var devicePublicKey0 = ObsariaA7Data.FinalCert0Data ?? new byte[1];
-            var devicePublicKey1 = ObsariaA7Data.FinalCert1Data ?? new byte[1];
+            // the tlsCert fields carry these certificate bytes.
+            var finalCert0 = ObsariaA7Data.FinalCert0Data ?? new byte[1];
+            var finalCert1 = ObsariaA7Data.FinalCert1Data ?? new byte[1];
             // UniqueId is passed without a null fallback, unlike the other fields, so it must be
             // set (by ObsariaA70GetUniqueId) before this report is built.
             var deviceId = new { devUniqueId = ObsariaA7Data.ConvertByteToString(ObsariaA7Data.UniqueId).Trim() };
@@ -340,8 +340,8 @@ namespace AlgoObsariaA70
                 devPubKey = ObsariaA7Data.ConvertByteToString(ObsariaA7Data.DevicePublicKey ?? new byte[1]),
                 tlsPublicKey0 = ObsariaA7Data.ConvertByteToString(ObsariaA7Data.TlsPublicKey0 ?? new byte[1]),
                 tlsPublicKey1 = ObsariaA7Data.ConvertByteToString(ObsariaA7Data.TlsPublicKey1 ?? new byte[1]),
-                tlsCert0 = ObsariaA7Data.ConvertByteToString(devicePublicKey0),
-                tlsCert1 = ObsariaA7Data.ConvertByteToString(devicePublicKey1)
+                tlsCert0 = ObsariaA7Data.ConvertByteToString(finalCert0),
+                tlsCert1 = ObsariaA7Data.ConvertByteToString(finalCert1)
             };
 
             // msgType 2 with payload and deviceKeysCerts is the shape of the report; changing key

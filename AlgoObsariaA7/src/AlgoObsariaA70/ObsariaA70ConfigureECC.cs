@@ -99,8 +99,8 @@ namespace AlgoObsariaA70
 			    (_parms.JobProcess == Convert.ToInt32(ObsariaA70Algo.JobProgVerifyProcessA70.SecureVerifyOnly)))
 			{
 				Logger.Info(" -------------------------------Read TLS Public Key 0---------------------------------------------");
-				byte[] cmdSwitchCert0 = { 0x80, 0x08, 0x01, 0x00, 0x06, 0x01, 0x01, 0x01, 0x02, 0x01, 0x00 };
-				_obsariaSmartCard.BlockWrite(cmdSwitchCert0, 0);
+				byte[] cmdReadTlsPublicKey0 = { 0x80, 0x08, 0x01, 0x00, 0x06, 0x01, 0x01, 0x01, 0x02, 0x01, 0x00 };
+				_obsariaSmartCard.BlockWrite(cmdReadTlsPublicKey0, 0);
 				sc = _obsariaSmartCard.A70BlockRead(200);
 				if (_parms.IsDebug)
 				{

@@ -67,13 +67,13 @@ namespace AlgoObsariaA70
             {
                 Logger.Info(
                     " ---------------------- Read CPLC for Unique ID---------------------------");
-                byte[] sCmd2 = {0x00, 0xA4, 0x04, 0x00, 0x08, 0xA0, 0x00, 0x00, 0x00, 0x03, 0x00, 0x00, 0x00, 0x00};
+                byte[] selectCmd = {0x00, 0xA4, 0x04, 0x00, 0x08, 0xA0, 0x00, 0x00, 0x00, 0x03, 0x00, 0x00, 0x00, 0x00};
                 // The first command must come before the read command. Its response is read and
                 // discarded, and only the second response is used.
-                _obsariaSmartCard.BlockWrite(sCmd2, 200u);
+                _obsariaSmartCard.BlockWrite(selectCmd, 200u);
                 _obsariaSmartCard.A70BlockRead(200u, false);
-                byte[] sCmd3 = {0x80, 0xCA, 0x9F, 0x7F, 0x00};
-                _obsariaSmartCard.BlockWrite(sCmd3, 200u);
+                byte[] getCplcCmd = {0x80, 0xCA, 0x9F, 0x7F, 0x00};
+                _obsariaSmartCard.BlockWrite(getCplcCmd, 200u);
                 var ret = _obsariaSmartCard.A70BlockRead(200u, false);
                 // UniqueId layout: byte 0 is 1, bytes 1-4 come from RetData[1..4], bytes 5-16 from
                 // RetData[11..22], bytes 17-18 from RetData[29..30], and byte 19 is 0. This needs

@@ -75,10 +75,10 @@ namespace AlgoObsariaA70
                 if (_state == ObsariaA70Algo.DeviceState.OperateState)
                 {
                     Logger.Info(" -------- Switch to Operate State ------------------------------");
-                    byte[] sCmd2 = {0x80, 0x02, 0x02, 0x00, 0x00};
+                    byte[] cmdSwitchOperate = {0x80, 0x02, 0x02, 0x00, 0x00};
                     // The response must be read right after the write, because its status words
                     // decide success.
-                    _obsariaSmartCard.BlockWrite(sCmd2, 200u);
+                    _obsariaSmartCard.BlockWrite(cmdSwitchOperate, 200u);
                     var ret = _obsariaSmartCard.A70BlockRead(200u, false);
 
                     if (_parms.IsDebug)

@@ -79,8 +79,8 @@ namespace AlgoObsariaA70
                // single block read.
                ScReturn retVal = _obsariaSmartCard.A70BlockReadMoreData(200);
 
-                byte[] temp0 = new byte[retVal.RetData.Length];
-                Array.Copy(retVal.RetData, 0, temp0, 0, retVal.RetData.Length);
+                byte[] deviceCert0 = new byte[retVal.RetData.Length];
+                Array.Copy(retVal.RetData, 0, deviceCert0, 0, retVal.RetData.Length);
 
 
                 Logger.Info(" -------- Read Certificate 1 ----------------------------------");                
@@ -103,8 +103,8 @@ namespace AlgoObsariaA70
                 // it, and the read happens before cert1Provisioned is decided.
                 _obsariaSmartCard.BlockWrite(certTxBuffer1, 0);
                 ScReturn retVal1 = _obsariaSmartCard.A70BlockReadMoreData(200);
-                byte[] temp1 = new byte[retVal1.RetData.Length];
-                Array.Copy(retVal1.RetData, 0, temp1, 0, retVal1.RetData.Length);
+                byte[] deviceCert1 = new byte[retVal1.RetData.Length];
+                Array.Copy(retVal1.RetData, 0, deviceCert1, 0, retVal1.RetData.Length);
                 bool cert1Provisioned = false;
 
                 // Certificate 1 counts as provisioned only when the job data holds more than 64
@@ -123,14 +123,14 @@ namespace AlgoObsariaA70
                 // appliance decides whether the certificate is valid.
                 if (_parms.JobProcess == System.Convert.ToInt32(ObsariaA70Algo.JobProgVerifyProcessA70.SecureProgramAndVerify))
                 {
-                    ret = _i2CA7Data.Cert0Data.SequenceEqual(temp0);
+                    ret = _i2CA7Data.Cert0Data.SequenceEqual(deviceCert0);
                     if (!ret)
                     {
                         // Output data only when during developement and testing
                         if (_parms.IsDebug)
                         {
                             _obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Certificate 0: ",
-                                _parms.DutId), temp0);
+                                _parms.DutId), deviceCert0);
                         }
                         throw new ViperException(ErrorCodes.CertificateInvalid,
                             " Certificate 0 from device is not a match ");
@@ -141,7 +141,7 @@ namespace AlgoObsariaA70
                 SentriXScriptRpcFormatter guardianRpcFormatter = new SentriXScriptRpcFormatter();
                 // Convert byte[] to string and add to variable list
                 if (_parms.IsDebug) Console.WriteLine(" Adding Temp Cert 0 data arg ");
-                myTokenObject[0] = guardianRpcFormatter.ConvertByteArrayToHexString(temp0);
+                myTokenObject[0] = guardianRpcFormatter.ConvertByteArrayToHexString(deviceCert0);
 
                 // Setup script call paramater 
                 // Note: the verify script takes a variable list as argument,
@@ -209,27 +209,27 @@ namespace AlgoObsariaA70
                 // 0 = error and 1 = valid
                 byte[] ver = new byte[1];
                 // typecast the result list item into a dictionary which is enumerable.
-                var z = (Dictionary<string, object>)kw;
+                var kwDict = (Dictionary<string, object>)kw;
 
                 // find the 'values' from the dictionary if it exists.
                 // all other index values can be ignored as they are not 'values', rather
                 // flags indicating the return status of the 'kw' values.
                 // note: The index key for Verified should be present and have the
                 // result of the script call as a Boolean value.
-                foreach (string c in z.Keys)
+                foreach (string key in kwDict.Keys)
                 {
-                    if (_parms.IsDebug) Console.WriteLine("Verify script response index key = {0} ", c);
-                    if (c == "Verified")
+                    if (_parms.IsDebug) Console.WriteLine("Verify script response index key = {0} ", key);
+                    if (key == "Verified")
                         //--- returns Verified: True
                     {
                         object value;
-                        if (z.TryGetValue(c, out value))
+                        if (kwDict.TryGetValue(key, out value))
                         {
                             // The unboxing cast assumes the value is a bool, and any other type
                             // will throw.
-                            bool x = (bool)value;
-                            if (_parms.IsDebug) Console.WriteLine(" Certificate 0 'Verified':{0} ", x);
-                            ver[0] = Convert.ToByte(x);
+                            bool verified = (bool)value;
+                            if (_parms.IsDebug) Console.WriteLine(" Certificate 0 'Verified':{0} ", verified);
+                            ver[0] = Convert.ToByte(verified);
                         }
                         else
                         {
@@ -245,10 +245,10 @@ namespace AlgoObsariaA70
                 }
 
                 // Save off Cert0 data read off the device as it will be returned in test results xml file
-                _i2CA7Data.FinalCert0Data = new byte[temp0.Length];
+                _i2CA7Data.FinalCert0Data = new byte[deviceCert0.Length];
                 // The bytes saved are those read from the chip, not the job's Cert0Data, and they
                 // are saved only after the appliance has verified them.
-                Array.Copy(temp0, 0, _i2CA7Data.FinalCert0Data, 0, _i2CA7Data.FinalCert0Data.Length);
+                Array.Copy(deviceCert0, 0, _i2CA7Data.FinalCert0Data, 0, _i2CA7Data.FinalCert0Data.Length);
 
                 Logger.Info(" Dut {0}: Certificate 0 Verification Succeeded ", _parms.DutId);
 
@@ -262,14 +262,14 @@ namespace AlgoObsariaA70
 
                     if (_parms.JobProcess == System.Convert.ToInt32(ObsariaA70Algo.JobProgVerifyProcessA70.SecureProgramAndVerify))
                     {
-                        ret = _i2CA7Data.Cert1Data.SequenceEqual(temp1);
+                        ret = _i2CA7Data.Cert1Data.SequenceEqual(deviceCert1);
                         if (!ret)
                         {
                             // Output data only when during developement and testing
                             if (_parms.IsDebug)
                             {
                                 _obsariaSmartCard.WriteBufferToLogFile(string.Format(" **** Dut {0}: Certificate 1: ",
-                                    _parms.DutId), temp1);
+                                    _parms.DutId), deviceCert1);
                             }
                             throw new ViperException(ErrorCodes.CertificateInvalid,
                                 " Certificate 1 from device is not a match ");
@@ -282,7 +282,7 @@ namespace AlgoObsariaA70
                     // Convert byte[] to string and add to variable list
                     if (_parms.IsDebug)
                         Console.WriteLine(" Adding Temp Cert 1 data arg ");
-                    myTokenObject[0] = guardianRpcFormatter.ConvertByteArrayToHexString(temp1);
+                    myTokenObject[0] = guardianRpcFormatter.ConvertByteArrayToHexString(deviceCert1);
 
                     // Setup script call paramater 
                     // Note: the verify script takes a variable list as argument,
@@ -318,25 +318,25 @@ namespace AlgoObsariaA70
                     // 0 = error and 1 = valid
                     ver = new byte[1];
                     // typecast the result list item into a dictionary which is enumerable.
-                    z = (Dictionary<string, object>)kw;
+                    kwDict = (Dictionary<string, object>)kw;
 
                     // find the 'values' from the dictionary if it exists.
                     // all other index values can be ignored as they are not 'values', rather
                     // flags indicating the return status of the 'kw' values.
                     // note: The index key for Verified should be present and have the
                     // result of the script call as a Boolean value.
-                    foreach (string c in z.Keys)
+                    foreach (string key in kwDict.Keys)
                     {
-                        if (_parms.IsDebug) Console.WriteLine("Verify script response index key = {0} ", c);
+                        if (_parms.IsDebug) Console.WriteLine("Verify script response index key = {0} ", key);
                         
-                        if (c == "Verified")        //--- returns Verified: True
+                        if (key == "Verified")        //--- returns Verified: True
                         {
                             object value;
-                            if (z.TryGetValue(c, out value))
+                            if (kwDict.TryGetValue(key, out value))
                             {
-                                bool x = (bool)value;
-                                if (_parms.IsDebug) Console.WriteLine(" Certificate 1 'Verified':{0} ", x);
-                                ver[0] = Convert.ToByte(x);
+                                bool verified = (bool)value;
+                                if (_parms.IsDebug) Console.WriteLine(" Certificate 1 'Verified':{0} ", verified);
+                                ver[0] = Convert.ToByte(verified);
                             }
                             else
                             {
@@ -355,8 +355,8 @@ namespace AlgoObsariaA70
                     }
 
                     // Save off Cert1 data read off the device as it will be returned in test results xml file
-                    _i2CA7Data.FinalCert1Data = new byte[temp1.Length];
-                    Array.Copy(temp1, 0, _i2CA7Data.FinalCert1Data, 0, _i2CA7Data.FinalCert1Data.Length);
+                    _i2CA7Data.FinalCert1Data = new byte[deviceCert1.Length];
+                    Array.Copy(deviceCert1, 0, _i2CA7Data.FinalCert1Data, 0, _i2CA7Data.FinalCert1Data.Length);
 
                     Logger.Info(" **** Dut {0}: Certificate 1 Verification Succeeded", _parms.DutId);
                 }

@@ -148,14 +148,14 @@ namespace AlgoObsariaA70
 
                 if (useCtx)
                 {
-                    object tmp;
-                    if (!responseArgs.TryGetValue("context", out tmp))
+                    object scriptContext;
+                    if (!responseArgs.TryGetValue("context", out scriptContext))
                     {
                         throw new ViperException(ErrorCodes.FailParameterValidation, " No context returned from Security Appliance ");//No context returned from Security Appliance
                     }
                     // This cast assumes the formatter boxes the context as UInt32. Any other boxed
                     // type throws InvalidCastException rather than ViperException.
-                    _i2CA7Data.ScriptDeviceContext = (UInt32) tmp;
+                    _i2CA7Data.ScriptDeviceContext = (UInt32) scriptContext;
                 }
 
                 object kwargs;

@@ -216,14 +216,13 @@ namespace AlgoObsariaA70
 
                 _obsariaSmartCard.BlockWrite(writeAdminKeyCmd, _i2CA7Data.AdminKey, 0x0); // Write Admin Key
 
-                // This variable holds the status of the Admin key write, whatever its name
-                // suggests.
-                ScReturn generateSecretKeyB1Status = _obsariaSmartCard.A70BlockRead(200, false);
-                if (_parms.IsDebug) Logger.Info(" **** Dut {0}: Write Admin Public Key - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", _parms.DutId, generateSecretKeyB1Status.Tag, generateSecretKeyB1Status.Length, generateSecretKeyB1Status.Sw1, generateSecretKeyB1Status.Sw2);
+                // This variable holds the status of the Admin key write.
+                ScReturn statusAdminKey = _obsariaSmartCard.A70BlockRead(200, false);
+                if (_parms.IsDebug) Logger.Info(" **** Dut {0}: Write Admin Public Key - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", _parms.DutId, statusAdminKey.Tag, statusAdminKey.Length, statusAdminKey.Sw1, statusAdminKey.Sw2);
 
-                if (generateSecretKeyB1Status.Sw1 != 0x90 || generateSecretKeyB1Status.Sw2 != 0x00)
+                if (statusAdminKey.Sw1 != 0x90 || statusAdminKey.Sw2 != 0x00)
                 {
-                    throw new ViperException(ErrorCodes.FailParameterValidation, $" Failed to Write Admin Public Key - Status: {generateSecretKeyB1Status.Sw1:X2}-{generateSecretKeyB1Status.Sw2:X2} "); 
+                    throw new ViperException(ErrorCodes.FailParameterValidation, $" Failed to Write Admin Public Key - Status: {statusAdminKey.Sw1:X2}-{statusAdminKey.Sw2:X2} "); 
                 }
                 Logger.Info(" **** Dut {0}: Write Admin Public Key - Succeeded", _parms.DutId);
             }

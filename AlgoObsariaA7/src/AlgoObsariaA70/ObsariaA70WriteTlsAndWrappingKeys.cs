@@ -102,7 +102,7 @@ namespace AlgoObsariaA70
                     // Command header byte 0x80, then instruction, P1, P2, and Lc = 0x06, which
                     // counts the six bytes that follow it (01 01 01 02 01 00). If a byte is added
                     // or removed after Lc, Lc must change with it.
-                    byte[] readData = new byte[]
+                    byte[] readPublicKey0Cmd = new byte[]
                     {
                         0x80, 0x08, 0x01, 0x00, 0x06, 0x01, 0x01,
                         0x01, 0x02,
@@ -110,7 +110,7 @@ namespace AlgoObsariaA70
                     };
                     // Each exchange is a single write followed by a single read. The response must
                     // be read before the next command is sent.
-                    _obsariaSmartCard.BlockWrite(readData);
+                    _obsariaSmartCard.BlockWrite(readPublicKey0Cmd);
                     // 200 is passed as the read argument for every exchange in this step.
                     // Responses are checked only through the returned status words and data.
                     ScReturn sc1 = _obsariaSmartCard.A70BlockRead(200);
@@ -177,14 +177,14 @@ namespace AlgoObsariaA70
                     // 00 04 len 04) plus the 64 key bytes. The inner length is 64 + 1 = 65 because
                     // the trailing 0x04 is sent in front of the key, so the chip receives the
                     // 65-byte prefixed form.
-                    byte[] readKeyPair = new byte[]
+                    byte[] writePublicKey0Cmd = new byte[]
                     {
                         0x80, 0x03, 0x01, 0x00, (byte) (tkData0.Length + 9), 0x01, 0x01, 0x01,
                         0x02, 0x01, 0x00, 0x04, (byte)(tkData0.Length+1), 0x04
                     };
                     // The header and the key are passed separately, and the key is sent after the
                     // header.
-                    _obsariaSmartCard.BlockWrite(readKeyPair, tkData0);
+                    _obsariaSmartCard.BlockWrite(writePublicKey0Cmd, tkData0);
                     ScReturn sc1 = _obsariaSmartCard.A70BlockRead(200);
                     if (_parms.IsDebug)
                         Logger.Info(
@@ -225,12 +225,12 @@ namespace AlgoObsariaA70
                     // Lc = 32 + 5 = 37 (0x25). It counts the five bytes after Lc (02 01 00 03 len)
                     // plus the 32 key bytes. The byte after 0x02 0x01 is 0x00 for pair 0 and 0x01
                     // for pair 1.
-                    byte[] readKeyPair1 = new byte[]
+                    byte[] writePrivateKey0Cmd = new byte[]
                     {
                         0x80, 0x03, 0x02, 0x00, (byte) (_i2CA7Data.TlsPrivateKey0.Length + 5), 0x02, 0x01, 0x00,
                         0x03,               (byte) _i2CA7Data.TlsPrivateKey0.Length
                     };
-                    _obsariaSmartCard.BlockWrite(readKeyPair1, _i2CA7Data.TlsPrivateKey0);
+                    _obsariaSmartCard.BlockWrite(writePrivateKey0Cmd, _i2CA7Data.TlsPrivateKey0);
                     ScReturn sc2 = _obsariaSmartCard.A70BlockRead(200);
                     if (_parms.IsDebug)
                         Logger.Info(
@@ -277,13 +277,13 @@ namespace AlgoObsariaA70
 
                     // Identical layout to pair 0 apart from the byte before 0x04, which is 0x01
                     // here instead of 0x00. Lc is again 64 + 9 = 73.
-                    byte[] readKeyPair2 = new byte[]
+                    byte[] writePublicKey1Cmd = new byte[]
                     {
                         0x80, 0x03, 0x01, 0x00, (byte) (tkData1.Length + 9), 0x01, 0x01, 0x01,
                         0x02, 0x01, 0x01, 0x04, (byte)(tkData1.Length+1), 0x04
                     };
 
-                    _obsariaSmartCard.BlockWrite(readKeyPair2, tkData1);
+                    _obsariaSmartCard.BlockWrite(writePublicKey1Cmd, tkData1);
                     ScReturn sc1 = _obsariaSmartCard.A70BlockRead(200);
                     if (_parms.IsDebug)
                         Logger.Info(
@@ -318,13 +318,13 @@ namespace AlgoObsariaA70
 
                     // Lc = 32 + 5 = 37, with 0x01 in the slot position, matching the public key 1
                     // write.
-                    byte[] readKeyPair3 = new byte[]
+                    byte[] writePrivateKey1Cmd = new byte[]
                     {
                         0x80, 0x03, 0x02, 0x00, (byte) (_i2CA7Data.TlsPrivateKey1.Length + 5), 0x02, 0x01, 0x01,
                         0x03,               (byte) _i2CA7Data.TlsPrivateKey1.Length
                     };
 
-                    _obsariaSmartCard.BlockWrite(readKeyPair3, _i2CA7Data.TlsPrivateKey1);
+                    _obsariaSmartCard.BlockWrite(writePrivateKey1Cmd, _i2CA7Data.TlsPrivateKey1);
                     ScReturn sc2 = _obsariaSmartCard.A70BlockRead(200);
                     if (_parms.IsDebug)
                         Logger.Info(
@@ -353,11 +353,11 @@ namespace AlgoObsariaA70
                         " -------------------------------Read Wrapping Key---------------------------------------------");
 
                     // Lc = 0x03 counts the three bytes that follow it (16 01 01).
-                    byte[] readData = new byte[]
+                    byte[] readWrapKeyCmd = new byte[]
                     {
                         0x80, 0x0B, 0X02, 0x00, 0x03, 0x16, 0x01, 0x01
                     };
-                    _obsariaSmartCard.BlockWrite(readData);
+                    _obsariaSmartCard.BlockWrite(readWrapKeyCmd);
                     ScReturn scCmdWrapRead = _obsariaSmartCard.A70BlockRead(200);
 
                     if (_parms.IsDebug)
@@ -395,12 +395,12 @@ namespace AlgoObsariaA70
 
                     // Lc = 16 + 5 = 21 (0x15). It counts the five bytes after Lc (16 01 01 0c len)
                     // plus the 16 key bytes.
-                    byte[] readWrapKey = new byte[]
+                    byte[] writeWrapKeyCmd = new byte[]
                     {
                         0x80, 0x06, 0x02, 0x00, (byte) (_i2CA7Data.WrappingKey.Length + 5), 0x16, 0x01, 0x01,
                         0x0c,               (byte) _i2CA7Data.WrappingKey.Length
                     };
-                    _obsariaSmartCard.BlockWrite(readWrapKey, _i2CA7Data.WrappingKey);
+                    _obsariaSmartCard.BlockWrite(writeWrapKeyCmd, _i2CA7Data.WrappingKey);
                     ScReturn sc1 = _obsariaSmartCard.A70BlockRead(200);
 
                     if (_parms.IsDebug)

@@ -653,7 +653,7 @@ namespace AlgoObsariaA70
 
             // The sum is computed as int, so a large offset plus length cannot wrap a UInt16 and
             // slip past the check. Example: 4000 + 200 = 4200 is rejected.
-            if (offset + length > 4096)
+            if (offset + length > (UInt16)A71chGeneralStorageP2.GP_STORAGE_SIZE)
             {
                 err = A70ApduErrorCode.ERROR_INVALID_PARAMETER;
                 Logger.Error("DUT{0}: SetGpDataCommand - Boundary limit check failed, offset {1}, length {2}", dutId, offset, length);
@@ -662,19 +662,19 @@ namespace AlgoObsariaA70
             if (A70ApduErrorCode.ERROR_OK == err)
             {
                 // Send corresponpding APDU command
-                ObsariaA70CommandStructure getSetGpDataCommand = new ObsariaA70CommandStructure();
-                getSetGpDataCommand.CLA = 0x80;
-                getSetGpDataCommand.INS = 0x72; // Use 0x72 to ensure J2A080 can handle the fragment size of 249 bytes, This would not be an issue if IoT module is based on J2A071 with ObsariaJCOP31v2.4.1_v05.03.01 or higher SDK.
-                getSetGpDataCommand.P1 = (byte)(offset >> 8); //Address[15-8] of ObsariaA71chGeneralStorageP1
-                getSetGpDataCommand.P2 = (byte)offset; // Address[7-0] of ObsariaA71chGeneralStorageP2
+                ObsariaA70CommandStructure setGpDataCommand = new ObsariaA70CommandStructure();
+                setGpDataCommand.CLA = 0x80;
+                setGpDataCommand.INS = 0x72; // Use 0x72 to ensure J2A080 can handle the fragment size of 249 bytes, This would not be an issue if IoT module is based on J2A071 with ObsariaJCOP31v2.4.1_v05.03.01 or higher SDK.
+                setGpDataCommand.P1 = (byte)(offset >> 8); //Address[15-8] of ObsariaA71chGeneralStorageP1
+                setGpDataCommand.P2 = (byte)offset; // Address[7-0] of ObsariaA71chGeneralStorageP2
                 // Lc only needs to be non-zero so that the data is serialised. The fragment sender
                 // rebuilds the real Lc for each fragment.
-                getSetGpDataCommand.Lc = 0x01;
-                getSetGpDataCommand.Data = new byte[length];
+                setGpDataCommand.Lc = 0x01;
+                setGpDataCommand.Data = new byte[length];
                 // inputData must hold at least length bytes, otherwise Array.Copy throws.
-                Array.Copy(inputData, 0, getSetGpDataCommand.Data, 0, length);
+                Array.Copy(inputData, 0, setGpDataCommand.Data, 0, length);
 
-                err = SendSetGpDataApduCommand(getSetGpDataCommand, dutId,MethodBase.GetCurrentMethod().Name);
+                err = SendSetGpDataApduCommand(setGpDataCommand, dutId,MethodBase.GetCurrentMethod().Name);
 
                 if (A70ApduErrorCode.ERROR_OK != err)
                 {
@@ -692,25 +692,25 @@ namespace AlgoObsariaA70
             outputGpData = new byte[length];
             // Same 4096-byte limit as for writing. outputGpData keeps its zeroed buffer when the
             // check fails.
-            if (offset + length > 4096)
+            if (offset + length > (UInt16)A71chGeneralStorageP2.GP_STORAGE_SIZE)
             {
                 err = A70ApduErrorCode.ERROR_INVALID_PARAMETER;
                 Logger.Error("DUT{0}: GetGpDataCommand - Boundary limit check failed, offset {1}, length {2}", dutId, offset, length);
             }
             else
             {
-                ObsariaA70CommandStructure getRndDataCommand = new ObsariaA70CommandStructure();
-                getRndDataCommand.CLA = 0x80;
-                getRndDataCommand.INS = 0x71; // Use 0x71 to ensure J2A080 can handle the fragment size of 249 bytes, This would not be an issue if IoT module is based on J2A071 with ObsariaJCOP31v2.4.1_v05.03.01 or higher SDK.
-                getRndDataCommand.P1 = (byte)(offset >> 8);  //Address[15-8] of GP storage
-                getRndDataCommand.P2 = (byte)offset;  //Address[7-0] of GP storage
-                getRndDataCommand.Lc = 0x02;
+                ObsariaA70CommandStructure getGpDataCommand = new ObsariaA70CommandStructure();
+                getGpDataCommand.CLA = 0x80;
+                getGpDataCommand.INS = 0x71; // Use 0x71 to ensure J2A080 can handle the fragment size of 249 bytes, This would not be an issue if IoT module is based on J2A071 with ObsariaJCOP31v2.4.1_v05.03.01 or higher SDK.
+                getGpDataCommand.P1 = (byte)(offset >> 8);  //Address[15-8] of GP storage
+                getGpDataCommand.P2 = (byte)offset;  //Address[7-0] of GP storage
+                getGpDataCommand.Lc = 0x02;
 
                 // These two bytes only satisfy the serialiser. The read sender builds its own
                 // length field for each fragment.
-                getRndDataCommand.Data = new byte[2];
+                getGpDataCommand.Data = new byte[2];
 
-                err = SendGetGpDataApduCommand(getRndDataCommand, out outputGpData, length, dutId,MethodBase.GetCurrentMethod().Name);
+                err = SendGetGpDataApduCommand(getGpDataCommand, out outputGpData, length, dutId,MethodBase.GetCurrentMethod().Name);
                 
                 if (A70ApduErrorCode.ERROR_OK != err)
                 {
@@ -1306,8 +1306,8 @@ namespace AlgoObsariaA70
                 Array.Clear(keyCheckValue, 0, 16);
 
                 // create the setKey command (SCP03 at the moment), including key type, length, keyvalue...
-                byte[] setKeyAtrBuff;
-                setKeyAtrBuff = GetBytesFromStructure(tripleKeySetKeyCommand[0]);
+                byte[] setKeyEncBuff;
+                setKeyEncBuff = GetBytesFromStructure(tripleKeySetKeyCommand[0]);
                 byte[] setKeyMacBuff;
                 setKeyMacBuff = GetBytesFromStructure(tripleKeySetKeyCommand[1]);
                 byte[] setKeyDekBuff;
@@ -1322,9 +1322,9 @@ namespace AlgoObsariaA70
                 command.Lc = 70; // = 23 * 3 (triple key) + 1
                 command.Data = new byte[command.Lc];
                 command.Data[0] = 0x21;
-                Array.Copy(setKeyAtrBuff, 0, command.Data, 1, setKeyAtrBuff.Length);
-                Array.Copy(setKeyMacBuff, 0, command.Data, 1 + setKeyAtrBuff.Length, setKeyMacBuff.Length);
-                Array.Copy(setKeyDekBuff, 0, command.Data, 1 + setKeyAtrBuff.Length + setKeyMacBuff.Length, setKeyDekBuff.Length);
+                Array.Copy(setKeyEncBuff, 0, command.Data, 1, setKeyEncBuff.Length);
+                Array.Copy(setKeyMacBuff, 0, command.Data, 1 + setKeyEncBuff.Length, setKeyMacBuff.Length);
+                Array.Copy(setKeyDekBuff, 0, command.Data, 1 + setKeyEncBuff.Length + setKeyMacBuff.Length, setKeyDekBuff.Length);
 
                 bool RESPONSE_DATA_EXPECTED = false;
                 err = SendApduCommand(command, RESPONSE_DATA_EXPECTED, out responseData, dutId, MethodBase.GetCurrentMethod().Name, true);
@@ -1405,10 +1405,10 @@ namespace AlgoObsariaA70
                 // Calculate C-MAC
                 // Apdu and C-MAC are contiguous (MAC is included as data).  In order to calculate C-MAC, both structures need to be combined to be an input buffer
                 byte[] inputBuff = new byte[13 + macChainingValue.Length];
-                byte[] temp;
-                temp = GetBytesFromStructure(extAuthApdu);
+                byte[] extAuthApduBytes;
+                extAuthApduBytes = GetBytesFromStructure(extAuthApdu);
                 Array.Copy(macChainingValue, inputBuff, macChainingValue.Length);
-                Array.Copy(temp, 0, inputBuff, macChainingValue.Length, 13);
+                Array.Copy(extAuthApduBytes, 0, inputBuff, macChainingValue.Length, 13);
 
                 byte[] calculatedCMac;
                 try
@@ -1586,7 +1586,7 @@ namespace AlgoObsariaA70
             // err is overwritten by every step, so the returned value reflects only the last
             // command sent, or the locked-module result.
             var err = A70ApduErrorCode.ERROR_UNKNOWN;
-            var debugMode = false;
+            var eraseObjectByObject = false;
             byte[] respData;
 
             var keyPairIndex = Enum.GetValues(typeof (A71chKeyPairIndexP2));
@@ -1614,17 +1614,17 @@ namespace AlgoObsariaA70
                     err = EraseModuleCommand(dutId);
                     if (err != A70ApduErrorCode.ERROR_OK)
                     {
-                        // Despite its name, this flag means "erase object by object". It is set
+                        // This flag means "erase object by object". It is set
                         // when debug mode is off or when the full erase failed.
-                        debugMode = true;
+                        eraseObjectByObject = true;
                     }
                 }
                 else
                 {
-                    debugMode = true;
+                    eraseObjectByObject = true;
                 }
 
-                if (debugMode)
+                if (eraseObjectByObject)
                 {  
                     for (byte loopCount = 0; loopCount < Enum.GetNames(typeof(A71chKeyPairIndexP2)).Length; loopCount++)
                     {
@@ -1654,14 +1654,14 @@ namespace AlgoObsariaA70
                     // A 224-byte zero buffer is written 18 times, covering bytes 0 to 4031. Then
                     // the last 64 bytes from GP_STORAGE_SIZE minus 64 are written. With a
                     // 4096-byte storage that covers everything.
-                    byte[] fillRootCaKeyB = new byte[224];
+                    byte[] zeroBuffer = new byte[224];
                      
 					// Fill GP data with zeros
                     for (UInt16 count = 0; count < 18; count++)
                     {
-                        err = SetGpDataCommand(dutId, fillRootCaKeyB, Convert.ToUInt16(count * 224), Convert.ToUInt16(fillRootCaKeyB.Length));
+                        err = SetGpDataCommand(dutId, zeroBuffer, Convert.ToUInt16(count * 224), Convert.ToUInt16(zeroBuffer.Length));
                     }
-                    err = SetGpDataCommand(dutId, fillRootCaKeyB, Convert.ToUInt16(Convert.ToUInt16(A71chGeneralStorageP2.GP_STORAGE_SIZE) - 64), Convert.ToUInt16(64));
+                    err = SetGpDataCommand(dutId, zeroBuffer, Convert.ToUInt16(Convert.ToUInt16(A71chGeneralStorageP2.GP_STORAGE_SIZE) - 64), Convert.ToUInt16(64));
                 }
                 // Freeze all key pair as read-only
                 for (byte loopCnt = 0; loopCnt < Enum.GetNames(typeof(A71chKeyPairIndexP2)).Length; loopCnt++)
@@ -1675,7 +1675,7 @@ namespace AlgoObsariaA70
                 }
 
                 // Freeze general purpose data (offset =0, length=4096 which covers full)
-                err = FreezeGPDataCommand(Convert.ToUInt16(0), Convert.ToUInt16(4096), dutId);
+                err = FreezeGPDataCommand(Convert.ToUInt16(0), Convert.ToUInt16(A71chGeneralStorageP2.GP_STORAGE_SIZE), dutId);
 
                 // The random config key is neither stored nor returned, so nothing in this code
                 // can later supply it.
@@ -1727,19 +1727,19 @@ namespace AlgoObsariaA70
             byte[] responseData;
 
             // Send corresponpding APDU command
-            ObsariaA70CommandStructure getUnlockModuleCommand = new ObsariaA70CommandStructure();
-            getUnlockModuleCommand.CLA = 0x80;
-            getUnlockModuleCommand.INS = 0x92;
-            getUnlockModuleCommand.P1 = 0x00;
-            getUnlockModuleCommand.P2 = Convert.ToByte(A71chSetModuleFlavorP2.UNLOCK_MODULE);
-            getUnlockModuleCommand.Lc = 0x10;
-            getUnlockModuleCommand.Data = new byte[16];
+            ObsariaA70CommandStructure unlockModuleCommand = new ObsariaA70CommandStructure();
+            unlockModuleCommand.CLA = 0x80;
+            unlockModuleCommand.INS = 0x92;
+            unlockModuleCommand.P1 = 0x00;
+            unlockModuleCommand.P2 = Convert.ToByte(A71chSetModuleFlavorP2.UNLOCK_MODULE);
+            unlockModuleCommand.Lc = 0x10;
+            unlockModuleCommand.Data = new byte[16];
             // unlockCode must hold at least 16 bytes. Only the first 16 are sent.
-            Array.Copy(unlockCode, getUnlockModuleCommand.Data, 16);
+            Array.Copy(unlockCode, unlockModuleCommand.Data, 16);
 
             // Retry is off, so a failed unlock returns at once. ProcessModuleUnlocking then
             // fetches a new challenge before trying again.
-            err = SendApduCommand(getUnlockModuleCommand, false, out responseData, dutId, MethodBase.GetCurrentMethod().Name, false);
+            err = SendApduCommand(unlockModuleCommand, false, out responseData, dutId, MethodBase.GetCurrentMethod().Name, false);
             if (err != A70ApduErrorCode.ERROR_OK)
             {
                 Logger.Error(" DUT:{0} - UnlockModuleCommand failed with error code {1} ", dutId, err);
