@@ -118,13 +118,13 @@ namespace AlgoObsariaA71Syrera
             for (int i = 0; i < _i2CA71chData.initialLookupTableNumEntries; i++)
             {
                 // Each entry is 6 bytes, read backwards from the table end: offset 3 points at the
-                // low byte of the end value, and the start value sits two bytes further back.
-                var endOfObject = (lookupTable[lttLen - (offset)] + (lookupTable[lttLen - (offset + 1)] << 8));
-                var startOfObj = (lookupTable[lttLen - (offset + 2)] + (lookupTable[lttLen - (offset + 3)] << 8));
-                // The "end" and "start" values are summed, not subtracted. The result is treated
+                // low byte of objOffset, and objLength sits two bytes further back.
+                var objOffset = (lookupTable[lttLen - (offset)] + (lookupTable[lttLen - (offset + 1)] << 8));
+                var objLength = (lookupTable[lttLen - (offset + 2)] + (lookupTable[lttLen - (offset + 3)] << 8));
+                // objOffset and objLength are summed, not subtracted. The result is treated
                 // as the highest address any initial entry reaches, so the device certificate
                 // limit covers every entry.
-                var spaceUsed = startOfObj + endOfObject;
+                var spaceUsed = objLength + objOffset;
                 if (maxSpace < (spaceUsed))
                 {
                     maxSpace = spaceUsed;

@@ -1167,7 +1167,7 @@ namespace AlgoObsariaA71Syrera
 
                 // "Signing Key of Key Pair #1 Device ID Certificate"
                 if (A71EccSigningKey.KeyInjected == SigningKey1Source &&
-                    null == ((KeySpecialFeature)KeyPair1SigningKey).EncryptedData)
+                    null == KeyPair1SigningKey.EncryptedData)
                 {
                     errors.Add(new DriverValidationError(ValidationStatus.Failed, $"Device Identity Certificate Signing Key is null."));
                     error = true;
@@ -1212,7 +1212,7 @@ namespace AlgoObsariaA71Syrera
 
                 // "Key Pair #2 Certificate Signing Key"
                 if (A71EccSigningKey.KeyInjected == SigningKey2Source &&
-                    null == ((KeySpecialFeature)KeyPair2SigningKey).EncryptedData)
+                    null == KeyPair2SigningKey.EncryptedData)
                 {
                     errors.Add(new DriverValidationError(ValidationStatus.Failed, $"Key Pair #2 Certificate Signing Key is null."));
                     error = true;
@@ -1230,7 +1230,7 @@ namespace AlgoObsariaA71Syrera
 
                 // "Key Pair #3 Certificate Signing Key"
                 if (A71EccSigningKey.KeyInjected == SigningKey3Source &&
-                    null == ((KeySpecialFeature)KeyPair3SigningKey).EncryptedData)
+                    null == KeyPair3SigningKey.EncryptedData)
                 {
                     errors.Add(new DriverValidationError(ValidationStatus.Failed, $"Key Pair #3 Certificate Signing Key is null."));
                     error = true;
@@ -1248,7 +1248,7 @@ namespace AlgoObsariaA71Syrera
 
                 // "Key Pair #4 Certificate Signing Key"
                 if (A71EccSigningKey.KeyInjected == SigningKey4Source &&
-                    null == ((KeySpecialFeature)KeyPair4SigningKey).EncryptedData)
+                    null == KeyPair4SigningKey.EncryptedData)
                 {
                     errors.Add(new DriverValidationError(ValidationStatus.Failed, $"Key Pair #4 Certificate Signing Key is null."));
                     error = true;

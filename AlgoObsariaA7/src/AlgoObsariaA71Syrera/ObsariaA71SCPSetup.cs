@@ -177,7 +177,7 @@ namespace AlgoObsariaA71Syrera
                     // The KDK must be exactly 16 bytes for the AES-128 derivation. Anything else
                     // is reported as a null value.
                     if ((diversifiedKdk == null)
-                        || (16 != diversifiedKdk.Length))
+                        || (Constants.AES128KeyLength != diversifiedKdk.Length))
                     {
                         Logger.Error(" DUT{0}: Invalid SCP KDK read from HSM.", _parms.DutId);
                         return A71chApduErrorCodeP2.ERROR_NULLVALUE;
@@ -191,7 +191,7 @@ namespace AlgoObsariaA71Syrera
                     // into every device.
                     scpKey = ObsariaA71HelperSyrera.HsmCallGetDataObject(_i2CA71Data, keyHandle);
                     if ((scpKey == null)
-                        || (16 != scpKey.Length))
+                        || (Constants.AES128KeyLength != scpKey.Length))
                     {
                         Logger.Error(" DUT{0}: Invalid SCP Key read from HSM.", _parms.DutId);
                         return A71chApduErrorCodeP2.ERROR_NULLVALUE;
@@ -204,7 +204,7 @@ namespace AlgoObsariaA71Syrera
                 {
                     // A fresh random value per device comes from the HSM. Any HSM exception is
                     // turned into ERROR_UNKNOWN instead of propagating.
-                    scpKey = _i2CA71Data.PtrSyrera.HsmCall.GetRandom(16);
+                    scpKey = _i2CA71Data.PtrSyrera.HsmCall.GetRandom(Constants.AES128KeyLength);
                 }
                 catch (Exception)
                 {
@@ -229,7 +229,7 @@ namespace AlgoObsariaA71Syrera
             // The MAC key must be a 16-byte AES-128 key, the same length that GenerateScpKey
             // produces.
             if (keyMac == null
-                || 16 != keyMac.Length)
+                || Constants.AES128KeyLength != keyMac.Length)
             {
                 Logger.Error(" DUT{0}: Invalid KeyMAC parameter in EnableScpInDevice().", _parms.DutId);
                 return A71chApduErrorCodeP2.ERROR_NULLVALUE;
@@ -252,18 +252,18 @@ namespace AlgoObsariaA71Syrera
                 return A71chApduErrorCodeP2.ERROR_NULLVALUE;
             }
 
-            byte[] sendData;
+            byte[] initializeUpdateResponse;
             // Only the first 8 bytes of the random data are used as the host challenge, so
             // GetRandomCommand must return at least 8 bytes.
             byte[] hostChallenge = new byte[8];
             Array.Copy(hcData, hostChallenge, hostChallenge.Length);
-            statusCode = _obsariaA71CHCommands.InitializeUpdateCommand(_parms.DutId, hostChallenge, out sendData);
+            statusCode = _obsariaA71CHCommands.InitializeUpdateCommand(_parms.DutId, hostChallenge, out initializeUpdateResponse);
             if (statusCode != A71chApduErrorCodeP2.ERROR_OK)
             {
                 return statusCode;
             }
 
-            if (sendData == null)
+            if (initializeUpdateResponse == null)
             {
                 Logger.Error(" DUT{0}: Initialize Update Command returned NULL.", _parms.DutId);
                 return A71chApduErrorCodeP2.ERROR_NULLVALUE;
@@ -273,7 +273,7 @@ namespace AlgoObsariaA71Syrera
             // The Initialize Update response holds the 8-byte chip challenge at offsets 13 to 20.
             // A response shorter than 21 bytes makes Array.Copy throw instead of returning an
             // error code.
-            Array.Copy(sendData, 13, chipChallenge, 0, chipChallenge.Length);
+            Array.Copy(initializeUpdateResponse, 13, chipChallenge, 0, chipChallenge.Length);
             byte[] sMac;
 
 
@@ -313,7 +313,7 @@ namespace AlgoObsariaA71Syrera
             var newCardCrypto = new byte[8];
             // The card cryptogram sent by the chip follows the chip challenge at offsets 21 to 28.
             // It must equal the locally computed value, or mutual authentication is rejected.
-            Buffer.BlockCopy(sendData, 21, newCardCrypto, 0, newCardCrypto.Length);
+            Buffer.BlockCopy(initializeUpdateResponse, 21, newCardCrypto, 0, newCardCrypto.Length);
             if (!_obsariaA71chHelper.CompareArrays(cardCrypto, newCardCrypto))
             {
                 Logger.Error(" DUT{0}: Error! SCP Mutual Authentication failed with error {1}.", _parms.DutId, statusCode);

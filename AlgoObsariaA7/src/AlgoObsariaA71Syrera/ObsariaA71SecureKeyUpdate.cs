@@ -141,7 +141,7 @@ namespace AlgoObsariaA71Syrera
                             // In per-device mode KDK-B is 16 fresh random bytes from the HSM. It
                             // is never stored as a key object, so only the keys derived from it
                             // keep its effect.
-                            kdkPubPriv = _i2CA71Data.PtrSyrera.HsmCall.GetRandom(16);
+                            kdkPubPriv = _i2CA71Data.PtrSyrera.HsmCall.GetRandom(Constants.AES128KeyLength);
                             break;
                     }
                     break;
@@ -149,7 +149,7 @@ namespace AlgoObsariaA71Syrera
 
             // This check also catches an option value that matches no case, because kdkPubPriv
             // then stays null.
-            if (kdkPubPriv == null || 16 != kdkPubPriv.Length)
+            if (kdkPubPriv == null || Constants.AES128KeyLength != kdkPubPriv.Length)
             {
                 Logger.Error(" DUT{0}: Invalid KDK for Secure Update Provate/Public keys.", _parms.DutId);
                 retVal = ObsariaA71HelperSyrera.A71ApduErrorCodeSyrera.ERROR_KDK_IS_NULL;
@@ -190,12 +190,12 @@ namespace AlgoObsariaA71Syrera
                     else
                     {
                         // Update Module Lock key block
-                        byte[] pKeyPlain = ObsariaA71HelperSyrera.HsmCallGetDataObject(_i2CA71Data,
+                        byte[] kdkA = ObsariaA71HelperSyrera.HsmCallGetDataObject(_i2CA71Data,
                            SecUpKdkA.Handle);
 
                         // KDK-A must be exactly 16 bytes, an AES-128 key. A missing or
                         // wrong-length handle value fails the step instead of reaching the KDF.
-                        if (pKeyPlain == null || 16 != pKeyPlain.Length)
+                        if (kdkA == null || Constants.AES128KeyLength != kdkA.Length)
                         {
                             Logger.Error(" DUT{0}: Invalid Secure Update KDK-A key.", _parms.DutId);
                             sendErrCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
@@ -207,9 +207,9 @@ namespace AlgoObsariaA71Syrera
                             // Derivation index 1 with KDK-A and the device's unique id gives the
                             // module-lock key. Each device therefore gets its own key from one
                             // shared master key.
-                            byte[] pSecUpdateKey1 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 1, pKeyPlain, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
+                            byte[] pSecUpdateKey1 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 1, kdkA, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
 
-                            if (pSecUpdateKey1 == null || 16 != pSecUpdateKey1.Length)
+                            if (pSecUpdateKey1 == null || Constants.AES128KeyLength != pSecUpdateKey1.Length)
                             {
                                 Logger.Error(" DUT{0}: Invalid Secure Update Module Lock Key.", _parms.DutId);
                                 sendErrCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
@@ -222,9 +222,9 @@ namespace AlgoObsariaA71Syrera
                                 Buffer.BlockCopy(pSecUpdateKey1, 0, _i2CA71Data.ObsariaA71ChSecureKeyUpdateKey1, 0, pSecUpdateKey1.Length);
 
                                 // Update Private and Public key block
-                                byte[] pUpdateKey = null;
+                                byte[] kdkPubPriv = null;
 
-                                ObsariaA71HelperSyrera.A71ApduErrorCodeSyrera retVal = GetKdkPubPriv(out pUpdateKey);
+                                ObsariaA71HelperSyrera.A71ApduErrorCodeSyrera retVal = GetKdkPubPriv(out kdkPubPriv);
                                 if (ObsariaA71HelperSyrera.A71ApduErrorCodeSyrera.ERROR_OK != retVal)
                                 {
                                     sendErrCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
@@ -234,9 +234,9 @@ namespace AlgoObsariaA71Syrera
                                     // Derivation index 2 with the private/public KDK gives the key
                                     // for CFG_KEY_IDX_PRIVATE_KEYS. Index 1 is reserved for the
                                     // module-lock key derived from KDK-A.
-                                    byte[] pSecUpdateKey2 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 2, pUpdateKey, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
+                                    byte[] pSecUpdateKey2 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 2, kdkPubPriv, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
 
-                                    if (pSecUpdateKey2 == null || 16 != pSecUpdateKey2.Length)
+                                    if (pSecUpdateKey2 == null || Constants.AES128KeyLength != pSecUpdateKey2.Length)
                                     {
                                         Logger.Error(" DUT{0}: Invalid Secure Update Private Key.", _parms.DutId);
                                         sendErrCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
@@ -258,7 +258,7 @@ namespace AlgoObsariaA71Syrera
                                             // and public slots get different keys from one master
                                             // key. The key is copied into the device data before
                                             // injection, the same way as keys 1 and 2.
-                                            byte[] pSecUpdateKey3 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 3, pUpdateKey, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
+                                            byte[] pSecUpdateKey3 = ObsariaA71HelperSyrera.KDF_AES128(_i2CA71Data.ObsariaA71ChUniqueId, 3, kdkPubPriv, _i2CA71Data.PtrSyrera, _parms.DutId, ObsariaA71HelperSyrera.KdfDerivationType.SECURE_UPDATE);
 
                                             Buffer.BlockCopy(pSecUpdateKey3, 0, _i2CA71Data.ObsariaA71ChSecureKeyUpdateKey3, 0, pSecUpdateKey3.Length);
                                             // Inject PLAIN public key used for Secure Key Update

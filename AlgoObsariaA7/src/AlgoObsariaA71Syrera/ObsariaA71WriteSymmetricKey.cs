@@ -104,7 +104,7 @@ namespace AlgoObsariaA71Syrera
                     ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: - Entering {1} ", _parms.DutId, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name);
                     A71chApduErrorCodeP2 error = A71chApduErrorCodeP2.ERROR_UNKNOWN;
                     A71chSymmetricKey[] symmetricKeys = new A71chSymmetricKey[8];
-                    int noSlots = 0;
+                    int noEnabledKeya = 0;
                     byte[] kdkA = null;
                     int noEnabledKeyb = 0;
                     byte[] kdkB = null;
@@ -125,7 +125,7 @@ namespace AlgoObsariaA71Syrera
                             if ((SymmKeySource)GetType().GetProperty("SymmetricKey" + pos.ToString() + "Source").GetValue(this) == SymmKeySource.KdkA)
                             {
                                 // test if kdkA key is present and read it once
-                                if (noSlots == 0)
+                                if (noEnabledKeya == 0)
                                 {
                                     // Shared Secret KDK A
                                     kdkA = ObsariaA71HelperSyrera.HsmCallGetDataObject(_i2CA71Data, SharedSecretKdka.Handle);
@@ -142,7 +142,7 @@ namespace AlgoObsariaA71Syrera
                                     else
                                         ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: KdkA read. ", _parms.DutId);
                                 }
-                                noSlots++;
+                                noEnabledKeya++;
                                 // Bit pos-1 marks slot pos as filled, for example slot 3 sets
                                 // 0x04. The write loop and the HMAC check later use only these
                                 // bits to pick slots.
@@ -173,7 +173,7 @@ namespace AlgoObsariaA71Syrera
                                         ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: KdkB read. ", _parms.DutId);
                                 }
                                 // This count is later stored as the number of shared secrets for
-                                // entity 2. noSlots counts only KdkA slots and goes to entity 1.
+                                // entity 2. noEnabledKeya counts only KdkA slots and goes to entity 1.
                                 noEnabledKeyb++;
                                 _i2CA71Data.Features.SharedSecretSlots |= (byte)(1 << (pos - 1));
                                 symmetricKeys[pos - 1].keyValue = new byte[Constants.AES128KeyLength];
@@ -218,14 +218,14 @@ namespace AlgoObsariaA71Syrera
                             _i2CA71Data.ObsariaA71ChTlsAndSharedSecrets = "Provisioned";
                             // The counts are cast to a byte. With eight slots at most they are
                             // 0..8.
-                            _i2CA71Data.ObsariaA71ChNumOfSharedSecretsForEntity1[0] = (byte)(noSlots);
+                            _i2CA71Data.ObsariaA71ChNumOfSharedSecretsForEntity1[0] = (byte)(noEnabledKeya);
                             _i2CA71Data.ObsariaA71ChNumOfSharedSecretsForEntity2[0] = (byte)(noEnabledKeyb);
                         }
                         else if (RndSymKeys)
                         {
                             _i2CA71Data.ObsariaA71ChTlsAndSharedSecrets = "Provisioned with random values";
                         }
-                        ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: - Symmetric keys derived from KDKA: {1} ", _parms.DutId, noSlots);
+                        ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: - Symmetric keys derived from KDKA: {1} ", _parms.DutId, noEnabledKeya);
                         ObsariaA71HelperSyrera.WriteDebugLine(" DUT{0}: - Symmetric keys derived from KDKB: {1} ", _parms.DutId, noEnabledKeyb);
 
                         // Provision/update symmetric keys on chip
@@ -355,8 +355,8 @@ namespace AlgoObsariaA71Syrera
 
             if (ConfigTls)
             {
-                // Despite its name, this flag means "at least one slot uses KdkA".
-                bool aSymmetricKeyIsNotNull =
+                // This flag means "at least one slot uses KdkA".
+                bool kdkAUsed =
                     SymmKeySource.KdkA == this.SymmetricKey1Source
                     || SymmKeySource.KdkA == this.SymmetricKey2Source
                     || SymmKeySource.KdkA == this.SymmetricKey3Source
@@ -366,7 +366,7 @@ namespace AlgoObsariaA71Syrera
                     || SymmKeySource.KdkA == this.SymmetricKey7Source
                     || SymmKeySource.KdkA == this.SymmetricKey8Source;
 
-                if (aSymmetricKeyIsNotNull)
+                if (kdkAUsed)
                 {
                     // Only the presence of the encrypted data is checked here. Its length of 16
                     // bytes is checked in Run once the HSM returns the plain key.
@@ -382,7 +382,7 @@ namespace AlgoObsariaA71Syrera
                     hasErrors = true;
                 }
 
-                bool kdkB = SymmKeySource.KdkB == this.SymmetricKey1Source
+                bool kdkBUsed = SymmKeySource.KdkB == this.SymmetricKey1Source
                     || SymmKeySource.KdkB == this.SymmetricKey2Source
                     || SymmKeySource.KdkB == this.SymmetricKey3Source
                     || SymmKeySource.KdkB == this.SymmetricKey4Source
@@ -391,7 +391,7 @@ namespace AlgoObsariaA71Syrera
                     || SymmKeySource.KdkB == this.SymmetricKey7Source
                     || SymmKeySource.KdkB == this.SymmetricKey8Source;
 
-                if (kdkB)
+                if (kdkBUsed)
                 {
                     if (this.SharedSecretKdkb.EncryptedData == null || this.SharedSecretKdkb.EncryptedData.Length == 0)
                     {
@@ -405,7 +405,7 @@ namespace AlgoObsariaA71Syrera
                     hasErrors = true;
                 }
 
-                if (!aSymmetricKeyIsNotNull && !kdkB)
+                if (!kdkAUsed && !kdkBUsed)
                 {
                     errors.Add(new DriverValidationError(DriverValidationErrorLevel.Er_OK_JobProperties, "'TLS-PSK and Shared Symmetric Keys' is checked but no Symmetric Key is enabled."));
                     hasErrors = true;

@@ -170,7 +170,7 @@ namespace AlgoObsariaA71Syrera
                 errorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
 
                 bool skipKey = false;
-                bool injectRandomKeys = false;
+                bool writeKey = false;
                 bool abortLoop = false;
 
                 switch (pubKeyIdx)
@@ -215,7 +215,7 @@ namespace AlgoObsariaA71Syrera
                             // Marks that the key must be written by SetPublicKeyCommand; only keys
                             // from storage set this, while keys generated on the chip are only
                             // read back and compared.
-                            injectRandomKeys = true;
+                            writeKey = true;
                         }
                         else
                         {
@@ -258,7 +258,7 @@ namespace AlgoObsariaA71Syrera
                                     Array.Copy(genericPubKeyB, 0, cmdData, 1, genericPubKeyB.Length);
                                 }
                                 Array.Copy(cmdData, 1, _i2CA71chData.ObsariaA71ChEccPublicKeyB, 0, (cmdData.Length - 1)); // remove first byte from cmdData and copy to ObsariaA71ChEccPublicKeyB
-                                injectRandomKeys = true;
+                                writeKey = true;
                                 break;
                             }
 
@@ -320,7 +320,7 @@ namespace AlgoObsariaA71Syrera
                                     Array.Copy(genericPubKeyC, 0, cmdData, 1, genericPubKeyC.Length);
                                 }
                                 Array.Copy(cmdData, 1, _i2CA71chData.ObsariaA71ChEccPublicKeyC, 0, (cmdData.Length - 1)); // remove first byte from cmdData and copy to ObsariaA71ChEccPublicKeyC
-                                injectRandomKeys = true;
+                                writeKey = true;
                                 break;
                             }
 
@@ -372,7 +372,7 @@ namespace AlgoObsariaA71Syrera
                 while (invokeCounter < Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
                 {
                     // Step 1: Inject the public key
-                    if (true == injectRandomKeys)
+                    if (true == writeKey)
                     {
                         errorCode = _obsariaA71CHCommands.SetPublicKeyCommand(pubKeyIdx, pubKeyWrappingIndicator, cmdData, _parms.DutId);
                         if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
