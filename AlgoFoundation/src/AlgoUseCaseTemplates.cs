@@ -489,28 +489,27 @@ namespace AlgoFoundation
             ObjectAttributeFactory factory = new ObjectAttributeFactory();
 
             // Create template for key
-            List<IObjectAttribute> publicKeyAttributes = new List<IObjectAttribute>();
-            // This builds a private-key template (CKO_PRIVATE_KEY with CKA_SIGN), whatever the
-            // list variable is called.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
+            List<IObjectAttribute> privateKeyAttributes = new List<IObjectAttribute>();
+            // This builds a private-key template (CKO_PRIVATE_KEY with CKA_SIGN).
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
             // Private objects can only be reached after the session has logged in to the token.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_PRIVATE, true));
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_PRIVATE, true));
             // A false CKA_TOKEN makes this a session object. The token destroys it when the
             // session that created it closes.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_TOKEN, false));
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_TOKEN, false));
             // The label is stored as given. Nothing here checks whether another object already
             // uses the same label.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_LABEL, label));
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_LABEL, label));
             // An empty id means no CKA_ID is added. Only the empty string is skipped; any other
             // value, whitespace included, is written.
             if (id != "")
             {
-                publicKeyAttributes.Add(factory.Create(CKA.CKA_ID, id));
+                privateKeyAttributes.Add(factory.Create(CKA.CKA_ID, id));
             }
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_SIGN, true));
+            privateKeyAttributes.Add(factory.Create(CKA.CKA_SIGN, true));
 
-            return publicKeyAttributes;
+            return privateKeyAttributes;
         } // GetEccSigningKeyAttributes
 
         #endregion GetEccSigningKeyAttributes
@@ -739,26 +738,26 @@ namespace AlgoFoundation
             ObjectAttributeFactory factory = new ObjectAttributeFactory();
 
             // Create template for key
-            List<IObjectAttribute> publicKeyAttributes = new List<IObjectAttribute>();
+            List<IObjectAttribute> aesKeyAttributes = new List<IObjectAttribute>();
             // A secret key of type AES is created as a session object.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_CLASS, CKO.CKO_SECRET_KEY));
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_AES));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_CLASS, CKO.CKO_SECRET_KEY));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_AES));
             // A length of 0 leaves CKA_VALUE_LEN out, so the size must come from the key value or
             // the token. CKA_VALUE_LEN counts bytes: 16 gives AES-128 and 32 gives AES-256.
             if (length != 0)
             {
-                publicKeyAttributes.Add(factory.Create(CKA.CKA_VALUE_LEN, length));
+                aesKeyAttributes.Add(factory.Create(CKA.CKA_VALUE_LEN, length));
             }
             // A false CKA_TOKEN means the key is destroyed when the session closes.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_TOKEN, false));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_TOKEN, false));
             // The key can both encrypt and decrypt, for example with CKM_AES_CBC_PAD.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_ENCRYPT, true));
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_DECRYPT, true));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_ENCRYPT, true));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_DECRYPT, true));
             // Every AES key gets the same label, and no CKA_ID is set, so the label cannot tell
             // keys apart.
-            publicKeyAttributes.Add(factory.Create(CKA.CKA_LABEL, "AES Key"));
+            aesKeyAttributes.Add(factory.Create(CKA.CKA_LABEL, "AES Key"));
 
-            return publicKeyAttributes;
+            return aesKeyAttributes;
         } // GetAesKeyAttributes
 
         #endregion GetAesKeyAttributes

@@ -284,8 +284,8 @@ namespace SecureAppliance
             signer.Init(false, certificate.GetPublicKey());
             byte[] hash = new byte[hashLength];
             Array.Copy(data, 8, hash, 0, hashLength);
-            int signature = 8 + hashLength;
-            return signer.VerifySignature(hash, new BigInteger(1, data, signature, 32), new BigInteger(1, data, signature + 32, 32));
+            int signatureOffset = 8 + hashLength;
+            return signer.VerifySignature(hash, new BigInteger(1, data, signatureOffset, 32), new BigInteger(1, data, signatureOffset + 32, 32));
         }
 
         /// <summary>

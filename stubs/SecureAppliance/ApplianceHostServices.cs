@@ -95,8 +95,8 @@ namespace SecureAppliance
                 case "cmac-aes128-message-authentication":
                     var cmac = new CMac(new AesEngine());
                     cmac.Init(new KeyParameter(data, 2, AesKeyLength));
-                    int message = 2 + 2 * AesKeyLength;
-                    cmac.BlockUpdate(data, message, data.Length - message);
+                    int messageOffset = 2 + 2 * AesKeyLength;
+                    cmac.BlockUpdate(data, messageOffset, data.Length - messageOffset);
                     return Finish(cmac);
                 default:
                     throw new NotSupportedException(string.Format("Dut {0}: unknown Secure Appliance request '{1}'", dutId, command));
