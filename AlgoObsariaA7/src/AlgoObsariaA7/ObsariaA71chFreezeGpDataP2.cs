@@ -51,10 +51,10 @@ namespace AlgoObsariaA7
             if (_parms.JobProcess == (int)eProcess.eA71chMpProvisioning || _parms.JobProcess == (int)eProcess.eFactoryReset)
             {
                 A71chApduErrorCodeP2 errorDetected = A71chApduErrorCodeP2.ERROR_OK;
-                ObsariaA71CHHelperP2 _obsariaA71ChHelper = new ObsariaA71CHHelperP2();
+                ObsariaA71CHHelperP2 obsariaA71ChHelper = new ObsariaA71CHHelperP2();
 
                 Boolean[] enableGpDataFreeze;
-                A71chApduErrorCodeP2 enableGpDataFreezeErr = _obsariaA71ChHelper.ParseEnableGpDataFreezeString(out enableGpDataFreeze, _dataObjOperation.EnableGpDataFreeze);
+                A71chApduErrorCodeP2 enableGpDataFreezeErr = obsariaA71ChHelper.ParseEnableGpDataFreezeString(out enableGpDataFreeze, _dataObjOperation.EnableGpDataFreeze);
                 if (A71chApduErrorCodeP2.ERROR_OK != enableGpDataFreezeErr)
                 {
                     Logger.Error("DUT{0}: Wrong format of 'Freeze GP storage' settings. Please update DMS job.", _parms.DutId);
@@ -67,10 +67,10 @@ namespace AlgoObsariaA7
                 }
                 else
                 {
-                    ObsariaA71CHHelperP2 _obsariaObsariaA71ChHelper = new ObsariaA71CHHelperP2();
+                    ObsariaA71CHHelperP2 rangeLimitHelper = new ObsariaA71CHHelperP2();
                     // The range limit is always looked up with the GbAuth LMR job type, whatever
                     // the job actually is.
-                    if (_i2CA71chData.MemoryRangeEntries.Count > _obsariaObsariaA71ChHelper.GetMaxNumberOfMemoryRanges(_parms.JobProcess, (int)eLmrJobTypes.GbAuth))
+                    if (_i2CA71chData.MemoryRangeEntries.Count > rangeLimitHelper.GetMaxNumberOfMemoryRanges(_parms.JobProcess, (int)eLmrJobTypes.GbAuth))
                     {
                         errorDetected = A71chApduErrorCodeP2.ERROR_MAX_NUMBER_OF_MEMORY_RANGES;
                         Logger.Error("DUT{0}: Exceeded maximum number of 'Static Data' and 'Serialized data'. Please update DMS job.", _parms.DutId);

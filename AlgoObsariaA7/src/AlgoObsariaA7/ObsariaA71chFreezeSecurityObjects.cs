@@ -40,7 +40,7 @@ namespace AlgoObsariaA7
             if(_parms.JobProcess == (int) ProvisioningLogic.PROVISIONING)
             {
                 byte ignoreErrorCounter = 0;
-                bool skipFreeze = false;
+                bool retryFreeze = false;
                 A71chApduErrorCode apduErrorCode =  A71chApduErrorCode.ERROR_UNKNOWN;
                 // This array is replaced by the out argument of the next call, so only the call's
                 // result is used.
@@ -59,7 +59,7 @@ namespace AlgoObsariaA7
                 while(!commandFailed && (ignoreErrorCounter < Convert.ToByte(A71chNumberOfAttempts.DUE_TO_STATUS_ERROR)))
                 {
                     apduErrorCode = A71chApduErrorCode.ERROR_UNKNOWN;
-                    skipFreeze = false;
+                    retryFreeze = false;
 
                     // Credential status entries are offset from the object index. Key pair i uses
                     // status entry i+1 and public key i uses entry i+5, which assumes the order of
@@ -99,23 +99,23 @@ namespace AlgoObsariaA7
 
                     // Objects that the user did not mark SET_LOCKED are never checked. Any marked
                     // object still unlocked triggers another full round of freezes.
-                    for(byte keypairIndex=0; (keypairIndex<Enum.GetNames(typeof(A71chKeyPairIndex)).Length) && (skipFreeze == false); keypairIndex++) 
+                    for(byte keypairIndex=0; (keypairIndex<Enum.GetNames(typeof(A71chKeyPairIndex)).Length) && (retryFreeze == false); keypairIndex++) 
                     {
                         if(_i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndex.INDEX_KEY_PARIS + keypairIndex)] == Convert.ToByte(ObsariaA71ChUserChoice.SET_LOCKED) &&
                             obsariaA71CHHelper.IsKeyPairLocked(arrayGetCredentialInfo[Convert.ToByte(arrayCredentialStatusIndex.GetValue(keypairIndex+1))], _parms.DutId)==false)
                         {
-                            skipFreeze = true;
+                            retryFreeze = true;
                             ObsariaA71chFreezeSecurityObjects.Logger.Error(
                                 $" DUT:{_parms.DutId} - Another attempt to send {MethodBase.GetCurrentMethod().DeclaringType.Name} due to Key Pair at Index {keypairIndex.ToString()} did not get locked.");
                         }
                     }
 
-                    for(byte publicKeyIndex=0; (publicKeyIndex<Enum.GetNames(typeof(A71chPublicKeyIndex)).Length) && (skipFreeze == false); publicKeyIndex++) 
+                    for(byte publicKeyIndex=0; (publicKeyIndex<Enum.GetNames(typeof(A71chPublicKeyIndex)).Length) && (retryFreeze == false); publicKeyIndex++) 
                     {
                         if(_i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndex.INDEX_PUBLIC_KEY + publicKeyIndex)] == Convert.ToByte(ObsariaA71ChUserChoice.SET_LOCKED) &&
                             obsariaA71CHHelper.IsPublicKeyLocked(arrayGetCredentialInfo[Convert.ToByte(arrayCredentialStatusIndex.GetValue(publicKeyIndex+5))], _parms.DutId)==false)
                         {
-                            skipFreeze = true;
+                            retryFreeze = true;
                             ObsariaA71chFreezeSecurityObjects.Logger.Error(
                                 $" DUT:{_parms.DutId} - Another attempt to send {MethodBase.GetCurrentMethod().DeclaringType.Name} due to Public Key at Index {publicKeyIndex.ToString()} did not get locked.");
                         }
@@ -123,7 +123,7 @@ namespace AlgoObsariaA7
 
                     // When every marked object is locked, the result is set to ERROR_OK. This also
                     // holds when nothing was marked.
-                    if(skipFreeze == true)
+                    if(retryFreeze == true)
                     {
                         ignoreErrorCounter++;
                     }

@@ -165,12 +165,12 @@ namespace AlgoObsariaA7
                 else
                 {
                     var startAddrKeypairCert = _obsariaA71chHelper.GetKeypairCertRegionStartAddr(_i2CA71chData.MemoryRangeEntries, _i2CA71chData.DevCertMaxSize);
-                    var endAddrKeypairCert = _obsariaA71chHelper.GetKeypairCertRegionSize(_i2CA71chData.CertificatesEntries);
+                    var keypairCertRegionSize = _obsariaA71chHelper.GetKeypairCertRegionSize(_i2CA71chData.CertificatesEntries);
                     // Keypair certificates are placed after the device-certificate region and
                     // after every certificate already written, so each call appends. Example:
                     // start 1024 and 600 bytes already used give offset 1624. The order of the
                     // HandleCertificate calls therefore fixes each certificate's address.
-                    var offset = (ushort)(startAddrKeypairCert + endAddrKeypairCert);
+                    var offset = (ushort)(startAddrKeypairCert + keypairCertRegionSize);
 
                     // The certificate must end within the 4096-byte GP region. Example: offset
                     // 3800 with a 400-byte certificate gives 4200 and is rejected before anything
@@ -340,7 +340,7 @@ namespace AlgoObsariaA7
                     }
 
                     // Send zero public keys in sendArgs 1, 3, 4 and 5
-                    var dummyPubKey = new byte[64];
+                    var devicePubKey = new byte[64];
                     // Each public key slot defaults to 64 zero bytes and is replaced only for keys
                     // generated in the device.
                     var zeroArgument = new byte[64];
@@ -359,8 +359,8 @@ namespace AlgoObsariaA7
                         // The GetKeyPair response starts with one byte ahead of the public key, so
                         // the 64 key bytes are copied from offset 1; a response shorter than 65
                         // bytes makes Array.Copy throw.
-                        Array.Copy(apduRsp, 1, dummyPubKey, 0, dummyPubKey.Length);
-                        sendArgs[1] = rpcFormatter.ConvertByteArrayToHexString(dummyPubKey);
+                        Array.Copy(apduRsp, 1, devicePubKey, 0, devicePubKey.Length);
+                        sendArgs[1] = rpcFormatter.ConvertByteArrayToHexString(devicePubKey);
                     }
                     sendArgs[2] = rpcFormatter.ConvertByteArrayToHexString(_i2CA71chData.ObsariaA71ChUniqueId);
                     if (A71chEccKeyPairSource.KEYPAIR_GENERATE_IN_DEVICE == _i2CA71chData.Features.EccKeyPair2Source)
@@ -371,8 +371,8 @@ namespace AlgoObsariaA7
                             Logger.Error(" DUT{0}: Reading public key portion of keypair #2 failed ", _parms.DutId);
                             goto EXIT;
                         }
-                        Array.Copy(apduRsp, 1, dummyPubKey, 0, dummyPubKey.Length);
-                        sendArgs[3] = rpcFormatter.ConvertByteArrayToHexString(dummyPubKey);
+                        Array.Copy(apduRsp, 1, devicePubKey, 0, devicePubKey.Length);
+                        sendArgs[3] = rpcFormatter.ConvertByteArrayToHexString(devicePubKey);
                     }
                     if (A71chEccKeyPairSource.KEYPAIR_GENERATE_IN_DEVICE == _i2CA71chData.Features.EccKeyPair3Source)
                     {
@@ -382,8 +382,8 @@ namespace AlgoObsariaA7
                             Logger.Error(" DUT{0}: Reading public key portion of keypair #3 failed ", _parms.DutId);
                             goto EXIT;
                         }
-                        Array.Copy(apduRsp, 1, dummyPubKey, 0, dummyPubKey.Length);
-                        sendArgs[4] = rpcFormatter.ConvertByteArrayToHexString(dummyPubKey);
+                        Array.Copy(apduRsp, 1, devicePubKey, 0, devicePubKey.Length);
+                        sendArgs[4] = rpcFormatter.ConvertByteArrayToHexString(devicePubKey);
                     }
                     if (A71chEccKeyPairSource.KEYPAIR_GENERATE_IN_DEVICE == _i2CA71chData.Features.EccKeyPair4Source)
                     {
@@ -393,8 +393,8 @@ namespace AlgoObsariaA7
                             Logger.Error(" DUT{0}: Reading public key portion of keypair #4 failed ", _parms.DutId);
                             goto EXIT;
                         }
-                        Array.Copy(apduRsp, 1, dummyPubKey, 0, dummyPubKey.Length);
-                        sendArgs[5] = rpcFormatter.ConvertByteArrayToHexString(dummyPubKey);
+                        Array.Copy(apduRsp, 1, devicePubKey, 0, devicePubKey.Length);
+                        sendArgs[5] = rpcFormatter.ConvertByteArrayToHexString(devicePubKey);
                     }
 
                     var rpcArgs = rpcFormatter.FormatScriptCallArgs("program", sendArgs);

@@ -198,7 +198,7 @@ namespace AlgoObsariaA7
                 // in the verify step, or the verify step reads a different place.
                 UInt16 offset = (UInt16)(slice.SliceOffset + _dataObjOp.StartAddress + _i2CA71chData.DevCertMaxSize - 640);
 
-                status = _obsariaA71ChCommands.SetGpDataCommand(_parms.DutId, (byte[])slice.Data, offset, length);
+                status = _obsariaA71ChCommands.SetGpDataCommand(_parms.DutId, slice.Data, offset, length);
      
                 if (A71chApduErrorCodeP2.ERROR_OK == status)
                 {
@@ -272,7 +272,7 @@ namespace AlgoObsariaA7
                     byte[] dataToVerify = new byte[length];
                     // Only the first length bytes of the slice are compared, so slice data must
                     // hold at least that many bytes.
-                    Array.Copy((byte[])slice.Data, dataToVerify, dataToVerify.Length);
+                    Array.Copy(slice.Data, dataToVerify, dataToVerify.Length);
 
                     // Any difference in content or in length between the readback and the expected
                     // bytes counts as a failure.

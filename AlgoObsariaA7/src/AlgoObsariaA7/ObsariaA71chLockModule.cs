@@ -119,8 +119,8 @@ namespace AlgoObsariaA7
                         break;
                     }
 
-                    ObsariaA71CHHelper validateBased = new ObsariaA71CHHelper();
-                    if (!validateBased.IsModuleLocked(appletInfo[Convert.ToInt16(A71chAppletInfoPosition.LOCK_STATE_INDEX)]) && !moduleUnlocked)
+                    ObsariaA71CHHelper obsariaA71CHHelper = new ObsariaA71CHHelper();
+                    if (!obsariaA71CHHelper.IsModuleLocked(appletInfo[Convert.ToInt16(A71chAppletInfoPosition.LOCK_STATE_INDEX)]) && !moduleUnlocked)
                     {
                         // If the module is not locked configkey[0] was not set successfully, so we will try again
                         moduleUnlocked = true;

@@ -71,7 +71,7 @@ namespace AlgoObsariaA7
             if ((_parms.JobProcess == (int)JobProcessType.INIT_DEVICE) || (_parms.JobProcess == (int)JobProcessType.RESTORE_DEVICE))
             {
                 A71chApduErrorCode ret = A71chApduErrorCode.ERROR_OK;
-                ObsariaA71CHHelper obsariaA71CHCommands = new ObsariaA71CHHelper();
+                ObsariaA71CHHelper obsariaA71CHHelper = new ObsariaA71CHHelper();
                 // The table is written at a fixed offset with a fixed size, not sized from the
                 // entry list.
                 ushort gpDataTableAddress = Convert.ToUInt16(ObsariaA71ChProductPropertiesIndex.GP_STORAGE_LOOKUP_TABLE_OFFSET);
@@ -80,7 +80,7 @@ namespace AlgoObsariaA7
 
                 // The byte image of the table is built from LookupTableEntries first; the device
                 // write only happens if that build succeeds.
-                ret = obsariaA71CHCommands.SetGpStorageLookupTable(out dataGp, _i2CA71chData.LookupTableEntries);
+                ret = obsariaA71CHHelper.SetGpStorageLookupTable(out dataGp, _i2CA71chData.LookupTableEntries);
 
                 if (A71chApduErrorCode.ERROR_OK == ret)
                 {

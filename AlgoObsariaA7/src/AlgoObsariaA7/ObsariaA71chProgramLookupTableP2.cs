@@ -110,7 +110,7 @@ namespace AlgoObsariaA7
                     retApduError = A71chApduErrorCodeP2.ERROR_INVALID_SETTING_OBJECT_TYPE;
                     Logger.Error("DUT{0}: Number of 'Static Data' and 'Serialized Data' not equal to number of memory ranges from 'Object Type' setting. Please update DMS job.", _parms.DutId);
                 }//else if (_i2CA71chData.MemoryRangeEntries.Count != objectTypeArray.Length)
-                else if (_i2CA71chData.MemoryRangeEntries.Count > helper.GetMaxNumberOfMemoryRanges((int)_parms.JobProcess, _i2CA71chData.CertificatesEntries.Count, _i2CA71chData.Features.ProvisionKeypair1AndDevcert, _i2CA71chData.initialLookupTableNumEntries))
+                else if (_i2CA71chData.MemoryRangeEntries.Count > helper.GetMaxNumberOfMemoryRanges(_parms.JobProcess, _i2CA71chData.CertificatesEntries.Count, _i2CA71chData.Features.ProvisionKeypair1AndDevcert, _i2CA71chData.initialLookupTableNumEntries))
                 {
                     retApduError = A71chApduErrorCodeP2.ERROR_MAX_NUMBER_OF_MEMORY_RANGES;
                     Logger.Error("DUT{0}: Exceeded maximum number of 'Static Data' and 'Serialized data'. Please update DMS job.", _parms.DutId);

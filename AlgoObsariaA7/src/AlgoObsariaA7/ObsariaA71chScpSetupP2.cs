@@ -120,7 +120,7 @@ namespace AlgoObsariaA7
                             {
                                 byte[] initUpdtRx;
                                 byte[] initUpdtTxHostRandom = new byte[8];
-                                byte[] sequence;
+                                byte[] sMac;
                                 byte[] cardCryptogram;
                                 byte[] hostCryptogram;
 
@@ -148,7 +148,7 @@ namespace AlgoObsariaA7
                                             // Only sck2 is passed in. The result is the session
                                             // value that all three later computations depend on,
                                             // so it must come first.
-                                            sequence = _obsariaA71chHelper.ComputeSMac(_parms.DutId, sck2, initUpdtTxHostRandom ,initUpdtRxChipRandom, _i2CA71chData);
+                                            sMac = _obsariaA71chHelper.ComputeSMac(_parms.DutId, sck2, initUpdtTxHostRandom ,initUpdtRxChipRandom, _i2CA71chData);
                                         }
                                         catch (Exception ex)
                                         {
@@ -160,7 +160,7 @@ namespace AlgoObsariaA7
                                             goto outch;
                                         }
 
-                                        if (sequence == null)
+                                        if (sMac == null)
                                         {
                                             error = A71chApduErrorCodeP2.ERROR_NULLVALUE;
                                         }
@@ -171,7 +171,7 @@ namespace AlgoObsariaA7
                                                 // Computed on the host so it can be compared with
                                                 // the value the chip sent; a mismatch means the
                                                 // installed keys do not match the host keys.
-                                                cardCryptogram = _obsariaA71chHelper.ComputeCardCryptogram(_parms.DutId, sequence, initUpdtTxHostRandom, initUpdtRxChipRandom, _i2CA71chData);
+                                                cardCryptogram = _obsariaA71chHelper.ComputeCardCryptogram(_parms.DutId, sMac, initUpdtTxHostRandom, initUpdtRxChipRandom, _i2CA71chData);
                                             }
                                             catch (Exception ex)
                                             {
@@ -206,7 +206,7 @@ namespace AlgoObsariaA7
                                                         // The host cryptogram is computed only after the
                                                         // card cryptogram matches, so wrong keys never reach
                                                         // EXTERNAL AUTHENTICATE.
-                                                        hostCryptogram = _obsariaA71chHelper.ComputeHostCryptogram(_parms.DutId, sequence, initUpdtTxHostRandom, initUpdtRxChipRandom, _i2CA71chData);
+                                                        hostCryptogram = _obsariaA71chHelper.ComputeHostCryptogram(_parms.DutId, sMac, initUpdtTxHostRandom, initUpdtRxChipRandom, _i2CA71chData);
                                                     }
                                                     catch (Exception ex)
                                                     {
@@ -230,7 +230,7 @@ namespace AlgoObsariaA7
                                                         // succeeding.
                                                         error = _obsariaA71CHCommands.ExternalAuthenticateCommand(
                                                             _parms.DutId,
-                                                            sequence,
+                                                            sMac,
                                                             hostCryptogram,
                                                             out mac,
                                                             _obsariaA71chHelper,

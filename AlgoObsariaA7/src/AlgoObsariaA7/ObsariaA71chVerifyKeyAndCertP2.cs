@@ -101,20 +101,20 @@ namespace AlgoObsariaA7
 
             // The script receives the certificate and the public key as hex strings, plus the
             // field name that selects which signing entry to check against.
-            object[] commonNameArgs = { rpcFormatter.ConvertByteArrayToHexString(certificateResponse), rpcFormatter.ConvertByteArrayToHexString(publicKeyOnly), signingFieldName };
-            byte[] hexStringArray = rpcFormatter.FormatScriptCallArgs("verify", commonNameArgs);
+            object[] verifyArgs = { rpcFormatter.ConvertByteArrayToHexString(certificateResponse), rpcFormatter.ConvertByteArrayToHexString(publicKeyOnly), signingFieldName };
+            byte[] rpcScriptArgs = rpcFormatter.FormatScriptCallArgs("verify", verifyArgs);
 
             /* The script call 'verify' is the last call being done with guardian-script-call interface.
             Here we identify whether this is the last call and if yes then the script should get restarted to free its context*/
 
             bool isLastcommand = ((_i2CA71chData.VerCertCnt == _obsariaA71chHelper.GetNumberOfCerts(_i2CA71chData.CertificatesEntries,
                               _i2CA71chData.Features.ProvisionKeypair1AndDevcert)) ? true : false);
-            string hexStringFlags = rpcFormatter.FormatScriptCallFlags(false,
+            string rpcScriptFlags = rpcFormatter.FormatScriptCallFlags(false,
                                                                        isLastcommand, false, _i2CA71chData.ScriptDeviceContext);
-            byte[] hexStringResponse;
+            byte[] scriptResponse;
             try
             {
-                hexStringResponse = _i2CA71chData.ptr.ObsariaA71ChInvokeProvideChipData(_parms.DutId, "guardian-script-call", hexStringFlags, hexStringArray);
+                scriptResponse = _i2CA71chData.ptr.ObsariaA71ChInvokeProvideChipData(_parms.DutId, "guardian-script-call", rpcScriptFlags, rpcScriptArgs);
             }
             catch (Exception ex)
             {
@@ -127,7 +127,7 @@ namespace AlgoObsariaA7
             byte verifyStatus = 0;
             Dictionary<string, object> kwargs;
             // A null response and a response without "kwargs" are both treated as a parse failure.
-            if (null == hexStringResponse || !rpcFormatter.FormatScriptResponse(hexStringResponse).TryGetValue("kwargs", out verifyResp))
+            if (null == scriptResponse || !rpcFormatter.FormatScriptResponse(scriptResponse).TryGetValue("kwargs", out verifyResp))
             {
                 status = A71chApduErrorCodeP2.ERROR_INVALID_JSON_PARAM;
                 Logger.Error(" DUT{0}: Failed parsing 'kwargs' from 'verify' script response", _parms.DutId);
