@@ -75,11 +75,11 @@ namespace AlgoObsariaA7
                                                                                                               sw.Tag, sw.Length, sw.Sw1, sw.Sw2);
                 // Host-side random bytes are mixed in, so the challenge does not depend only on
                 // the chip's own generator.
-                byte[] local = new byte[sw.RetData.Length];
-                RandomNumberGenerator.Create().GetBytes(local);
-                for (int n = 0; n < local.Length; n++)
+                byte[] hostRandom = new byte[sw.RetData.Length];
+                RandomNumberGenerator.Create().GetBytes(hostRandom);
+                for (int n = 0; n < hostRandom.Length; n++)
                 {
-                    sw.RetData[n] ^= local[n];
+                    sw.RetData[n] ^= hostRandom[n];
                 }
 
                 Logger.Info(" --------------------------- Challenge The Chip ----------------------");
@@ -101,32 +101,32 @@ namespace AlgoObsariaA7
                 Logger.Info(" **** Dut {0}: Get Signature to 32 Byte Challenge - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}", _parms.DutId,
                                                                                                               sigSw.Tag, sigSw.Length, sigSw.Sw1, sigSw.Sw2);
 
-                byte[] tempCert;
+                byte[] signature;
                 // A70ExtractSignature pulls the signature out of the chip response, and the code
                 // below expects at least 64 bytes.
-                _obsariaSmartCard.A70ExtractSignature( out tempCert, sigSw.RetData);
+                _obsariaSmartCard.A70ExtractSignature( out signature, sigSw.RetData);
 
                 if (_parms.IsDebug)
-                    _obsariaSmartCard.WriteBufferToLogFile(String.Format(" **** Dut {0}: Extracted Signature - Data: ", _parms.DutId), tempCert);
+                    _obsariaSmartCard.WriteBufferToLogFile(String.Format(" **** Dut {0}: Extracted Signature - Data: ", _parms.DutId), signature);
 
                 Logger.Info(" -------------- Call Host for validation of challenge ----------------");
                 // Layout: bytes 0-1 hold the challenge length, 2-3 the signature length, 4-7 are
                 // left zero, 8-39 the 32-byte challenge, 40-103 the 64-byte signature, and
                 // certificate data from 104 onward.
-                byte[] tmpstr = new byte[104 + _i2CA7Data.TempCertData.Length];
+                byte[] dataToSend = new byte[104 + _i2CA7Data.TempCertData.Length];
 
                 // BitConverter is little-endian on the usual platforms, so a length of 32 is
                 // stored as 0x20 0x00.
-                Array.Copy(BitConverter.GetBytes(sw.RetData.Length), 0, tmpstr, 0, 2);
-                Array.Copy(BitConverter.GetBytes(tempCert.Length), 0, tmpstr, 2, 2);
+                Array.Copy(BitConverter.GetBytes(sw.RetData.Length), 0, dataToSend, 0, 2);
+                Array.Copy(BitConverter.GetBytes(signature.Length), 0, dataToSend, 2, 2);
                 // Exactly 32 challenge bytes are copied, so a shorter RetData makes Array.Copy
                 // throw.
-                Array.Copy(sw.RetData, 0, tmpstr, 8, 32);
-                Array.Copy(tempCert, 0, tmpstr, 40, 64);
+                Array.Copy(sw.RetData, 0, dataToSend, 8, 32);
+                Array.Copy(signature, 0, dataToSend, 40, 64);
 
-                Array.Copy(_i2CA7Data.TempCertData, 0, tmpstr, 104, _i2CA7Data.TempCertData.Length);
+                Array.Copy(_i2CA7Data.TempCertData, 0, dataToSend, 104, _i2CA7Data.TempCertData.Length);
 
-                byte[] retVal = _i2CA7Data.Ref.InvokeProvideChipData(_parms.DutId,"ecdsa-verify-hash", "tbd", tmpstr);
+                byte[] retVal = _i2CA7Data.Ref.InvokeProvideChipData(_parms.DutId,"ecdsa-verify-hash", "tbd", dataToSend);
                 if (_parms.IsDebug)
                     _obsariaSmartCard.WriteBufferToLogFile(String.Format(" **** Dut {0}: Challenge Return - Data: ", _parms.DutId), retVal);
 

@@ -51,8 +51,8 @@ namespace AlgoObsariaA7
             byte[] GpChunkHeader = { 0x80, 0x07, 0x01, 0x00, 0x00, 0x00, 0x00, 0x1C, 0x02, 0x00, 0x00, 0x11, 0x82, 0x00, 0x00 };
             // The chunk length covers the 8-byte data header plus the payload, so a 0x20-byte
             // slice gives 0x28, split into bytes 5 and 6.
-            GpChunkHeader[5] = _obsariaSmartCard.SecondByte((long)(slice.Length + 8));
-            GpChunkHeader[6] = _obsariaSmartCard.LowByte((long)(slice.Length + 8));
+            GpChunkHeader[5] = _obsariaSmartCard.SecondByte(slice.Length + 8);
+            GpChunkHeader[6] = _obsariaSmartCard.LowByte(slice.Length + 8);
 
             // Data Header with variable Start Offset and Data Size
             GpChunkHeader[9] = _obsariaSmartCard.SecondByte(slice.SliceOffset);

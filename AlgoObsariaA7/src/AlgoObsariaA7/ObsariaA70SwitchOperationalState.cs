@@ -60,24 +60,24 @@ namespace AlgoObsariaA7
                 if (_state == DeviceState.OperateState)
                 {
                     Logger.Info(" -------- Change state to 'Operational' ------------------------------");
-                    byte[] a50502 = new byte[] { 0x80, 0x02, 0x02, 0x00, 0x00 };
-                    _obsariaSmartCard.BlockWrite(a50502, 200);
+                    byte[] operateStateCommand = new byte[] { 0x80, 0x02, 0x02, 0x00, 0x00 };
+                    _obsariaSmartCard.BlockWrite(operateStateCommand, 200);
 
-                    ScReturn sr50502 = _obsariaSmartCard.A70BlockRead(200);
+                    ScReturn operateStateResponse = _obsariaSmartCard.A70BlockRead(200);
 
-                    Logger.Info(" **** Dut {0}: Change device state - SW1:0x{1:X2} - SW2:0x{2:X2}", _parms.DutId, sr50502.Sw1, sr50502.Sw2);
+                    Logger.Info(" **** Dut {0}: Change device state - SW1:0x{1:X2} - SW2:0x{2:X2}", _parms.DutId, operateStateResponse.Sw1, operateStateResponse.Sw2);
                     // The response data is logged unconditionally here, not only in debug mode.
-                    _obsariaSmartCard.WriteBufferToLogFile($" **** Dut {_parms.DutId}: Change device state - Data: ", sr50502.RetData);
+                    _obsariaSmartCard.WriteBufferToLogFile($" **** Dut {_parms.DutId}: Change device state - Data: ", operateStateResponse.RetData);
 
                     // Any status other than the OK pair throws ScCommandError, so the calling
                     // sequence sees the state change as failed.
-                    if (sr50502.Sw1 == (byte)ScStatus.SwOk1 && sr50502.Sw2 == (byte)ScStatus.SwOk2)
+                    if (operateStateResponse.Sw1 == (byte)ScStatus.SwOk1 && operateStateResponse.Sw2 == (byte)ScStatus.SwOk2)
                     {
                         Logger.Info(" **** Dut {0}: Switch Config succeeded ", _parms.DutId);
                     }
                     else
                     {
-                        throw new ViperException(ErrorCodes.ScCommandError, $" Switch Config Command Failed: SW1=0x{sr50502.Sw1:X2} - SW2=0x{sr50502.Sw2:X2} ");
+                        throw new ViperException(ErrorCodes.ScCommandError, $" Switch Config Command Failed: SW1=0x{operateStateResponse.Sw1:X2} - SW2=0x{operateStateResponse.Sw2:X2} ");
                     }
                 }
                 else

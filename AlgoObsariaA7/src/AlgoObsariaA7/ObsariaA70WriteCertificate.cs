@@ -135,14 +135,14 @@ namespace AlgoObsariaA7
                 // The certificate is sent as data that follows the header, which is why it can be
                 // larger than one short command block.
                 _obsariaSmartCard.BlockWriteMoreData(cmdWriteCert, certData, certData.Length, 0);
-                ScReturn scGetPublicKey = _obsariaSmartCard.A70BlockRead(200, debug: false);
+                ScReturn scWriteCert = _obsariaSmartCard.A70BlockRead(200, debug: false);
                 Logger.Info(
                     " **** Dut {0}: Get Ecc Public Key - Tag:0x{1:X2}, Length:0x{2:X2} - SW1:0x{3:X2} - SW2:0x{4:X2}",
-                    _parms.DutId, scGetPublicKey.Tag, scGetPublicKey.Length, scGetPublicKey.Sw1, scGetPublicKey.Sw2);
-                if (scGetPublicKey.Sw1 != 0x90 || scGetPublicKey.Sw2 != 0x00)
+                    _parms.DutId, scWriteCert.Tag, scWriteCert.Length, scWriteCert.Sw1, scWriteCert.Sw2);
+                if (scWriteCert.Sw1 != 0x90 || scWriteCert.Sw2 != 0x00)
                     throw new ViperException(ErrorCodes.DataMismatch,
-                        String.Format(" Failed to Write X.509 Certificate - Status: {0:X2}-{1:X2} ", scGetPublicKey.Sw1,
-                            scGetPublicKey.Sw2));
+                        String.Format(" Failed to Write X.509 Certificate - Status: {0:X2}-{1:X2} ", scWriteCert.Sw1,
+                            scWriteCert.Sw2));
 
                 Logger.Info(" -------- Write Root CA Key #1  --------------------------------------");
                 if (_parms.IsDebug)

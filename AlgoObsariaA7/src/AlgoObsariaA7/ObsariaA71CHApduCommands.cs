@@ -154,20 +154,20 @@ namespace AlgoObsariaA7
                 numberOfSendApduAttempts = 0;
                 if ((dataElementsLength - sendingIterator) > limitBytes)
                 {
-                    byte[] dataToBeSend1 = new byte[limitBytes + 5];
-                    dataToBeSend1[0] = dataToBeSend[0];
-                    dataToBeSend1[1] = dataToBeSend[1];
-                    dataToBeSend1[2] = (byte)((offset >> 8) & 0xFF);
-                    dataToBeSend1[3] = (byte)(offset & 0xFF);
-                    dataToBeSend1[4] = limitBytes;
-                    Array.Copy(dataToBeSend, (sendingIterator + 5), dataToBeSend1, 5, limitBytes);
-                    sendingIterator = (int)(sendingIterator + limitBytes);
-                    offset = (int)(offset + limitBytes);
+                    byte[] chunkFrame = new byte[limitBytes + 5];
+                    chunkFrame[0] = dataToBeSend[0];
+                    chunkFrame[1] = dataToBeSend[1];
+                    chunkFrame[2] = (byte)((offset >> 8) & 0xFF);
+                    chunkFrame[3] = (byte)(offset & 0xFF);
+                    chunkFrame[4] = limitBytes;
+                    Array.Copy(dataToBeSend, (sendingIterator + 5), chunkFrame, 5, limitBytes);
+                    sendingIterator = sendingIterator + limitBytes;
+                    offset = offset + limitBytes;
 
                     while (numberOfSendApduAttempts < Convert.ToByte(A71chNumberOfAttempts.DUE_TO_STATUS_ERROR))
                     {
                         _obsariaSmartCard.ObsariaA71ChSendByte(0x0F, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(dataToBeSend1);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
                         scReturn = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
                         if (Convert.ToUInt16(scReturn.Sw1 << 8 | scReturn.Sw2) == Convert.ToUInt16(ObsariaA71chCommandStatus.STATUS_OK))
@@ -189,19 +189,19 @@ namespace AlgoObsariaA7
                     // This branch handles the last chunk, which is at most 249 bytes, so the cast
                     // to byte cannot lose bits.
                     byte length = (byte)(dataElementsLength - sendingIterator);
-                    byte[] dataToBeSend1 = new byte[length + 5];                    
-                    dataToBeSend1[0] = dataToBeSend[0];
-                    dataToBeSend1[1] = dataToBeSend[1];
-                    dataToBeSend1[2] = (byte)((offset >> 8) & 0xFF);
-                    dataToBeSend1[3] = (byte)(offset & 0xFF);
-                    dataToBeSend1[4] = length;
-                    Array.Copy(dataToBeSend, (sendingIterator + 5), dataToBeSend1, 5, length);
+                    byte[] chunkFrame = new byte[length + 5];                    
+                    chunkFrame[0] = dataToBeSend[0];
+                    chunkFrame[1] = dataToBeSend[1];
+                    chunkFrame[2] = (byte)((offset >> 8) & 0xFF);
+                    chunkFrame[3] = (byte)(offset & 0xFF);
+                    chunkFrame[4] = length;
+                    Array.Copy(dataToBeSend, (sendingIterator + 5), chunkFrame, 5, length);
                     sendingIterator = dataElementsLength;
 
                     while (numberOfSendApduAttempts < Convert.ToByte(A71chNumberOfAttempts.DUE_TO_STATUS_ERROR))
                     {
                         _obsariaSmartCard.ObsariaA71ChSendByte(0x0F, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(dataToBeSend1);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
                         scReturn = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
                         if (Convert.ToUInt16(scReturn.Sw1 << 8 | scReturn.Sw2) == Convert.ToUInt16(ObsariaA71chCommandStatus.STATUS_OK))
@@ -249,19 +249,19 @@ namespace AlgoObsariaA7
                 {
                     // Each read frame is 7 bytes: CLA, INS, the offset in P1/P2, then 0x02 and a
                     // two-byte data field of 0x00 followed by the count requested for this piece.
-                    byte[] dataToBeSend1 = new byte[0x07];
-                    dataToBeSend1[0] = dataToBeSend[0];
-                    dataToBeSend1[1] = dataToBeSend[1];
-                    dataToBeSend1[2] = (byte)((offset >> 8) & 0xFF);
-                    dataToBeSend1[3] = (byte)(offset & 0xFF);
-                    dataToBeSend1[4] = 0x02;
-                    dataToBeSend1[5] = 0x00;
-                    dataToBeSend1[6] = limitBytes;
+                    byte[] chunkFrame = new byte[0x07];
+                    chunkFrame[0] = dataToBeSend[0];
+                    chunkFrame[1] = dataToBeSend[1];
+                    chunkFrame[2] = (byte)((offset >> 8) & 0xFF);
+                    chunkFrame[3] = (byte)(offset & 0xFF);
+                    chunkFrame[4] = 0x02;
+                    chunkFrame[5] = 0x00;
+                    chunkFrame[6] = limitBytes;
 
                     while (numberOfSendApduAttempts < Convert.ToByte(A71chNumberOfAttempts.DUE_TO_STATUS_ERROR))
                     {
                         _obsariaSmartCard.ObsariaA71ChSendByte(0x0F, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(dataToBeSend1);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
                         scReturn = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
                         if (Convert.ToUInt16(scReturn.Sw1 << 8 | scReturn.Sw2) != Convert.ToUInt16(ObsariaA71chCommandStatus.STATUS_OK))
@@ -274,8 +274,8 @@ namespace AlgoObsariaA7
                             // RetData makes Array.Copy throw. The offset and the iterator advance
                             // only after a good status, so a retry rereads the same piece.
                             Array.Copy(scReturn.RetData, 0, responseData, getIterator, limitBytes);
-                            getIterator = (int)(getIterator + limitBytes);
-                            offset = (Int32)(offset + limitBytes);
+                            getIterator = getIterator + limitBytes;
+                            offset = offset + limitBytes;
                             break;
                         }
 
@@ -289,19 +289,19 @@ namespace AlgoObsariaA7
                 else
                 {
                     byte length = (byte)(responseDataLength - getIterator);
-                    byte[] dataToBeSend1 = new byte[0x07];
-                    dataToBeSend1[0] = dataToBeSend[0];
-                    dataToBeSend1[1] = dataToBeSend[1];
-                    dataToBeSend1[2] = (byte)((offset >> 8) & 0xFF);
-                    dataToBeSend1[3] = (byte)(offset & 0xFF);
-                    dataToBeSend1[4] = 2;
-                    dataToBeSend1[5] = 0;
-                    dataToBeSend1[6] = length;
+                    byte[] chunkFrame = new byte[0x07];
+                    chunkFrame[0] = dataToBeSend[0];
+                    chunkFrame[1] = dataToBeSend[1];
+                    chunkFrame[2] = (byte)((offset >> 8) & 0xFF);
+                    chunkFrame[3] = (byte)(offset & 0xFF);
+                    chunkFrame[4] = 2;
+                    chunkFrame[5] = 0;
+                    chunkFrame[6] = length;
 
                     while (numberOfSendApduAttempts < Convert.ToByte(A71chNumberOfAttempts.DUE_TO_STATUS_ERROR))
                     {
                         _obsariaSmartCard.ObsariaA71ChSendByte(0x0F, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(dataToBeSend1);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
                         scReturn = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
                         if (Convert.ToUInt16(scReturn.Sw1 << 8 | scReturn.Sw2) != Convert.ToUInt16(ObsariaA71chCommandStatus.STATUS_OK))
@@ -499,7 +499,7 @@ namespace AlgoObsariaA7
                     ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
                     responseHeader.CLA = 0x80;
                     responseHeader.INS = 0x12;
-                    responseHeader.P1 = (byte)keyPairIndex;
+                    responseHeader.P1 = keyPairIndex;
                     responseHeader.P2 = 0x00;
                     responseHeader.Lc = 0x00;
 
@@ -592,7 +592,7 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] credentiaInfoRetuned;
-                int falseLength;
+                int lockedMapElement;
                 ObsariaA71CHHelper obsariaA71ChHelper = new ObsariaA71CHHelper();
 
                 apduStatus = GetCredentialInfoCommand(out credentiaInfoRetuned, dutId);
@@ -600,7 +600,7 @@ namespace AlgoObsariaA7
                 {
                     Logger.Error("DUT{0}: SetGpDataCommand - GetCredentialInfoCommand failed, offset {1}, length {2}", dutId, offset, length);
                 }
-                else if (obsariaA71ChHelper.IsGpDataLocked(offset, length, credentiaInfoRetuned, out falseLength) == true)
+                else if (obsariaA71ChHelper.IsGpDataLocked(offset, length, credentiaInfoRetuned, out lockedMapElement) == true)
                 {
                     Logger.Error("DUT{0}: SetGpDataCommand - GP storage already locked, offset {1}, length {2}", dutId, offset, length);
                     apduStatus = A71chApduErrorCode.ERROR_GP_STORAGE_IS_LOCKED;
@@ -668,7 +668,7 @@ namespace AlgoObsariaA7
                 // The Lc and Data set here only make the serializer produce a frame with the
                 // offset in P1/P2. The chunked reader builds its own request frames.
                 inputHeader.Lc = 0x02;
-                inputHeader.Data = new byte[(int)2];
+                inputHeader.Data = new byte[2];
 
                 apduStatus = SendGetGpDataApduCommand(inputHeader, out outputGpData, length, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
                 if (A71chApduErrorCode.ERROR_OK != apduStatus)
@@ -1167,7 +1167,7 @@ namespace AlgoObsariaA7
         public A71chApduErrorCode PutModuleInUnsableState(int dutId)
         {
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
-            bool needToBeUnlocked = false;
+            bool eraseEachObject = false;
             byte[] appletAndDebugInfo, appletInfo;
             Array keyPairIndexes = Enum.GetValues(typeof(A71chKeyPairIndex));
             Array publicKeyIndexes = Enum.GetValues(typeof(A71chPublicKeyIndex));
@@ -1194,15 +1194,15 @@ namespace AlgoObsariaA7
                 {
                     // A full erase that fails falls back to erasing each object, the same path a
                     // module not in debug mode takes.
-                    needToBeUnlocked = true;
+                    eraseEachObject = true;
                 }
             }
             else
             {
-                needToBeUnlocked = true;
+                eraseEachObject = true;
             }
 
-            if (needToBeUnlocked)
+            if (eraseEachObject)
             {
                 //Erase key pairs EC
                 for (byte keyPairIndex = 0; keyPairIndex < Enum.GetNames(typeof(A71chKeyPairIndex)).Length; keyPairIndex++)

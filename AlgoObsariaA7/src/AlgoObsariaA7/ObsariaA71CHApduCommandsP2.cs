@@ -181,7 +181,7 @@ namespace AlgoObsariaA7
             ushort sw1Sw2;
 
             const byte Const_GpSetDataLength = 249;
-            int _aux_i = 0;
+            int dataIndex = 0;
 
             byte[] apduBuf = GetBytesFromStructure(apdu);
 
@@ -195,7 +195,7 @@ namespace AlgoObsariaA7
             int gpDataLenth = apduBuf.Length - 5;
 
             // An empty payload skips the loop and returns ERROR_OK without sending anything.
-            while (_aux_i < gpDataLenth)
+            while (dataIndex < gpDataLenth)
             {
                 // The attempt count is reset per chunk, so each chunk gets the full number of
                 // attempts of its own.
@@ -204,20 +204,20 @@ namespace AlgoObsariaA7
                 // The test is strict, so a remainder of exactly 249 bytes goes through the
                 // final-chunk branch; for example 600 bytes at offset o go out as 249 at o, 249 at
                 // o+249 and 102 at o+498.
-                if (_aux_i + Const_GpSetDataLength < gpDataLenth)
+                if (dataIndex + Const_GpSetDataLength < gpDataLenth)
                 {
-                    byte[] aux_array = new byte[Const_GpSetDataLength + 5];
+                    byte[] chunkFrame = new byte[Const_GpSetDataLength + 5];
 
-                    aux_array[0] = apduBuf[0];
-                    aux_array[1] = apduBuf[1];
-                    aux_array[2] = ((byte)(gpDataOfset >> 8));
-                    aux_array[3] = ((byte)gpDataOfset);
-                    aux_array[4] = Const_GpSetDataLength;
-                    Array.Copy(apduBuf, _aux_i + 5, aux_array, 5, Const_GpSetDataLength);
+                    chunkFrame[0] = apduBuf[0];
+                    chunkFrame[1] = apduBuf[1];
+                    chunkFrame[2] = ((byte)(gpDataOfset >> 8));
+                    chunkFrame[3] = ((byte)gpDataOfset);
+                    chunkFrame[4] = Const_GpSetDataLength;
+                    Array.Copy(apduBuf, dataIndex + 5, chunkFrame, 5, Const_GpSetDataLength);
 
                     // Source index and device offset move together, so the next chunk is written
                     // right after this one.
-                    _aux_i += Const_GpSetDataLength; // 249
+                    dataIndex += Const_GpSetDataLength; // 249
                     gpDataOfset += Const_GpSetDataLength;
 
                     while (numberOfRetries < Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
@@ -225,7 +225,7 @@ namespace AlgoObsariaA7
 
                         _obsariaSmartCard.ObsariaA71ChSendByte(15, 200);
 
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(aux_array);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
 
                         ScReturn retVal = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
                         sw1Sw2 = (ushort)((retVal.Sw1 << 8) | (retVal.Sw2));
@@ -247,23 +247,23 @@ namespace AlgoObsariaA7
                 else
                 {
                     // Always at most 249 here, so the cast to byte cannot truncate.
-                    byte lastGpSetDataLength = (byte)(gpDataLenth - _aux_i);
-                    byte[] aux_array = new byte[lastGpSetDataLength + 5];
+                    byte lastGpSetDataLength = (byte)(gpDataLenth - dataIndex);
+                    byte[] chunkFrame = new byte[lastGpSetDataLength + 5];
 
-                    aux_array[0] = apduBuf[0];
-                    aux_array[1] = apduBuf[1];
-                    aux_array[2] = ((byte)(gpDataOfset >> 8));
-                    aux_array[3] = ((byte)gpDataOfset);
-                    aux_array[4] = lastGpSetDataLength;
+                    chunkFrame[0] = apduBuf[0];
+                    chunkFrame[1] = apduBuf[1];
+                    chunkFrame[2] = ((byte)(gpDataOfset >> 8));
+                    chunkFrame[3] = ((byte)gpDataOfset);
+                    chunkFrame[4] = lastGpSetDataLength;
 
-                    Array.Copy(apduBuf, _aux_i + 5, aux_array, 5, lastGpSetDataLength);
+                    Array.Copy(apduBuf, dataIndex + 5, chunkFrame, 5, lastGpSetDataLength);
 
-                    _aux_i = gpDataLenth;
+                    dataIndex = gpDataLenth;
 
                     while (numberOfRetries < Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
                     {
                         _obsariaSmartCard.ObsariaA71ChSendByte(15, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(aux_array);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
 
                         ScReturn retVal = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
@@ -296,7 +296,7 @@ namespace AlgoObsariaA7
             ushort sw1Sw2;
 
             const byte constGpgetDataLength = 249;
-            int _aux_i = 0;
+            int dataIndex = 0;
 
             byte[] apduBuf = GetBytesFromStructure(apdu);
 
@@ -307,28 +307,28 @@ namespace AlgoObsariaA7
             // talking to the device.
             responseData = new byte[responseDataLength];
 
-            while (_aux_i < responseDataLength)
+            while (dataIndex < responseDataLength)
             {
                 numberOfRetries = 0;
 
-                if (_aux_i + constGpgetDataLength < responseDataLength)
+                if (dataIndex + constGpgetDataLength < responseDataLength)
                 {
                     // Each read request is 7 bytes: CLA, INS, offset high, offset low, Lc 2, then
                     // a two-byte big-endian count whose high byte is always zero here.
-                    byte[] aux_array = new byte[7];
-                    aux_array[0] = apduBuf[0];
-                    aux_array[1] = apduBuf[1];
-                    aux_array[2] = (byte)(gpDataOfset >> 8);
-                    aux_array[3] = ((byte)gpDataOfset);
-                    aux_array[4] = 2;
-                    aux_array[5] = 0;
-                    aux_array[6] = constGpgetDataLength; //249
+                    byte[] chunkFrame = new byte[7];
+                    chunkFrame[0] = apduBuf[0];
+                    chunkFrame[1] = apduBuf[1];
+                    chunkFrame[2] = (byte)(gpDataOfset >> 8);
+                    chunkFrame[3] = ((byte)gpDataOfset);
+                    chunkFrame[4] = 2;
+                    chunkFrame[5] = 0;
+                    chunkFrame[6] = constGpgetDataLength; //249
 
                     while (numberOfRetries < Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
                     {
 
                         _obsariaSmartCard.ObsariaA71ChSendByte(15, 200);
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(aux_array);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
 
                         ScReturn retVal = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
@@ -342,8 +342,8 @@ namespace AlgoObsariaA7
                             // Offset and destination index move only after a successful read, so a
                             // retry asks for the same chunk again; for example 300 bytes are read
                             // as 249 at o and then 51 at o+249.
-                            Array.Copy(retVal.RetData, 0, responseData, _aux_i, constGpgetDataLength);
-                            _aux_i = _aux_i + constGpgetDataLength; //249
+                            Array.Copy(retVal.RetData, 0, responseData, dataIndex, constGpgetDataLength);
+                            dataIndex = dataIndex + constGpgetDataLength; //249
                             gpDataOfset = gpDataOfset + constGpgetDataLength;
                             break;
                         }
@@ -358,16 +358,16 @@ namespace AlgoObsariaA7
                 {
                     // The remaining length is at most 249 here, so it fits in the single count
                     // byte.
-                    byte lastGpDataLength = (byte)(responseDataLength - _aux_i);
+                    byte lastGpDataLength = (byte)(responseDataLength - dataIndex);
 
-                    byte[] aux_array = new byte[7];
-                    aux_array[0] = apduBuf[0];
-                    aux_array[1] = apduBuf[1];
-                    aux_array[2] = (byte)(gpDataOfset >> 8);
-                    aux_array[3] = (byte)gpDataOfset;
-                    aux_array[4] = 2;
-                    aux_array[5] = 0;
-                    aux_array[6] = lastGpDataLength;
+                    byte[] chunkFrame = new byte[7];
+                    chunkFrame[0] = apduBuf[0];
+                    chunkFrame[1] = apduBuf[1];
+                    chunkFrame[2] = (byte)(gpDataOfset >> 8);
+                    chunkFrame[3] = (byte)gpDataOfset;
+                    chunkFrame[4] = 2;
+                    chunkFrame[5] = 0;
+                    chunkFrame[6] = lastGpDataLength;
 
 
                     while (numberOfRetries < Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
@@ -375,7 +375,7 @@ namespace AlgoObsariaA7
 
                         _obsariaSmartCard.ObsariaA71ChSendByte(15, 200);
 
-                        _obsariaSmartCard.ObsariaA71ChBlockWrite(aux_array);
+                        _obsariaSmartCard.ObsariaA71ChBlockWrite(chunkFrame);
 
                         ScReturn retVal = _obsariaSmartCard.ObsariaA71ChBlockRead(200, false);
 
@@ -387,8 +387,8 @@ namespace AlgoObsariaA7
                         }
                         else
                         {
-                            Array.Copy(retVal.RetData, 0, responseData, _aux_i, lastGpDataLength);
-                            _aux_i = responseDataLength;
+                            Array.Copy(retVal.RetData, 0, responseData, dataIndex, lastGpDataLength);
+                            dataIndex = responseDataLength;
                             break;
                         }
                         if (numberOfRetries >= Convert.ToByte(A71chNumberOfAttemptsP2.DUE_TO_STATUS_ERROR))
@@ -617,7 +617,7 @@ namespace AlgoObsariaA7
             ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
             apdu.CLA = 0x80;
             apdu.INS = 0x11;
-            apdu.P1 = (byte)keyPairIndex;
+            apdu.P1 = keyPairIndex;
             apdu.P2 = 0x00;
             apdu.Lc = 0;
 
@@ -1505,7 +1505,7 @@ namespace AlgoObsariaA7
         public virtual A71chApduErrorCodeP2 PutModuleInUnsableState(int dutId)
         {
             A71chApduErrorCodeP2 applicationErrorCode = A71chApduErrorCodeP2.ERROR_UNKNOWN;
-            bool deviceStateChecksPassed = false;
+            bool eraseEachObject = false;
             byte[] appletAndDebugInfo;
             Array keypairsArr = Enum.GetValues(typeof(A71chKeyPairIndexP2));
             Array pubkeysArr = Enum.GetValues(typeof(A71chPublicKeyIndexP2));
@@ -1528,14 +1528,14 @@ namespace AlgoObsariaA7
                         applicationErrorCode = EraseModuleCommand(dutId);
                         if (applicationErrorCode != A71chApduErrorCodeP2.ERROR_OK)
                         {
-                            deviceStateChecksPassed = true;
+                            eraseEachObject = true;
                         }
                     }
                     else
                     {
-                        deviceStateChecksPassed = true;
+                        eraseEachObject = true;
                     }
-                    if (deviceStateChecksPassed)
+                    if (eraseEachObject)
                     {
 
                         //Remove all teh key pairs and public keys

@@ -156,10 +156,9 @@ namespace AlgoObsariaA7
 
         public bool IsCredentialInitializedAndUnlocked(byte status, byte securityObject)
         {
-            byte SecurityObject = securityObject;
             // GP storage chunks are expected to report ABSENT in the high nibble even when they
             // hold data. Other objects must report INITIALIZED.
-            if (SecurityObject == Convert.ToByte(ObsariaA71chSecurityObject.GP_STORAGE))
+            if (securityObject == Convert.ToByte(ObsariaA71chSecurityObject.GP_STORAGE))
             {
                 if (((status & 0x0F) == Convert.ToByte(A71chCredentialState.CREDENTIAL_UNLOCKED)) &&
                     ((status & 0xF0) == Convert.ToByte(A71chCredentialState.CREDENTIAL_ABSENT)))
@@ -181,8 +180,7 @@ namespace AlgoObsariaA7
 
             byte lockStatus = Convert.ToByte(status & 0x0F);
             byte initializationStatus = Convert.ToByte(status & 0xF0);
-            byte SecurityObject = securityObject;
-            if (SecurityObject == Convert.ToByte(ObsariaA71chSecurityObject.GP_STORAGE))
+            if (securityObject == Convert.ToByte(ObsariaA71chSecurityObject.GP_STORAGE))
             {
                 if (lockStatus == Convert.ToByte(A71chCredentialState.CREDENTIAL_LOCKED) && (initializationStatus == Convert.ToByte(A71chCredentialState.CREDENTIAL_ABSENT)))
                 {
@@ -321,22 +319,22 @@ namespace AlgoObsariaA7
         /// </summary>
         public void AlignGpDataOffsetAndLength(ushort offset, ushort length, ref ushort alignedOffset, ref ushort alignedLength)
         {
-            ushort a = 32;
-            if (offset % a != 0)
+            ushort chunkSize = 32;
+            if (offset % chunkSize != 0)
             {
-                alignedOffset = Convert.ToUInt16(offset - (offset % a));
+                alignedOffset = Convert.ToUInt16(offset - (offset % chunkSize));
             }
             else
             {
                 alignedOffset = offset;
             }
-            int x = length + (offset % a);
-            int y = x / a;
-            if (x % a != 0)
+            int lengthFromChunkStart = length + (offset % chunkSize);
+            int chunkCount = lengthFromChunkStart / chunkSize;
+            if (lengthFromChunkStart % chunkSize != 0)
             {
-                y++;
+                chunkCount++;
             }
-            alignedLength = (ushort)(y * a);
+            alignedLength = (ushort)(chunkCount * chunkSize);
         }
 
         /// <summary>

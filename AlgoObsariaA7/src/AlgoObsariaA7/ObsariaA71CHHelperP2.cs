@@ -202,7 +202,7 @@ namespace AlgoObsariaA7
             int lookupTableLength = 0;
             // Start lookup table for memory entries at 2. First 2 bytes are basically
             // footer.
-            int modulus = 3;
+            int entryOffset = 3;
 
             //  For K1 
             if (jobProcess == 2)
@@ -216,7 +216,7 @@ namespace AlgoObsariaA7
 
                     // Index + LSB of Length + MSB of Length + Number of Entries of Certificate 
                     // or data container + Object Type.  
-                    modulus += (6 * initialNumEntriesLkpTbl);
+                    entryOffset += (6 * initialNumEntriesLkpTbl);
                 }
                 else
                 {
@@ -233,8 +233,8 @@ namespace AlgoObsariaA7
             
             // The index counters continue from the counts of entries already present, so new
             // certificates and data objects keep numbering without clashing.
-            byte index3 = initialNumCertEntries;
-            byte index1 = initialNumDataEntries;
+            byte certIndex = initialNumCertEntries;
+            byte dataIndex = initialNumDataEntries;
 
             lookupTable = new byte[lookupTableLength];
 
@@ -285,19 +285,19 @@ namespace AlgoObsariaA7
             if (jobProcess == 2 & provisionDevCert)
             {
                 // The padded dev cert offset is 0x0000. 
-                lookupTable[lookupTableLength - modulus] = 0;
-                lookupTable[lookupTableLength - (modulus + 1)] = 0;
+                lookupTable[lookupTableLength - entryOffset] = 0;
+                lookupTable[lookupTableLength - (entryOffset + 1)] = 0;
 
                 // Index + LSB of Length + MSB of Length + Number of Entries of Certificate 
                 // or data container + Object Type.  
-                lookupTable[lookupTableLength - (modulus + 2)] = (byte)certSize;
-                lookupTable[lookupTableLength - (modulus + 3)] = (byte)(certSize >> 8);
-                lookupTable[lookupTableLength - (modulus + 4)] = index3;
-                lookupTable[lookupTableLength - (modulus + 5)] = 9;
+                lookupTable[lookupTableLength - (entryOffset + 2)] = (byte)certSize;
+                lookupTable[lookupTableLength - (entryOffset + 3)] = (byte)(certSize >> 8);
+                lookupTable[lookupTableLength - (entryOffset + 4)] = certIndex;
+                lookupTable[lookupTableLength - (entryOffset + 5)] = 9;
 
                 // Increment the number of certificates by 1.
-                index3++;
-                modulus += 6;
+                certIndex++;
+                entryOffset += 6;
             }
 
             // Set the memory ranges.
@@ -306,31 +306,31 @@ namespace AlgoObsariaA7
                 // Each 6-byte entry is written backwards from the end of the table. Offset LSB,
                 // offset MSB, length LSB, length MSB, index, then type byte run toward lower
                 // addresses, so the first range sits just before the footer.
-                lookupTable[lookupTableLength - (modulus)] = (byte)memRanges[ctr].Offset;
-                lookupTable[lookupTableLength - (modulus + 1)] = (byte)(memRanges[ctr].Offset >> 8);
-                lookupTable[lookupTableLength - (modulus + 2)] = (byte)memRanges[ctr].Length;
-                lookupTable[lookupTableLength - (modulus + 3)] = (byte)(memRanges[ctr].Length >> 8);
+                lookupTable[lookupTableLength - (entryOffset)] = (byte)memRanges[ctr].Offset;
+                lookupTable[lookupTableLength - (entryOffset + 1)] = (byte)(memRanges[ctr].Offset >> 8);
+                lookupTable[lookupTableLength - (entryOffset + 2)] = (byte)memRanges[ctr].Length;
+                lookupTable[lookupTableLength - (entryOffset + 3)] = (byte)(memRanges[ctr].Length >> 8);
 
                 // objType must have at least memRanges.Count elements. Certificates take type 9
                 // and use the certificate index counter; anything else takes type 10 and uses the
                 // data index counter.
                 if (A71chObjectTypeP2.CERTIFICATE == objType[ctr])
                 {
-                    lookupTable[lookupTableLength - (modulus + 4)] = index3;
-                    lookupTable[lookupTableLength - (modulus + 5)] = 9;
+                    lookupTable[lookupTableLength - (entryOffset + 4)] = certIndex;
+                    lookupTable[lookupTableLength - (entryOffset + 5)] = 9;
 
                     // Increment the number of certificates by 1.
-                    index3++;
+                    certIndex++;
                 }
                 else
                 {
-                    lookupTable[lookupTableLength - (modulus + 4)] = index1;
-                    lookupTable[lookupTableLength - (modulus + 5)] = 10;
+                    lookupTable[lookupTableLength - (entryOffset + 4)] = dataIndex;
+                    lookupTable[lookupTableLength - (entryOffset + 5)] = 10;
 
                     // Increment the number of data 
-                    index1++;
+                    dataIndex++;
                 }
-                modulus += 6;
+                entryOffset += 6;
             }
 
             // Rewrite the Keypair certificates in the GP storage after user 
@@ -339,16 +339,16 @@ namespace AlgoObsariaA7
             {
                 for (byte ctr = 0; ctr < keypairCertsEntries.Count; ctr++)
                 {
-                    lookupTable[lookupTableLength - modulus] = (byte)keypairCertsEntries[ctr].Offset;
-                    lookupTable[lookupTableLength - (modulus + 1)] = (byte)(keypairCertsEntries[ctr].Offset >> 8);
-                    lookupTable[lookupTableLength - (modulus + 2)] = (byte)keypairCertsEntries[ctr].LookupTblLen;
-                    lookupTable[lookupTableLength - (modulus + 3)] = (byte)(keypairCertsEntries[ctr].LookupTblLen >> 8);
-                    lookupTable[lookupTableLength - (modulus + 4)] = index3;
-                    lookupTable[lookupTableLength - (modulus + 5)] = 9;
+                    lookupTable[lookupTableLength - entryOffset] = (byte)keypairCertsEntries[ctr].Offset;
+                    lookupTable[lookupTableLength - (entryOffset + 1)] = (byte)(keypairCertsEntries[ctr].Offset >> 8);
+                    lookupTable[lookupTableLength - (entryOffset + 2)] = (byte)keypairCertsEntries[ctr].LookupTblLen;
+                    lookupTable[lookupTableLength - (entryOffset + 3)] = (byte)(keypairCertsEntries[ctr].LookupTblLen >> 8);
+                    lookupTable[lookupTableLength - (entryOffset + 4)] = certIndex;
+                    lookupTable[lookupTableLength - (entryOffset + 5)] = 9;
 
                     // Increment the number of certificates by 1.
-                    index3++;
-                    modulus += 6;
+                    certIndex++;
+                    entryOffset += 6;
                 }
             }
         }
@@ -460,16 +460,16 @@ namespace AlgoObsariaA7
             // The offset's position inside its chunk is added before rounding up. For example,
             // offset 40 and length 30 give aligned offset 32 and (30+8)=38, which rounds to length
             // 64, two chunks.
-            int remainder = (length + (offset % chunkSize));
-            int number = remainder / chunkSize;
+            int lengthFromChunkStart = (length + (offset % chunkSize));
+            int chunkCount = lengthFromChunkStart / chunkSize;
 
-            if (remainder % chunkSize != 0)
+            if (lengthFromChunkStart % chunkSize != 0)
             {
-                number++;
+                chunkCount++;
             }
 
             // A zero length at an aligned offset gives an aligned length of 0.
-            alignedLength = (ushort)(number * chunkSize);
+            alignedLength = (ushort)(chunkCount * chunkSize);
         }
 
         /// <summary>
@@ -643,8 +643,8 @@ namespace AlgoObsariaA7
         {
             ushort alignedOffset = 0;
             ushort alignedLength = 0;
-            ushort alignedOffsetLocal = 0; 
-            ushort alignedLengthLocal  = 0;
+            ushort offset = 0; 
+            ushort length  = 0;
             byte totalChunkNeeded = 0;
             int chunkCount = 0;
 
@@ -826,15 +826,15 @@ namespace AlgoObsariaA7
             {   // Exit test when chunk count reflects chunks locked in first job.
 
                 totalChunkNeeded = 0;
-                alignedOffsetLocal = gpStorageChunksLock[chunkCount].offset;
-                alignedLengthLocal = gpStorageChunksLock[chunkCount].length;
+                offset = gpStorageChunksLock[chunkCount].offset;
+                length = gpStorageChunksLock[chunkCount].length;
                 chunkCount++;
 
                 // Entries with zero length are skipped and lock no chunks.
-                if (alignedLengthLocal != 0)
+                if (length != 0)
                 {
                     // Calculate Aligned Length and Offset.
-                    AlignGpDataOffsetAndLength(alignedOffsetLocal, alignedLengthLocal, 
+                    AlignGpDataOffsetAndLength(offset, length, 
                         ref alignedOffset, ref alignedLength);
                     for (ushort ctr1 = 0; 
                         ctr1 < Convert.ToUInt16(A71chGeneralStorageP2.GP_STORAGE_SIZE) / Convert.ToInt16(A71chGeneralStorageP2.GP_CHUNK_SIZE); 
@@ -871,7 +871,7 @@ namespace AlgoObsariaA7
         public byte[] AES_Decrypt(byte[] bytesToBeDecrypted, byte[] key)
         {
             byte[] decryption = null;
-            byte[] hostChallenge = new byte[16];
+            byte[] iv = new byte[16];
 
             using (MemoryStream mem = new MemoryStream())
             {
@@ -880,7 +880,7 @@ namespace AlgoObsariaA7
                     aes.KeySize = 128;
                     aes.BlockSize = 128;
                     aes.Key = key; 
-                    aes.IV = hostChallenge; 
+                    aes.IV = iv; 
                     // ECB with no padding ignores the IV. The input length must be a multiple of
                     // 16 and the key size must match 128 bits.
                     aes.Mode = CipherMode.ECB;
@@ -1069,7 +1069,7 @@ namespace AlgoObsariaA7
                                           byte[] cardChallenge,
                                           ObsariaA71DataP2 i2CA71chData)
         {
-            byte[] cardCryptogram = new byte[8];
+            byte[] hostCryptogram = new byte[8];
 
             // Null inputs return null rather than throwing, so callers must check the result.
             if ((secretKey == null) || (hostChallenge == null) || (cardChallenge == null))
@@ -1084,10 +1084,10 @@ namespace AlgoObsariaA7
                     ConstantsP2.SCP_CMAC_COUNTER, hostChallenge, cardChallenge
                 }.SelectMany(bytes => bytes).ToArray();
 
-            Array.Copy(CMAC_AES(dutId, secretKey, data, i2CA71chData), cardCryptogram, 
-                cardCryptogram.Length);
+            Array.Copy(CMAC_AES(dutId, secretKey, data, i2CA71chData), hostCryptogram, 
+                hostCryptogram.Length);
 
-            return cardCryptogram;
+            return hostCryptogram;
         }
 
         /// <summary>
@@ -1205,18 +1205,18 @@ namespace AlgoObsariaA7
         /// <returns>int</returns>
         public int GetReservedCertLen(int certLen)
         {
-            int temp;
+            int reservedLen;
             if (certLen % 32 != 0)
             {   
-                temp = (certLen / 32 + 1) * 32;
+                reservedLen = (certLen / 32 + 1) * 32;
             }
             else
             {   // Add one more chunk incase the assicoated certificate size results in
                 // a chunk aligned value.
-                temp = certLen + 32;                    
+                reservedLen = certLen + 32;                    
             } 
 
-            return temp;
+            return reservedLen;
         }
 
         /// <summary>
@@ -1226,15 +1226,15 @@ namespace AlgoObsariaA7
         /// <returns>int</returns>
         public int GetChunkAlignedAddr(int addr)
         {
-            int temp = addr;
+            int alignedAddr = addr;
 
-            if (temp % 32 != 0)
+            if (alignedAddr % 32 != 0)
             {
                 // Rounds up to a multiple of 32. For example, 33 gives 64, 64 stays 64, and 0
                 // stays 0.
-                temp = (temp / 32 + 1) * 32;
+                alignedAddr = (alignedAddr / 32 + 1) * 32;
             }
-            return temp;
+            return alignedAddr;
         }
 
         /// <summary>
@@ -1576,15 +1576,15 @@ namespace AlgoObsariaA7
 
             // RFC 3394 wrap with n = 2 blocks: six rounds of two steps give t = 1..12, and the
             // result is A || R[0] || R[1], 24 bytes for a 16-byte input.
-            for (long l1 = 0; l1 < 6; l1++)
+            for (long j = 0; j < 6; j++)
             {
-                for (long l2 = 0; l2 < 2; l2++)
+                for (long i = 0; i < 2; i++)
                 {
-                    long t = (2 * (long)l1) + (long)l2 + 1;
+                    long t = (2 * j) + i + 1;
 
-                    byte[] data = new byte[A.Length + R[l2].Length];
+                    byte[] data = new byte[A.Length + R[i].Length];
                     A.CopyTo(data, 0);
-                    R[l2].CopyTo(data, A.Length);
+                    R[i].CopyTo(data, A.Length);
                     byte[] B;                    
                     try 
                     {
@@ -1608,7 +1608,7 @@ namespace AlgoObsariaA7
 
                     // Split the ciphertext into a upper and lower half
                     Array.Copy(B, 0, A, 0, 8);
-                    Array.Copy(B, 8, R[l2], 0, 8);
+                    Array.Copy(B, 8, R[i], 0, 8);
 
                     // Calculate the new A with xor of t (t = 8 * n + i for i = 1 to 48
                     // Need jank variables since arrays are passed by reference

@@ -369,9 +369,9 @@ namespace AlgoObsariaA7
             // truncated. For example, with _certSize 640, a 500-byte certificate is followed by
             // 140 zero bytes, and a 700-byte one is cut to its first 640 bytes.
             Byte[] tmpCertificateByte = new Byte[ObsariaA71chData._certSize];
-            for (ushort loop10 = 0; loop10 < tmpCertificateByte.Length; loop10++)
+            for (ushort i = 0; i < tmpCertificateByte.Length; i++)
             {
-                tmpCertificateByte[loop10] = 0;
+                tmpCertificateByte[i] = 0;
             }
 
             if (tmpDeviceCertificate.Length >= tmpCertificateByte.Length)

@@ -129,9 +129,9 @@ namespace AlgoObsariaA7
                     {
                         // The ROM size is built from two applet-info bytes, with GP_STORAGE_SIZE_1 as the
                         // high byte. For example, 0x12 and 0x34 give 0x1234, which is 4660.
-                        ushort ProductProp_id = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_1] << 8);
-                        ulong ProductProp_varA = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_2]);
-                        ProductProp_romSize = Convert.ToUInt16(ProductProp_id | ProductProp_varA);
+                        ushort romSizeHigh = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_1] << 8);
+                        ulong romSizeLow = Convert.ToUInt16(arrayGetAppletInfo[(int)A71chAppletInfoIndex.GP_STORAGE_SIZE_2]);
+                        ProductProp_romSize = Convert.ToUInt16(romSizeHigh | romSizeLow);
 
                         IsModuleLocked = obsariaA71CHHelper.IsModuleLocked(arrayGetAppletInfo[(int)A71chAppletInfoIndex.MODULE_LOCK_STATE]);
                         IsScpChannelKeysSet = obsariaA71CHHelper.IsScpChannelKeysSet(arrayGetAppletInfo[(int)A71chAppletInfoIndex.SCP_AND_INJECTION]);

@@ -147,12 +147,12 @@ namespace AlgoObsariaA7
                         if (errorDetected == A71chApduErrorCodeP2.ERROR_OK)
                         {
                             //ROM Size value is byte[4] byte[5]
-                            ushort romSize = Convert.ToUInt16(getAppletInfoResponse[4] << 8);
-                            ushort tempRomSize = Convert.ToUInt16(getAppletInfoResponse[5]);
+                            ushort romSizeHigh = Convert.ToUInt16(getAppletInfoResponse[4] << 8);
+                            ushort romSizeLow = Convert.ToUInt16(getAppletInfoResponse[5]);
                             // The ROM size is big-endian in bytes 4 and 5 of the applet info
                             // response, so a high byte of 0x12 and a low byte of 0x34 give 0x1234
                             // (4660).
-                            ushort appletRomSize = Convert.ToUInt16(romSize | tempRomSize);
+                            ushort appletRomSize = Convert.ToUInt16(romSizeHigh | romSizeLow);
 
                             //get Applet Lock State
                             isModuleLocked = _obsariaA71ChHelper.IsModuleLocked(getAppletInfoResponse[2]);
@@ -194,7 +194,7 @@ namespace AlgoObsariaA7
                                     // Scp channel state 3 means the keys are set, per the code's
                                     // own note. Any other set state is reported as SCP being
                                     // mandatory.
-                                    if (_obsariaA71ChHelper.GetScpChannelState(getAppletInfoResponse[3]) == 3)//SCP keys in FFH state
+                                    if (_obsariaA71ChHelper.GetScpChannelState(getAppletInfoResponse[3]) == Convert.ToByte(A71chScpChannelStateP2.KEYS_SET))//SCP keys in FFH state
                                         errorDetected = A71chApduErrorCodeP2.ERROR_SCP_HAS_KEYS;
                                     else
                                         errorDetected = A71chApduErrorCodeP2.ERROR_SCP_IS_MANDATORY;
@@ -263,7 +263,7 @@ namespace AlgoObsariaA7
                 // For other jobs an error throws when JobProcess is 0 or 255, or for a full unlock
                 // job. Every other job value returns normally and leaves the error unreported to
                 // the caller.
-                if (_parms.JobProcess == 0 || _parms.JobProcess == 255 || _parms.JobProcess == (int)eProcess.eFulllModuleUnlock)
+                if (_parms.JobProcess == (int)eProcess.eFactoryReset || _parms.JobProcess == (int)eProcess.eGetFullModuleState || _parms.JobProcess == (int)eProcess.eFulllModuleUnlock)
                 {
                     throw new ViperException(ErrorCodes.RootCheckFail, "DUT:" + _parms.DutId + " " + System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name + " failed with error code " + errorDetected + " ");
                 }

@@ -77,14 +77,14 @@ namespace AlgoObsariaA7
             _api.DeviceSelectAddress = _parms.ChipId[0];
             _api.AddressIncrementSize = 0;
             
-            uint y  = _api.DeviceErrorRegister;
+            uint errorRegister  = _api.DeviceErrorRegister;
             // Any nonzero error register value aborts power-up before the smart card layer is
             // reset.
-            if (y != 0)
+            if (errorRegister != 0)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.AlgoFoundationDeviceError,
                     string.Format("Dut {0}: Error during FPGA setup - WRI is set. ErrorCode: 0x{1:X}",
-                        _parms.DutId, y));
+                        _parms.DutId, errorRegister));
             }
             // Second reset clears interface state left after the configuration and error read.
             _api.ResetCommandInterface();

@@ -117,11 +117,11 @@ namespace AlgoObsariaA7
                 WriteBufferToLogFile(string.Format("BlockWrite - FifoWrite: PCB=0x{0:X2} ", pcb), writebuffer);
             }
 
-            var t = Api.WriteFifoData(pcb, writebuffer, (uint) (buf.Length + 1), delay);
-            if (t.Fail)
+            var writeResponse = Api.WriteFifoData(pcb, writebuffer, (uint) (buf.Length + 1), delay);
+            if (writeResponse.Fail)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.AlgoFoundationError,
-                    string.Format("Device Error at page {0} - {1}", t.ResponseData, t.ResponseString)); 
+                    string.Format("Device Error at page {0} - {1}", writeResponse.ResponseData, writeResponse.ResponseString)); 
             }
             // Waits for the card to finish the block before returning. The returned response is
             // always a fresh empty object, not the write result.
@@ -152,9 +152,7 @@ namespace AlgoObsariaA7
                     string.Format(" Zero Length from device {0} - {1}", response.ResponseData, response.ResponseString));
             }
           
-            var buf = response.ResponseData;
-
-            return buf;
+            return response.ResponseData;
         }
         #endregion
 
@@ -340,7 +338,7 @@ namespace AlgoObsariaA7
             {
                 Logger.Info(" --- Check Status ... ");
             }
-            var exit = true;
+            var keepPolling = true;
             byte status = 0;
             do
             {
@@ -359,7 +357,7 @@ namespace AlgoObsariaA7
                         switch (status & 0xF0)
                         {
                             case 0b_0000:
-                                exit = false;
+                                keepPolling = false;
                                 break;
                             case 0b_00010000:
                                 Console.Write(".");
@@ -371,7 +369,7 @@ namespace AlgoObsariaA7
                     }
                 }
                 
-            } while (exit && timeoutCounter != 0);
+            } while (keepPolling && timeoutCounter != 0);
 
             if (timeoutCounter == 0)
             {

@@ -7,9 +7,8 @@ namespace AlgoObsariaA7
     /// literal 2), so the provisioning job is 2. The full module unlock is the second security job
     /// 3 that ObsariaA71chAlgo also counts as security programming. The factory reset erases the
     /// module and freezes GP data like the data job 0 of the GP steps, and reading the full module
-    /// state is the read job 0xFF set by "algo_read"; these two (the literals 0 and 255) and the
-    /// full unlock are the jobs for which the P2 step throws on an error without disabling the
-    /// module.
+    /// state is the read job 0xFF set by "algo_read"; these two and the full unlock are the jobs
+    /// for which the P2 step throws on an error without disabling the module.
     /// </summary>
     public enum eProcess
     {
