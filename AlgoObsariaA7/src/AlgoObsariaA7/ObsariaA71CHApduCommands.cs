@@ -392,15 +392,15 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
 
             byte[] responseBody;
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x93;
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = 0xDD;
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x93;
+            apdu.P1 = 0x00;
+            apdu.P2 = 0xDD;
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
         }
@@ -426,17 +426,17 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x32;
-                responseHeader.P1 = configKeyIndex;
-                responseHeader.P2 = Convert.ToByte(wrappingIndicator);
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x32;
+                apdu.P1 = configKeyIndex;
+                apdu.P2 = Convert.ToByte(wrappingIndicator);
                 // Convert.ToByte throws for a key longer than 255 bytes.
-                responseHeader.Lc = Convert.ToByte(keyToInject.Length);
-                responseHeader.Data = new byte[keyToInject.Length];
-                Array.Copy(keyToInject, responseHeader.Data, keyToInject.Length);
+                apdu.Lc = Convert.ToByte(keyToInject.Length);
+                apdu.Data = new byte[keyToInject.Length];
+                Array.Copy(keyToInject, apdu.Data, keyToInject.Length);
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
 
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
@@ -449,15 +449,15 @@ namespace AlgoObsariaA7
 
             byte[] responseBody;
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x92;
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = Convert.ToByte(A71chSetModuleFlavor.LOCK_MODULE);
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x92;
+            apdu.P1 = 0x00;
+            apdu.P2 = Convert.ToByte(A71chSetModuleFlavor.LOCK_MODULE);
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); };
             return apduStatus;
         }
@@ -496,14 +496,14 @@ namespace AlgoObsariaA7
                 {
 
                     byte[] responseBody;
-                    ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                    responseHeader.CLA = 0x80;
-                    responseHeader.INS = 0x12;
-                    responseHeader.P1 = keyPairIndex;
-                    responseHeader.P2 = 0x00;
-                    responseHeader.Lc = 0x00;
+                    ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                    apdu.CLA = 0x80;
+                    apdu.INS = 0x12;
+                    apdu.P1 = keyPairIndex;
+                    apdu.P2 = 0x00;
+                    apdu.Lc = 0x00;
 
-                    apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                    apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
                     if (A71chApduErrorCode.ERROR_OK != apduStatus)
                     {
                         Logger.Error("DUT{0}: SetKeyPairCommand - Setting random key pair failed", dutId);
@@ -552,14 +552,14 @@ namespace AlgoObsariaA7
             }
             else
             {
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x11;
-                responseHeader.P1 = keyPairIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x11;
+                apdu.P1 = keyPairIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
 
-                apduStatus = SendApduCommand(responseHeader, true, out keyBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, true, out keyBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
                 if ((keyBuff == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
                 {
                     apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -688,15 +688,15 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
             appletInfo = new byte[Enum.GetNames(typeof(A71chAppletInfoIndex)).Length];
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x91;
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = Convert.ToByte(A71chModuleInfoType.APPLET_INFO);
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x91;
+            apdu.P1 = 0x00;
+            apdu.P2 = Convert.ToByte(A71chModuleInfoType.APPLET_INFO);
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, true, out appletInfo, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, true, out appletInfo, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if ((appletInfo == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
             {
                 apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -720,15 +720,15 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x13;
-                responseHeader.P1 = keyPairIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x13;
+                apdu.P1 = keyPairIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -745,15 +745,15 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x23;
-                responseHeader.P1 = publicKeyIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x23;
+                apdu.P1 = publicKeyIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -790,18 +790,18 @@ namespace AlgoObsariaA7
                 // values the caller gave.
                 helper.AlignGpDataOffsetAndLength(offset, length, ref newOffset, ref newLength);
 
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x73;
-                responseHeader.P1 = Convert.ToByte((newOffset & 0xFF00) >> 8);
-                responseHeader.P2 = Convert.ToByte(newOffset & 0x00FF);
-                responseHeader.Lc = 0x02;
-                responseHeader.Data = new byte[2];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x73;
+                apdu.P1 = Convert.ToByte((newOffset & 0xFF00) >> 8);
+                apdu.P2 = Convert.ToByte(newOffset & 0x00FF);
+                apdu.Lc = 0x02;
+                apdu.Data = new byte[2];
                 // The length goes as two big-endian data bytes, and the offset goes in P1/P2.
-                responseHeader.Data[0] = Convert.ToByte((newLength & 0xFF00) >> 8);
-                responseHeader.Data[1] = Convert.ToByte((newLength & 0x00FF));
+                apdu.Data[0] = Convert.ToByte((newLength & 0xFF00) >> 8);
+                apdu.Data[1] = Convert.ToByte((newLength & 0x00FF));
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -816,15 +816,15 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
             UInt16 breakReadLength = Convert.ToUInt16(Enum.GetNames(typeof(A71chCredentialStatusMap)).Length);
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x91;
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = Convert.ToByte(A71chModuleInfoType.CREDENTIAL_INFO); ;
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x91;
+            apdu.P1 = 0x00;
+            apdu.P2 = Convert.ToByte(A71chModuleInfoType.CREDENTIAL_INFO); ;
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, true, out credentialMap, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, true, out credentialMap, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if ((credentialMap == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
             {
                 apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -854,17 +854,17 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x22;
-                responseHeader.P1 = publicKeyIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = Convert.ToByte(keyToInject.Length);
-                responseHeader.Data = new byte[keyToInject.Length];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x22;
+                apdu.P1 = publicKeyIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = Convert.ToByte(keyToInject.Length);
+                apdu.Data = new byte[keyToInject.Length];
 
-                Array.Copy(keyToInject, responseHeader.Data, keyToInject.Length);
+                Array.Copy(keyToInject, apdu.Data, keyToInject.Length);
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -881,15 +881,15 @@ namespace AlgoObsariaA7
             publicKeyFromModule = new byte[65];
             for (byte i = 0; i < publicKeyFromModule.Length; i++) { publicKeyFromModule[i] = 0; }
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x21;
-            responseHeader.P1 = publicKeyIndex;
-            responseHeader.P2 = 0x00;
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x21;
+            apdu.P1 = publicKeyIndex;
+            apdu.P2 = 0x00;
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, true, out publicKeyFromModule, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, true, out publicKeyFromModule, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if ((publicKeyFromModule == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
             {
                 apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -903,16 +903,16 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
             outputRndBuff = new byte[32];
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x95;
-            responseHeader.P1 = 0x00;
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x95;
+            apdu.P1 = 0x00;
             // P2 = 0x20 asks for 32 bytes, which matches the initial buffer size. The returned
             // array is the module's response.
-            responseHeader.P2 = 0x20;
-            responseHeader.Lc = 0x00;
+            apdu.P2 = 0x20;
+            apdu.Lc = 0x00;
 
-            apduStatus = SendApduCommand(responseHeader, true, out outputRndBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, true, out outputRndBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if ((outputRndBuff == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
             {
                 apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -929,14 +929,14 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_OK;
             outputBuff = new byte[18];
 
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x91; //get info
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = 0x01; //to extract unique ID
-            responseHeader.Lc = 0x00;
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x91; //get info
+            apdu.P1 = 0x00;
+            apdu.P2 = 0x01; //to extract unique ID
+            apdu.Lc = 0x00;
 
-            apduStatus = SendApduCommand(responseHeader, true, out outputBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, true, out outputBuff, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if ((outputBuff == null) && (A71chApduErrorCode.ERROR_OK == apduStatus))
             {
                 apduStatus = A71chApduErrorCode.ERROR_UNEXPECTED_RESPONSE_VALUE;
@@ -998,15 +998,15 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x14;
-                responseHeader.P1 = keyPairIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x14;
+                apdu.P1 = keyPairIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -1024,15 +1024,15 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x24;
-                responseHeader.P1 = publicKeyIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x24;
+                apdu.P1 = publicKeyIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -1050,16 +1050,16 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x44;
-                responseHeader.P1 = symmetricKeyIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x44;
+                apdu.P1 = symmetricKeyIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -1077,15 +1077,15 @@ namespace AlgoObsariaA7
             else
             {
                 byte[] responseBody;
-                ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-                responseHeader.CLA = 0x80;
-                responseHeader.INS = 0x64;
-                responseHeader.P1 = counterIndex;
-                responseHeader.P2 = 0x00;
-                responseHeader.Lc = 0x00;
-                responseHeader.Data = new byte[1];
+                ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+                apdu.CLA = 0x80;
+                apdu.INS = 0x64;
+                apdu.P1 = counterIndex;
+                apdu.P2 = 0x00;
+                apdu.Lc = 0x00;
+                apdu.Data = new byte[1];
 
-                apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
@@ -1096,15 +1096,15 @@ namespace AlgoObsariaA7
             A71chApduErrorCode apduStatus = A71chApduErrorCode.ERROR_UNKNOWN;
 
             byte[] responseBody;
-            ObsariaA71CHCommandStructure responseHeader = new ObsariaA71CHCommandStructure();
-            responseHeader.CLA = 0x80;
-            responseHeader.INS = 0x92;
-            responseHeader.P1 = 0x00;
-            responseHeader.P2 = Convert.ToByte(A71chSetModuleFlavor.LOCK_PLAIN_INJECTION);
-            responseHeader.Lc = 0x00;
-            responseHeader.Data = new byte[1];
+            ObsariaA71CHCommandStructure apdu = new ObsariaA71CHCommandStructure();
+            apdu.CLA = 0x80;
+            apdu.INS = 0x92;
+            apdu.P1 = 0x00;
+            apdu.P2 = Convert.ToByte(A71chSetModuleFlavor.LOCK_PLAIN_INJECTION);
+            apdu.Lc = 0x00;
+            apdu.Data = new byte[1];
 
-            apduStatus = SendApduCommand(responseHeader, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            apduStatus = SendApduCommand(apdu, false, out responseBody, dutId, System.Reflection.MethodBase.GetCurrentMethod().Name);
             if (apduStatus != A71chApduErrorCode.ERROR_OK) { Logger.Error(" DUT:{0} - Failed to send {1} with error code {2} ", dutId, System.Reflection.MethodBase.GetCurrentMethod().Name, apduStatus.ToString()); }
             return apduStatus;
         }
