@@ -88,21 +88,21 @@ namespace AlgoObsariaA7
         {
             uint context = BitConverter.ToUInt32(response, 0);
             string responseData = Encoding.ASCII.GetString(response, 4, response.Length - 4);
-            Dictionary<string, object> serializedResponse;
+            Dictionary<string, object> deserializedResponse;
             try
             {
-                serializedResponse = _jss.DeserializeObject(responseData) as Dictionary<string, object>;
+                deserializedResponse = _jss.DeserializeObject(responseData) as Dictionary<string, object>;
             } 
             catch (Exception)
             {
-                serializedResponse = null;
+                deserializedResponse = null;
             }
-            if (serializedResponse == null)
+            if (deserializedResponse == null)
             {
-                serializedResponse = new Dictionary<string, object>();
+                deserializedResponse = new Dictionary<string, object>();
             }
-            serializedResponse.Add("context", context);
-            return serializedResponse;
+            deserializedResponse.Add("context", context);
+            return deserializedResponse;
         }
     }
 }
