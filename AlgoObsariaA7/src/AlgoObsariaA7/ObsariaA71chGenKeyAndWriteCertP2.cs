@@ -269,14 +269,14 @@ namespace AlgoObsariaA7
 
                 // A serial number is requested for a keypair only when its first certificate is
                 // enabled (properties 275, 278, 281) and property 306, 309 or 312 is zero.
-                var isKeyPair2SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[275]) &&
-                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[306]);
+                var isKeyPair2SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1)]) &&
+                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.DEV_ID_KEY_K2_C1)]);
 
-                var isKeyPair3SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[278]) &&
-                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[309]);
+                var isKeyPair3SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1)]) &&
+                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.DEV_ID_KEY_K3_C1)]);
 
-                var isKeyPair4SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[281]) &&
-                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[312]);
+                var isKeyPair4SerialNum = (0 != _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1)]) &&
+                    (0 == _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.DEV_ID_KEY_K4_C1)]);
 
                 // The || chain stops at the first failure. Every out array is still assigned
                 // before the else branch reads them, because that branch runs only when all four
@@ -466,7 +466,7 @@ namespace AlgoObsariaA7
                         }
 
                         // Read the SCS keys from 'program' script response unless plain keying is used
-                        if (1 != _i2CA71chData.ObsariaA71ChProductProperties[266])
+                        if (1 != _i2CA71chData.ObsariaA71ChProductProperties[Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.MODULE_LOCK_SCP_SETTINGS)])
                         {
                             if (A71chApduErrorCodeP2.ERROR_OK != SetDeviceData(kwargs, "ScsEncKey", 0, 16, _i2CA71chData.ObsariaA71ChSecureChannelKey1) ||
                                 A71chApduErrorCodeP2.ERROR_OK != SetDeviceData(kwargs, "ScsMacKey", 0, 16, _i2CA71chData.ObsariaA71ChSecureChannelKey2) ||
@@ -546,15 +546,15 @@ namespace AlgoObsariaA7
                             else
                             {
                                 // Parse keypair certificates and write them into GP data
-                                if (A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert1", 275, 286) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert2", 276, 287) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert3", 277, 288) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert1", 278, 289) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert2", 279, 290) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert3", 280, 291) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert1", 281, 292) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert2", 282, 293) ||
-                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert3", 283, 294))
+                                if (A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K2_C1)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K2_C2)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair2Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K2_C3)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K3_C1)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K3_C2)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair3Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K3_C3)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K4_C1)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K4_C2)) ||
+                                    A71chApduErrorCodeP2.ERROR_OK != HandleCertificate(kwargs, "Keypair4Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LKP_TBL_LEN_K4_C3)))
                                 {
                                     aeRc = A71chApduErrorCodeP2.ERROR_CREATE_CERT_FAILED;
                                     Logger.Error(" DUT{0}: Error! Failed provisioning certificates of Keypair 2, 3, 4", _parms.DutId);

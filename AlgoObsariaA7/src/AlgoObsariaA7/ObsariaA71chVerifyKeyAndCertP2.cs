@@ -329,15 +329,15 @@ namespace AlgoObsariaA7
             // Validate optional keypairs 2, 3 and 4 if present
             // Note: we do not need to lock keypair certificate since it is either locked upon generation
             // or will be locked in BeginWrite if in provision X.509 mode
-            if ((A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, 275, "Keypair2Cert1", "SigningK2Cert1", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, 276, "Keypair2Cert2", "SigningK2Cert2", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, 277, "Keypair2Cert3", "SigningK2Cert3", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, 278, "Keypair3Cert1", "SigningK3Cert1", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, 279, "Keypair3Cert2", "SigningK3Cert2", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, 280, "Keypair3Cert3", "SigningK3Cert3", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, 281, "Keypair4Cert1", "SigningK4Cert1", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, 282, "Keypair4Cert2", "SigningK4Cert2", rnd32Buff)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, 283, "Keypair4Cert3", "SigningK4Cert3", rnd32Buff)))
+            if ((A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1), "Keypair2Cert1", "SigningK2Cert1", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_2), "Keypair2Cert2", "SigningK2Cert2", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(1, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_3), "Keypair2Cert3", "SigningK2Cert3", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1), "Keypair3Cert1", "SigningK3Cert1", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_2), "Keypair3Cert2", "SigningK3Cert2", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(2, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_3), "Keypair3Cert3", "SigningK3Cert3", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1), "Keypair4Cert1", "SigningK4Cert1", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_2), "Keypair4Cert2", "SigningK4Cert2", rnd32Buff)) ||
+                (A71chApduErrorCodeP2.ERROR_OK != VerifyKeypairCertificate(3, Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_3), "Keypair4Cert3", "SigningK4Cert3", rnd32Buff)))
             {
                 status = A71chApduErrorCodeP2.ERROR_CERT_VALIDATION_FAILED;
                 Logger.Error(" DUT{0}: Verifying keypairs certificate failed", _parms.DutId);
@@ -363,15 +363,15 @@ namespace AlgoObsariaA7
             }
 
             // Freeze key pair certificates if configured by user
-            if ((A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert1", 275, 296)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert2", 276, 297)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert3", 277, 298)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert1", 278, 299)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert2", 279, 300)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert3", 280, 301)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert1", 281, 302)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert2", 282, 303)) ||
-                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert3", 283, 304)))
+            if ((A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K2_C1))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K2_C2))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair2Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR2_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K2_C3))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K3_C1))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K3_C2))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair3Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR3_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K3_C3))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert1", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_1), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K4_C1))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert2", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_2), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K4_C2))) ||
+                (A71chApduErrorCodeP2.ERROR_OK != FreezeKeypairCertificate("Keypair4Cert3", Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.GEN_KEYPAIR4_CERT_3), Convert.ToUInt16(ObsariaA71ChProductPropertiesIndexP2.LOCK_K4_C3))))
             {
                 status = A71chApduErrorCodeP2.ERROR_FREEZE_KEYPAIR_CERT;
                 Logger.Error(" DUT{0}: Freezing keypairs certificate failed", _parms.DutId);
