@@ -148,6 +148,9 @@ namespace Security.Tests
 
             Assert.Equal(derLength, der.Length);
             Assert.Equal(r.Concat(s), sig);
+            // The A7102CH verify step's decoder takes the same signatures.
+            Assert.True(new ObsariaA71chSmartCardP2().ExtractSignature(out sig, der, 0));
+            Assert.Equal(r.Concat(s), sig);
         }
 
         private static byte[] Integer(int encodedLength, int seed)
