@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using AlgoObsariaA7;
+using AlgoObsariaA71Syrera;
+using DataIO.Viper.DriverInterface.Driver;
 using EmulatedChip;
 using HostRun;
 using SecureAppliance;
+using ViperExceptions;
 using Xunit;
 
 namespace Security.Tests
@@ -82,6 +86,41 @@ namespace Security.Tests
 
             Assert.Contains("Run: Certificates and Data Read (300 bytes at 1024)", output);
             Assert.Equal(File.ReadAllBytes(_data), File.ReadAllBytes(read));
+        }
+
+        [Fact]
+        public void AGpReadThatFailsStopsEveryJob()
+        {
+            // Job 5 is neither the provisioning job 4 nor 0 or 255; a read past the end of the
+            // 4096-byte GP storage fails on the chip and must not give zeros as the data.
+            var driver = new ObsariaA71AlgoSyrera { JobProcessEnum = (ObsariaA71AlgoSyrera.JobProgVerifyProcessDs2)5, I2CApi = new A71chChip(_chip), ChipDataProvider = new Appliance() };
+            driver.Init();
+            driver.PowerUp.Run();
+            var region = driver.CertificatesAndDataMemoryRegion;
+            IProduceData[] reads =
+            {
+                region.Operations.OfType<ObsariaA71ReadGPMemoryRegion>().Single(),
+                new ObsariaA71chReadGPMemoryRegionP2(driver.I2CApi, driver.A71chPara, driver.ObsariaA71chData, region, driver.ObsariaA71chSmartCardP2, driver.ObsariaA71chCommands),
+            };
+
+            foreach (IProduceData read in reads)
+            {
+                read.BeginRange(region, 3584);
+                var error = Assert.Throws<ViperException>(() => read.Read(new PastTheEnd()));
+                Assert.Contains("GetGpDataCommand failed with error code ERROR_INVALID_PARAMETER", error.Message);
+            }
+        }
+
+        /// <summary>1024 bytes from offset 3584 of the region, as the host hands a slice on.</summary>
+        private class PastTheEnd : IMultiSlice
+        {
+            public long NumberOfSlices => 1024;
+
+            public long Length => Data.Length;
+
+            public long SliceOffset => 3584;
+
+            public byte[] Data { get; } = new byte[1024];
         }
 
         [Fact]

@@ -83,9 +83,8 @@ namespace AlgoObsariaA7
             // Read data
             retVal = obsariaA71chCommands.GetGpDataCommand(out byte[] data, _parms.DutId, startAddress, dataSize);
 
-            // Only JobProcess 2 puts the module into an unusable state on failure. Values 0 and
-            // 255 throw without touching the module. Any other value ignores a read failure and
-            // carries on to the copy below.
+            // Only JobProcess 2 puts the module into an unusable state on failure. Every other
+            // value throws without touching the module.
             switch (_parms.JobProcess)
             {
                 case 2:     //If productiion mode was choosed.
@@ -107,10 +106,7 @@ namespace AlgoObsariaA7
                 default:    //For any other mode.
                     if (A71chApduErrorCodeP2.ERROR_OK != retVal)
                     {
-                        if (_parms.JobProcess == 0 || _parms.JobProcess == 255)
-                        {
-                            throw new ViperException(ErrorCodes.ERROR_NPX_READ_DATAOBJECTS_A71CH, $" DUT{_parms.DutId}: Read GP data - GetGpDataCommand failed with error code {retVal} for offset {startAddress} length {dataSize}");
-                        }
+                        throw new ViperException(ErrorCodes.ERROR_NPX_READ_DATAOBJECTS_A71CH, $" DUT{_parms.DutId}: Read GP data - GetGpDataCommand failed with error code {retVal} for offset {startAddress} length {dataSize}");
                     }
                     break;
             }

@@ -178,16 +178,12 @@ namespace AlgoObsariaA71Syrera
                     string.Format(" DUT{0}: Read GP data - GetGpDataCommand failed with error code {1} for offset {2} length {3}.",
                         _parms.DutId, errorCode, offset, length));
             }
-            // Job processes 0 and 255 throw without changing state. For any other value the code
-            // continues to the copy below with whatever the command returned.
+            // Every other job process throws without changing state.
             if (A71chApduErrorCodeP2.ERROR_OK != errorCode)
             {
-                if (_parms.JobProcess == 0 || _parms.JobProcess == 255)
-                {
-                    throw new ViperException(ErrorCodes.GeneralHardwareException,
-                    string.Format(" DUT{0}: Read GP data - GetGpDataCommand failed with error code {1} for offset {2} length {3}.",
-                     _parms.DutId, errorCode, offset, length));
-                }
+                throw new ViperException(ErrorCodes.GeneralHardwareException,
+                string.Format(" DUT{0}: Read GP data - GetGpDataCommand failed with error code {1} for offset {2} length {3}.",
+                 _parms.DutId, errorCode, offset, length));
             }
 
             // Copies the full length returned by the device. This throws if the slice buffer is
